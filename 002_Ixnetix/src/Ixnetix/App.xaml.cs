@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Ixnetix
+{
+    public partial class App : Application
+    {
+    }
+}
