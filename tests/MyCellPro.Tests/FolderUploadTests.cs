@@ -43,8 +43,12 @@ namespace MyCellPro.Tests
                 context.Response.StatusCode = answer;
                 context.Response.Close();
                 if (fileKept)
+                {
                     // Kept after the failed answer, the file is sent again on the next pass.
-                    (await http.GetContextAsync()).Response.Close();
+                    var retry = await http.GetContextAsync();
+                    retry.Response.StatusCode = answer;
+                    retry.Response.Close();
+                }
                 else
                     for (int i = 0; i < 50 && System.IO.File.Exists(file); i++) await Task.Delay(100);
                 Assert.Equal(fileKept, System.IO.File.Exists(file));
