@@ -12,8 +12,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Notification.Wpf;
-using Notification.Wpf.Constants;
-using Notification.Wpf.Controls;
 
 
 namespace Ixnetix
@@ -151,7 +149,7 @@ namespace Ixnetix
             try
             {
 
-                File.Copy("log.txt", tempDirArchive + Path.DirectorySeparatorChar + "log.txt");
+                System.IO.File.Copy("log.txt", tempDirArchive + Path.DirectorySeparatorChar + "log.txt");
             }
             catch (Exception ex)
             {
@@ -162,7 +160,7 @@ namespace Ixnetix
 
             try
             {
-                File.AppendAllText(tempDirArchive + Path.DirectorySeparatorChar + "sysinfo.txt", SysInformation.GetSystemInformation()+"Mode: "+_mode.ToString());
+                System.IO.File.AppendAllText(tempDirArchive + Path.DirectorySeparatorChar + "sysinfo.txt", SysInformation.GetSystemInformation()+"Mode: "+_mode.ToString());
             }
             catch (Exception ex)
             {
@@ -174,7 +172,7 @@ namespace Ixnetix
 
             try
             {
-                File.AppendAllText(tempDirArchive + Path.DirectorySeparatorChar + "additional_info.txt", currentReport + "\n" + textBox_additionalInformation.Text);
+                System.IO.File.AppendAllText(tempDirArchive + Path.DirectorySeparatorChar + "additional_info.txt", currentReport + "\n" + textBox_additionalInformation.Text);
             }
             catch (Exception ex)
             {
@@ -246,7 +244,7 @@ namespace Ixnetix
                     string formPreData = sb.ToString();
 
                     byte[] formData = Encoding.UTF8.GetBytes(formPreData);
-                    byte[] fileData = File.ReadAllBytes(filePath);
+                    byte[] fileData = System.IO.File.ReadAllBytes(filePath);
 
                     // Объединяем форматированные данные с данными файла
                     byte[] combinedData = new byte[formData.Length + fileData.Length];
@@ -272,7 +270,7 @@ namespace Ixnetix
                     {
                         mw.textBlock_sendStatus.Text = "Данные об ошибке отправить не удалось, будет открыта папка с архивом, который вы можете самостоятельно отправить в бот техподдержки Моей-ячейки или на email указанные на сайте.\n " + retMessage["error"].ToString();
                         mw.textBlock_sendStatusDescription.Text = "Ошибка";
-                        mw.image_sendStatus.Source = (DrawingImage)mw.Resources["NotWork"];
+                        mw.image_sendStatus.Source = (DrawingImage)mw.Resources["notWork"];
 
 
                         try
@@ -315,7 +313,7 @@ namespace Ixnetix
                             mw.Log("sendAnalizeDataToServer Json error " + resuil);
 
                             mw.textBlock_sendStatus.Text = "Данные об ошибке отправлены";
-                            mw.image_sendStatus.Source = (DrawingImage)mw.Resources["NotWork"];
+                            mw.image_sendStatus.Source = (DrawingImage)mw.Resources["notWork"];
 
                             DialogResult = true;
                             Close();
@@ -342,7 +340,7 @@ namespace Ixnetix
 
                 mw.textBlock_sendStatus.Text = "Данные об ошибке отправить не удалось, будет открыта папка с архивом, который вы можете самостоятельно отправить в чат Моей-ячейки или на email указанные на сайте.";
                 mw.textBlock_sendStatusDescription.Text = "Неизвестная ошибка";
-                mw.image_sendStatus.Source = (DrawingImage)mw.Resources["NotWork"];
+                mw.image_sendStatus.Source = (DrawingImage)mw.Resources["notWork"];
 
                 try
                 {
@@ -392,7 +390,7 @@ namespace Ixnetix
 
             if (radioButtonChecked == radioButton_errorOcr)
             {
-                if(_mode == MARKETPLACE_MODE.WB_PVZ)
+                if(_mode == MARKETPLACE_MODE.WILDBERRIES_DESKTOP)
                 {
                     textBlock_recomendation.Text = "Для корректной работы в WB_PVZ необходимо произвести корректировку, нажав одноименную кнопку на панели настройки программы. Так же необходимо, чтобы WB_PVZ был открыт на весь экран вашего компьютера и чтобы в процессе работы номер ячейки был виден полностью и не был задвинут за пределы экрана, не закрыт другими окнами. ";
                 }
@@ -406,7 +404,7 @@ namespace Ixnetix
             }
             if (radioButtonChecked == radioButton_errorScan)
             {
-                if (_mode == MARKETPLACE_MODE.WB_PVZ)
+                if (_mode == MARKETPLACE_MODE.WILDBERRIES_DESKTOP)
                 {
                     textBlock_recomendation.Text = "Для корректной работы в WB_PVZ необходимо произвести корректировку, нажав одноименную кнопку на панели настройки программы. Так же необходимо, чтобы WB_PVZ был открыт на весь экран вашего компьютера и чтобы в процессе работы номер ячейки был виден полностью и не был задвинут за пределы экрана, не закрыт другими окнами. ";
                 }

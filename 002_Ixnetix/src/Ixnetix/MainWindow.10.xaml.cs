@@ -1,5 +1,5 @@
 using Ixnetix.Tools;
-using MusicPlayer;
+using static Ixnetix.MusicPlayer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Notification.Wpf;
@@ -83,15 +83,8 @@ namespace Ixnetix
 
         private bool flagRun = false;
 
-        private Dictionary<string, int> stringToInt = new Dictionary<string, int>();
-
         public static MainWindow point;
 
-        private NotificationManager notificationManager = new NotificationManager();
-
-
-        public MARKETPLACE_MODE mode;
-        public int WBDesktopCorrection;
         private bool HasNonAsciiCharacters(string input)
         {
             // An empty string returns false.
@@ -206,8 +199,6 @@ namespace Ixnetix
             }
         }
 
-
-        private ObservableCollection<ListItem> listMarketplace;
 
 
         private void clearMarketplaceListView()

@@ -17,14 +17,12 @@ using TextBox = System.Windows.Controls.TextBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Window = System.Windows.Window;
 using Ixnetix;
-using Ixnetix.Api;
 using System.Windows.Controls.Primitives;
 using System.Windows.Automation;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using ZXing;
-using static Ixnetix.ProcessHandler;
 using System.Drawing.Imaging;
 using ZXing.Common;
 using System.Linq;
@@ -32,7 +30,7 @@ using System.Drawing.Printing;
 using Newtonsoft.Json.Linq;
 using System.Management;
 using System.Windows.Forms;
-using MusicPlayer;
+using static Ixnetix.MusicPlayer;
 namespace Ixnetix
 {
     public partial class MainWindow : Window
@@ -48,9 +46,9 @@ namespace Ixnetix
             LogIfDebugPrint($"ocrFromBitmapWildberriesNPOSPlus screen width {bitmap.Width} height {bitmap.Height}");
 
             var resultAnalyze = AnalyzeBitmap(bitmap, "#2C2F33", "#f7f8f9");
-            double countRepeatBlack = resultAnalyze.repeatBlack;
-            double countRepeatWhite = resultAnalyze.repeatWhite;
-            string resultText = resultAnalyze.theme;
+            double countRepeatBlack = resultAnalyze.hue;
+            double countRepeatWhite = resultAnalyze.saturation;
+            string resultText = resultAnalyze.valueHtml;
 
             // Equal counts, including both being zero, leave the theme undecided, so nothing is
             // read.
@@ -63,7 +61,7 @@ namespace Ixnetix
                 // This path runs when the "#f7f8f9" count is the larger one. Digits are searched
                 // in the colour passed in, inside the middle 60% of the width and 40% of the
                 // height.
-                List<RangeStruct> fastRanges = getRangeNew(bitmap, ColorTranslator.FromHtml(color), false, fixedBetweenValue: 7, xMinPercent: 0.2, xMaxPercent: 0.8, yMinPercent: 0.3, yMaxPercent: 0.7, threshold: 5);
+                List<RangeStruct> fastRanges = getRangeNew(bitmap, ColorTranslator.FromHtml(color), false, fixedBetweenValue: 7, minXPercent: 0.2, maxXPercent: 0.8, minYPercent: 0.3, maxYPercent: 0.7, threshold: 5);
 
                 List<RangeStruct> rangesCollection = new List<RangeStruct>();
                 // Regions of 10 pixels or less in either direction are dropped. The other path
@@ -146,7 +144,7 @@ namespace Ixnetix
                     System.Drawing.Bitmap fastBitmap = bitmap.Clone(new System.Drawing.Rectangle(xStart, rangeStruct.y.StartIndex, width, rangeStruct.y.length()),
 bitmap.PixelFormat);
 
-                    List<Range> dd2 = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), xMaxPercent: 1, xMinPercent: 0, yMaxPercent: 1, yMinPercent: 0, useFixedBetweenColorValue: 5);
+                    List<Range> dd2 = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), maxXPercent: 1, minXPercent: 0, maxYPercent: 1, minYPercent: 0, fixedBetweenValue: 5);
                     if (dd2.Count() == 0)
                     {
                         fastBitmap.Dispose(); continue;
@@ -212,7 +210,7 @@ bitmap.PixelFormat);
                 // is not used on this path.
                 color = "#f9fafb";
 
-                List<RangeStruct> fastRanges = getRangeNew(bitmap, ColorTranslator.FromHtml(color), false, fixedBetweenValue: 7, xMinPercent: 0.2, xMaxPercent: 0.8, yMinPercent: 0.3, yMaxPercent: 0.7, threshold: 5);
+                List<RangeStruct> fastRanges = getRangeNew(bitmap, ColorTranslator.FromHtml(color), false, fixedBetweenValue: 7, minXPercent: 0.2, maxXPercent: 0.8, minYPercent: 0.3, maxYPercent: 0.7, threshold: 5);
                 List<RangeStruct> rangesCollection = new List<RangeStruct>();
                 foreach (RangeStruct range in fastRanges) if (range.x.length() > 10 && range.y.length() > 5)/*проверка на сколы*/ rangesCollection.Add(range);
                 fastRanges.Clear();
@@ -253,7 +251,7 @@ bitmap.PixelFormat);
                     System.Drawing.Bitmap fastBitmap = bitmap.Clone(new System.Drawing.Rectangle(xStart, rangeStruct.y.StartIndex, width, rangeStruct.y.length()),
 bitmap.PixelFormat);
 
-                    List<Range> dd2 = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), xMaxPercent: 1, xMinPercent: 0, yMaxPercent: 1, yMinPercent: 0, useFixedBetweenColorValue: 5);
+                    List<Range> dd2 = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), maxXPercent: 1, minXPercent: 0, maxYPercent: 1, minYPercent: 0, fixedBetweenValue: 5);
                     if (dd2.Count() == 0)
                     {
                         fastBitmap.Dispose();continue;

@@ -11,8 +11,6 @@ namespace Ixnetix
     /// </summary>
     public partial class MainWindow : Window
     {
-        private const int fixedBetweenValue = 5;
-
         /// <summary>
         /// Finds the widest run of the colour in the left half of the screenshot, starting below a
         /// row taken from white sampling. It then finds rows of that colour inside that run. It

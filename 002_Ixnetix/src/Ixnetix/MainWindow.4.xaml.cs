@@ -610,7 +610,7 @@ namespace Ixnetix
         public void LogAndDebug(string data) {
             mutexLog.WaitOne();
             try {
-                File.AppendAllText("log.txt", string.Join("", new string[] { DateTime.Now.ToString("o") + "\t" + data + "\n" }));
+                System.IO.File.AppendAllText("log.txt", string.Join("", new string[] { DateTime.Now.ToString("o") + "\t" + data + "\n" }));
             } catch { }
             // The try swallows every exception, so the mutex is always released even though the
             // release is outside a finally. "log.txt" is resolved against the current working
@@ -620,7 +620,7 @@ namespace Ixnetix
         public void Log(string data) {
             mutexLog.WaitOne();
             try {
-                File.AppendAllText("log.txt", string.Join("", new string[] { DateTime.Now.ToString("o") + "\t" + data + "\n" }));
+                System.IO.File.AppendAllText("log.txt", string.Join("", new string[] { DateTime.Now.ToString("o") + "\t" + data + "\n" }));
             } catch { }
             mutexLog.ReleaseMutex();
         }

@@ -24,7 +24,6 @@ using System.Windows.Media.Effects;
 using ZXing;
 using ZXing.Common;
 using static CommonPrinter.CommonPrinter;
-using static Ixnetix.Extension;
 
 namespace Ixnetix
 {
@@ -331,7 +330,7 @@ namespace Ixnetix
         }
 
         // MyCell - API Authirization
-        private async Task<(string, string, int)> SendRequestBasicAuthorize(string method, string endpoint, string bearerToken, string jsonData = null)
+        private async Task<(string responseMessage, string message, int code)> SendRequestBasicAuthorize(string method, string endpoint, string bearerToken, string jsonData = null)
         {
             try
             {

@@ -737,7 +737,7 @@ namespace Ixnetix
                     j<string> json = new j<string>(currentVersion);
                     string jsonString = JsonConvert.SerializeObject(json);
 
-                    var response = await SendRequestBasicAuthorize("GET", $"user-pvz/pvz/list/{SettingsService.Instance.Current.PvzId}", jsonString);
+                    var response = await SendRequestBasicAuthorize("GET", $"user-pvz/pvz/list/{SettingsService.Instance.Current.PvzId}", "", jsonString);
                     string responseString = response.Item1;
                     string networkError = response.Item2;
                     // Runs before the network-error check, so an unauthorised status is handled

@@ -1,4 +1,4 @@
-using MusicPlayer;
+using static Ixnetix.MusicPlayer;
 using Notification.Wpf;
 using System;
 using System.Collections;
@@ -176,17 +176,17 @@ namespace Ixnetix
       {
         // The process ends at once when the marketplace chooser is requested, so nothing after
         // this call runs in this instance.
-        if (SettingsService.Instance.Current.NeedShowWindowChangeMarketPlace && File.Exists("ChangeMarketplace.exe"))
+        if (SettingsService.Instance.Current.NeedShowWindowChangeMarketPlace && System.IO.File.Exists("ChangeMarketplace.exe"))
         {
           Log("Need change marketplace start");
           this.StartDetachedProcess("ChangeMarketplace.exe", "");
           Environment.Exit(0);
         }
-        else if (File.Exists("ChangeMarketplace.exe"))
+        else if (System.IO.File.Exists("ChangeMarketplace.exe"))
         {
           try
           {
-            File.Delete("ChangeMarketplace.exe");
+            System.IO.File.Delete("ChangeMarketplace.exe");
           }
           catch
           {
@@ -419,10 +419,10 @@ namespace Ixnetix
       {
         updaterPath = Path.ChangeExtension(Path.GetTempFileName(), ".exe");
       }
-      while (File.Exists(updaterPath));
-      File.Create(updaterPath).Close();
+      while (System.IO.File.Exists(updaterPath));
+      System.IO.File.Create(updaterPath).Close();
       // The updater is unpacked from resources, overwriting the empty file just reserved.
-      File.WriteAllBytes(updaterPath, Properties.Resources.Updater);
+      System.IO.File.WriteAllBytes(updaterPath, Properties.Resources.Updater);
 
       if (!flagTestUpdate)
       {
@@ -501,7 +501,7 @@ namespace Ixnetix
               return;
             }
           }
-          if (this.mode == MARKETPLACE_MODE.WILDBERRIES)
+          if (this.mode == MARKETPLACE_MODE.WILDBERRIES_DESKTOP)
             this.getScreenHiding(false);
           try
           {

@@ -22,7 +22,6 @@ using System.Windows.Controls.Primitives;
 using System.Security.AccessControl;
 using Newtonsoft.Json.Linq;
 using Notification.Wpf;
-using Notification.Wpf.Constants;
 using System.Net.NetworkInformation;
 using System.Collections.ObjectModel;
 using Newtonsoft.Json;
@@ -666,27 +665,7 @@ namespace Ixnetix
             }
             try
             {
-                string ticket_Number = "";
-                switch (this.mode)
-                {
-                    case MARKETPLACE_MODE.WILDBERRIES_NPOS:
-                        ticket_Number = ocrFromBitmapWildberriesNPOS(ref screenshot, "#000000");
-                        break;
-                    case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS:
-                    case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE:
-                        ticket_Number = ocrFromBitmapWildberriesNPOSPlus(ref screenshot, "#8f46db");
-                        break;
-                    case MARKETPLACE_MODE.WILDBERRIES_DESKTOP:
-                        ticket_Number = ocrFromBitmapWildberriesDesktop(ref screenshot, "#EFF1F4");
-                        break;
-                    case MARKETPLACE_MODE.OZON:
-                        ticket_Number = ocrFromBitmapOzon(ref screenshot, "#CDDCE0");
-                        break;
-                    case MARKETPLACE_MODE.YANDEX:
-                    case MARKETPLACE_MODE.YANDEX_PARTNER:
-                        ticket_Number = ocrFromBitmapYMPartner(ref screenshot, "#73AD35", false);
-                        break;
-                }
+                string ticket_Number = ocrFromScreenshot();
                 if (ticket_Number == "" || ticket_Number == "0") //ошибка сравнения
                 {
                     /* Проверяем на то, что найдено поле с текстом */
@@ -737,6 +716,35 @@ namespace Ixnetix
 
         }
 
+
+        /// <summary>
+        /// Reads the cell number off screenshot for the current mode; "" or "0" when none is found.
+        /// </summary>
+        private string ocrFromScreenshot()
+        {
+            string ticket_Number = "";
+            switch (this.mode)
+            {
+                case MARKETPLACE_MODE.WILDBERRIES_NPOS:
+                    ticket_Number = ocrFromBitmapWildberriesNPOS(ref screenshot, "#000000");
+                    break;
+                case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS:
+                case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE:
+                    ticket_Number = ocrFromBitmapWildberriesNPOSPlus(ref screenshot, "#8f46db");
+                    break;
+                case MARKETPLACE_MODE.WILDBERRIES_DESKTOP:
+                    ticket_Number = ocrFromBitmapWildberriesDesktop(ref screenshot, "#EFF1F4");
+                    break;
+                case MARKETPLACE_MODE.OZON:
+                    ticket_Number = ocrFromBitmapOzon(ref screenshot, "#CDDCE0");
+                    break;
+                case MARKETPLACE_MODE.YANDEX:
+                case MARKETPLACE_MODE.YANDEX_PARTNER:
+                    ticket_Number = ocrFromBitmapYMPartner(ref screenshot, "#73AD35", false);
+                    break;
+            }
+            return ticket_Number;
+        }
 
         private void button_testAutoFind_Click_1(object sender, RoutedEventArgs e)
         {

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Drawing.Imaging;
 using System.Collections.Generic;
-using Io.Gitlab.Dont_Know_How_To_Name_It.OptiRun;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text;
@@ -32,14 +31,12 @@ using System.Net.Http.Headers;
 using System.Net.Mime;
 using Microsoft.Win32;
 using System.Reflection;
-using MusicPlayer;
+using static Ixnetix.MusicPlayer;
 using PixelFormat = System.Windows.Media.PixelFormat;
 using System.Net.Sockets;
-using vm;
 using ServerPrintTools;
 using System.Windows.Automation.Peers;
 using OverlayTutorial;
-using MyCellPro.Services;
 
 
 namespace Ixnetix
@@ -824,7 +821,7 @@ namespace Ixnetix
                 string jsonString = JsonConvert.SerializeObject(dictionary);
                 byte[] encryptedBytes = EncryptStringToBytes_Aes(jsonString, EncryptionKey);
 
-                File.WriteAllBytes(filePath, encryptedBytes);
+                System.IO.File.WriteAllBytes(filePath, encryptedBytes);
             }
             catch (Exception e)
             {
@@ -837,7 +834,7 @@ namespace Ixnetix
             Dictionary<string, string> decryptedDictionary = new Dictionary<string, string>();
             try
             {
-                byte[] encryptedBytes = File.ReadAllBytes(filePath);
+                byte[] encryptedBytes = System.IO.File.ReadAllBytes(filePath);
 
                 string decryptedString = DecryptStringFromBytes_Aes(encryptedBytes, EncryptionKey);
 

@@ -70,9 +70,9 @@ namespace Ixnetix
             }
 
             // White rows are searched only from 30% of the field height down to its bottom.
-            List<Range> rangeByDigitsColumn = getListRangeYColor(ref tempFieldBitmap,  System.Drawing.ColorTranslator.FromHtml("#FFFFFF"), diffNoColor: 2,
-                minWidthFill: 45, yRangeBeginFrom: Convert.ToInt32(tempFieldBitmap.Height * 0.3),
-                yRangeBeginTo: tempFieldBitmap.Height);
+            List<Range> rangeByDigitsColumn = getListRangeYColor(ref tempFieldBitmap,  System.Drawing.ColorTranslator.FromHtml("#FFFFFF"), fixedBetweenValue: 2,
+                threshold: 45, minY: Convert.ToInt32(tempFieldBitmap.Height * 0.3),
+                maxY: tempFieldBitmap.Height);
 
             if (rangeByDigitsColumn.Count == 0)
             {
@@ -92,8 +92,8 @@ namespace Ixnetix
                 }
             }
 
-            List<RangeStruct> rangeStructBySymbols = getRangeSymbolV2YMParter(tempFieldBitmap, System.Drawing.ColorTranslator.FromHtml("#FFFFFF"), rangeByDigitsColumnTemp, diffNoColor: 2,
-                    minWidthFill: 45);
+            List<RangeStruct> rangeStructBySymbols = getRangeSymbolV2YMParter(tempFieldBitmap, System.Drawing.ColorTranslator.FromHtml("#FFFFFF"), rangeByDigitsColumnTemp, fixedBetweenColorValue: 2,
+                    threshold: 45);
 
             LogIfDebugPrint("Найдено символов: " +  rangeStructBySymbols.Count);
             if (rangeStructBySymbols.Count == 0)
@@ -128,7 +128,7 @@ namespace Ixnetix
                     return "";
                 }
 
-                tempSymbol = replaceColor(tempSymbol, "#FFFFFF", color, diffNoColor: 7);
+                tempSymbol = replaceColor(tempSymbol, "#FFFFFF", color, fixedBetweenValue: 7);
 
                 try
                 {
@@ -529,7 +529,7 @@ namespace Ixnetix
             List<RangeStruct> allXFieldForYLinesStruct = new List<RangeStruct>();
             foreach (var a in rangesYDayRealisation)
             {
-                List<Range> firstXRange = getListRangeXColorArray(ref bitmap, colors, a, diffNoColor: 1, minWidthFill: 20);
+                List<Range> firstXRange = getListRangeXColorArray(ref bitmap, colors, a, fixedBetweenValue: 1, threshold: 20);
 
 
                 for (int i = 0; i < firstXRange.Count; i++)
@@ -596,9 +596,9 @@ namespace Ixnetix
             System.Drawing.Color color1FindInImage = tempField2.GetPixel(tempField2.Width / 2, 5);
             System.Drawing.Color color2FindInImage = tempField2.GetPixel(tempField2.Width / 2, tempField2.Height - 3);
 
-            tempField2 = replaceColorImageV2(tempField2, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", diffNoColor: 18);
-            tempField2 = replaceColorImageV2(tempField2, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", diffNoColor: 18);
-            tempField2 = replaceColorImageNegativeToBlack(image: tempField2, color: "#FFFFFF", diffNoColor: 5);
+            tempField2 = replaceColorImageV2(tempField2, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", fixedBetweenValue: 18);
+            tempField2 = replaceColorImageV2(tempField2, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", fixedBetweenValue: 18);
+            tempField2 = replaceColorImageNegativeToBlack(original: tempField2, colorString: "#FFFFFF", fixedBetweenValue: 5);
 
             List<RangeStruct> rangeByLastXList = getRangeOZONTresh(tempField2, System.Drawing.ColorTranslator.FromHtml("#000000"), false, 0.5);
 
@@ -635,7 +635,7 @@ namespace Ixnetix
                 // iteration replaces the same colour.
                 System.Drawing.Color colorTopLeftSymbol = tempField2.GetPixel(0, 0);
 
-                tempSymbol = replaceColorImageV2(tempSymbol, System.Drawing.ColorTranslator.ToHtml(colorTopLeftSymbol), "#FFFFFF", diffNoColor: 18);
+                tempSymbol = replaceColorImageV2(tempSymbol, System.Drawing.ColorTranslator.ToHtml(colorTopLeftSymbol), "#FFFFFF", fixedBetweenValue: 18);
 
                 tempSymbol = getBitmapWhiteField(ref tempSymbol, 10);
                 // Results are joined with no separator; a symbol that yields "" leaves no trace.
