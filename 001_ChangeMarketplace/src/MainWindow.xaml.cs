@@ -25,13 +25,13 @@ namespace ChangeMarketplace
         {
             listMarketplace = new ObservableCollection<ListItem>
             {
-                new ListItem { Text = "Wildberries NPOS", Image = (DrawingImage)Resources["WBNPOS"], mode = MARKETPLACE_MODE.WB_NPOS, Opacity = 1 },
-                new ListItem { Text = "Wildberries NPOS+", Image = (DrawingImage)Resources["WBNPOS"], mode = MARKETPLACE_MODE.WB_NPOS_PLUS, Opacity = 1 },
-                new ListItem { Text = "Wildberries NPOS+ (offline)", Image = (DrawingImage)Resources["WBNPOS"], mode = MARKETPLACE_MODE.WB_NPOS_PLUS_Offline, Opacity = 1 },
-                new ListItem { Text = "WB_PVZ", Image = (DrawingImage)Resources["WBDesktop"], mode = MARKETPLACE_MODE.WB_DESKTOP, Opacity = 1 },
+                new ListItem { Text = "Wildberries NPOS", Image = (DrawingImage)Resources["WBNPOS"], mode = MARKETPLACE_MODE.WILDBERRIES_NPOS, Opacity = 1 },
+                new ListItem { Text = "Wildberries NPOS+", Image = (DrawingImage)Resources["WBNPOS"], mode = MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS, Opacity = 1 },
+                new ListItem { Text = "Wildberries NPOS+ (offline)", Image = (DrawingImage)Resources["WBNPOS"], mode = MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE, Opacity = 1 },
+                new ListItem { Text = "WB_PVZ", Image = (DrawingImage)Resources["WBDesktop"], mode = MARKETPLACE_MODE.WILDBERRIES_DESKTOP, Opacity = 1 },
                 new ListItem { Text = "OZON", Image = (DrawingImage)Resources["OZON"], mode = MARKETPLACE_MODE.OZON, Opacity = 1 },
-                new ListItem { Text = "Yandex market", Image = (DrawingImage)Resources["YM"], mode = MARKETPLACE_MODE.YM, Opacity = 1 },
-                new ListItem { Text = "Yandex market Partner", Image = (DrawingImage)Resources["YM"], mode = MARKETPLACE_MODE.YM_PARTNER, Opacity = 1 }
+                new ListItem { Text = "Yandex market", Image = (DrawingImage)Resources["YM"], mode = MARKETPLACE_MODE.YANDEX, Opacity = 1 },
+                new ListItem { Text = "Yandex market Partner", Image = (DrawingImage)Resources["YM"], mode = MARKETPLACE_MODE.YANDEX_PARTNER, Opacity = 1 }
             };
             listView_marketplace.ItemsSource = listMarketplace;
             // The saved Mode string must exactly match a MARKETPLACE_MODE name; any other text, or
@@ -82,23 +82,23 @@ namespace ChangeMarketplace
             {
                 switch (item.mode)
                 {
-                    case MARKETPLACE_MODE.WB_NPOS:
+                    case MARKETPLACE_MODE.WILDBERRIES_NPOS:
                         item.Image = (DrawingImage)Resources["WBNPOS"];
                         break;
-                    case MARKETPLACE_MODE.WB_NPOS_PLUS:
-                    case MARKETPLACE_MODE.WB_NPOS_PLUS_Offline:
+                    case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS:
+                    case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE:
                         item.Image = (DrawingImage)Resources["WBNPOS"];
                         break;
-                    case MARKETPLACE_MODE.WB_DESKTOP:
+                    case MARKETPLACE_MODE.WILDBERRIES_DESKTOP:
                         item.Image = (DrawingImage)Resources["WBDesktop"];
                         break;
                     case MARKETPLACE_MODE.OZON:
                         item.Image = (DrawingImage)Resources["OZON"];
                         break;
-                    case MARKETPLACE_MODE.YM:
+                    case MARKETPLACE_MODE.YANDEX:
                         item.Image = (DrawingImage)Resources["YM"];
                         break;
-                    case MARKETPLACE_MODE.YM_PARTNER:
+                    case MARKETPLACE_MODE.YANDEX_PARTNER:
                         item.Image = (DrawingImage)Resources["YM"];
                         break;
 
@@ -129,18 +129,18 @@ namespace ChangeMarketplace
             clearMarketplaceListView();
             switch (mode)
             {
-                case MARKETPLACE_MODE.WB_NPOS:
+                case MARKETPLACE_MODE.WILDBERRIES_NPOS:
                     var item_npos = GetItemFromMode(mode);
                     item_npos.Image = (DrawingImage)Resources["WBNPOS_ok"];
                     item_npos.Opacity = 1;
                     break;
-                case MARKETPLACE_MODE.WB_NPOS_PLUS:
-                case MARKETPLACE_MODE.WB_NPOS_PLUS_Offline:
+                case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS:
+                case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE:
                     var item_pvz = GetItemFromMode(mode);
                     item_pvz.Image = (DrawingImage)Resources["WBNPOS_ok"];
                     item_pvz.Opacity = 1;
                     break;
-                case MARKETPLACE_MODE.WB_DESKTOP:
+                case MARKETPLACE_MODE.WILDBERRIES_DESKTOP:
                     var item_wb = GetItemFromMode(mode);
                     item_wb.Image = (DrawingImage)Resources["WBDesktop_ok"];
                     item_wb.Opacity = 1;
@@ -150,12 +150,12 @@ namespace ChangeMarketplace
                     item_ozon.Image = (DrawingImage)Resources["OZON_ok"];
                     item_ozon.Opacity = 1;
                     break;
-                case MARKETPLACE_MODE.YM:
+                case MARKETPLACE_MODE.YANDEX:
                     var item_ym = GetItemFromMode(mode);
                     item_ym.Image = (DrawingImage)Resources["YM_ok"];
                     item_ym.Opacity = 1;
                     break;
-                case MARKETPLACE_MODE.YM_PARTNER:
+                case MARKETPLACE_MODE.YANDEX_PARTNER:
                     var item_ym_p = GetItemFromMode(mode);
                     item_ym_p.Image = (DrawingImage)Resources["YM_ok"];
                     item_ym_p.Opacity = 1;

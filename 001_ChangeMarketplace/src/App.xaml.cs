@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ChangeMarketplace
+{
+    public partial class App : Application
+    {
+    }
+}
