@@ -13,7 +13,7 @@ namespace Ixnetix
         {
             if (ToolsCommon.ParserArgs.getArgsDictionaryOld().ContainsKey("--unitTest"))
             {
-                StartupUri = new Uri("UnitTest.xaml", UriKind.Relative);
+                StartupUri = new Uri("/Ixnetix/UnitTest.xaml", UriKind.Relative);
             }
             base.OnStartup(e);
         }
