@@ -20,7 +20,7 @@ internal static class SetupApi
     public const uint SPDRP_FRIENDLYNAME = 0x0000000C;
 
     public static readonly System.Guid GUID_DEVINTERFACE_USBPRINT =
-        new System.Guid("28D78FAD-5A12-11D1-AE5B-00C04FB1728F");
+        new System.Guid("28D78FAD-5A12-11D1-AE5B-0000F803A8C2");
 
     #endregion
 

@@ -1,7 +1,8 @@
 // Stand-in for the updater program that MyCellPro carries as its resource Updater. MyCellPro writes
 // it to a temporary .exe and starts it with the install folder (quoted) and, for the test channel,
 // --testUpdate. It waits for MyCellPro to exit, downloads MyCellPro.zip from the update folder
-// whose version.txt MyCellPro reads, unpacks it over the install folder and starts MyCellPro again.
+// whose version.txt MyCellPro reads, unpacks it over the install folder and starts MyCellPro again,
+// with --testUpdate when it was given it.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -21,7 +22,8 @@ namespace Updater
                 return 1;
             }
             string installFolder = args[0];
-            string updateFolder = args.Contains("--testUpdate")
+            bool testUpdate = args.Contains("--testUpdate");
+            string updateFolder = testUpdate
                 ? "https://updates.example/src_pro_test/"
                 : "https://updates.example/src_pro/";
 
@@ -67,8 +69,9 @@ namespace Updater
                 File.Delete(archivePath);
             }
 
-            // MyCellPro reads tessdata and its update files relative to the working directory.
-            Process.Start(new ProcessStartInfo(Path.Combine(installFolder, "MyCellPro.exe"))
+            // MyCellPro reads tessdata and its update files relative to the working directory. The
+            // test channel is passed on, or the restarted program would update back from src_pro/.
+            Process.Start(new ProcessStartInfo(Path.Combine(installFolder, "MyCellPro.exe"), testUpdate ? "--testUpdate" : "")
             {
                 WorkingDirectory = installFolder,
                 UseShellExecute = false

@@ -112,6 +112,7 @@ namespace Ixnetix
 
                         int leftOtstup = 15;
                         gfx.DrawImage(printWBBitmap, leftMarginBarCode + leftOtstup, topMarginBarCode + 15, widthTicket - (leftOtstup * 2), heightTicket - 30 - leftRightOtstupBarCode);
+                        _queue.Enqueue(new MessagePacket { Base64Image = MessagePacket.BitmapToBase64(printImage) });
                         return;
                     }
                 }
