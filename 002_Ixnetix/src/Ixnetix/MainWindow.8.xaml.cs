@@ -637,6 +637,7 @@ namespace Ixnetix
             {
                 autoTest(false);
             }
+            Thread.Sleep(300); /* Ждём, пока скрытое окно уйдёт с экрана (анимация скрытия, перерисовка) */
             getScreen();
             Show(); /* Показываем после снятия скриншота */
             if (windowSettings != null)
