@@ -52,6 +52,7 @@ public class FolderWatcher
                 {
                     await Stop();
                     tokenSource.Dispose();
+                    folderWatcher._httpClient.Dispose();
                     folderWatcher = null;
                     task = null;
                 }

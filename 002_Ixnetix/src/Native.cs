@@ -129,8 +129,8 @@ internal static class Native
         DEFAULT = 0x00000004,
         SHARED = 0x00000008,
         HIDDEN = 0x00000020,
-        RAW_ONLY = 0x00010000,
-        WORK_OFFLINE = 0x00040000
+        RAW_ONLY = 0x00001000,
+        WORK_OFFLINE = 0x00000400
     }
 
     [Flags]

@@ -21,8 +21,10 @@ namespace MyCellPro.Tests
                 key.SetValue("Port", port);
         }
 
-        [Fact]
-        public void NetworkPrinterIsReachableOnlyWhileItsPortListens()
+        [Theory]
+        [InlineData("127.0.0.1", null)]
+        [InlineData("", "localhost")] // a port set up by host name keeps an empty IPAddress
+        public void NetworkPrinterIsReachableOnlyWhileItsPortListens(string ipAddress, string hostName)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -31,7 +33,8 @@ namespace MyCellPro.Tests
             AddPrinter(name, "IP_127.0.0.1_" + tcpPort);
             using (var key = Registry.LocalMachine.CreateSubKey(TcpPorts + "IP_127.0.0.1_" + tcpPort))
             {
-                key.SetValue("IPAddress", "127.0.0.1");
+                key.SetValue("IPAddress", ipAddress);
+                if (hostName != null) key.SetValue("HostName", hostName);
                 key.SetValue("Protocol", 1);
                 key.SetValue("PortNumber", tcpPort);
             }

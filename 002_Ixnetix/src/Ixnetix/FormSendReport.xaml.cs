@@ -207,7 +207,7 @@ namespace Ixnetix
 
             }
 
-            string uploadUrl = "http://203.0.113.10/upload_report.php";
+            string uploadUrl = "https://203.0.113.10/upload_report.php";
             string filePath = zipPath;
             string fileFormKey = "files";
             string fileName = Path.GetFileName(filePath);
@@ -264,7 +264,10 @@ namespace Ixnetix
 
                     byte[] retBytes = wc.UploadData(uploadUrl, "POST", finalData);
                     string resuil = Encoding.UTF8.GetString(retBytes);
-                    JObject retMessage = JObject.Parse(resuil);
+                    // A body that is not a JSON object is answered like a reply without "error" or
+                    // "complete".
+                    JObject retMessage;
+                    try { retMessage = JObject.Parse(resuil); } catch (JsonReaderException) { retMessage = new JObject(); }
 
                     if (retMessage.ContainsKey("error"))
                     {

@@ -166,7 +166,7 @@ bitmap.PixelFormat);
                     // The colour argument is not read by replaceColorImage. Pixels within 7 of
                     // white stay white and everything else becomes black, which leaves dark digits
                     // on white.
-                    fastBitmap = replaceColorImage(fastBitmap, "#000000", "#FFFFFF", 7);
+                    using (Bitmap cropped = fastBitmap) fastBitmap = replaceColorImage(cropped, "#000000", "#FFFFFF", 7);
                     fastBitmap = getBitmapWhiteField(ref fastBitmap, 10);
                     string s = "";
                     try
@@ -271,7 +271,7 @@ bitmap.PixelFormat);
 
                     // Pixels within 7 of the digit colour become black and all others white,
                     // matching the light path's dark-on-white output.
-                    fastBitmap = replaceColorImageTarget(fastBitmap, color, "#000000", 7);
+                    using (Bitmap cropped = fastBitmap) fastBitmap = replaceColorImageTarget(cropped, color, "#000000", 7);
                     fastBitmap = getBitmapWhiteField(ref fastBitmap, 10);
                     string s = "";
                     try
@@ -496,19 +496,22 @@ bitmap.PixelFormat);
                 Alignment = System.Drawing.StringAlignment.Center,
                 LineAlignment = System.Drawing.StringAlignment.Center
             };
-            var textBlockSize = System.Drawing.Graphics.FromImage(existingImage).MeasureString(text, fontExample);
+            System.Drawing.SizeF textBlockSize;
+            using (System.Drawing.Graphics measure = System.Drawing.Graphics.FromImage(existingImage))
+                textBlockSize = measure.MeasureString(text, fontExample);
             int graphicsWidth = existingImage.Width + (int)textBlockSize.Height;
             int graphicsHeight = existingImage.Height + (int)textBlockSize.Height;
             System.Drawing.Bitmap newBitmap = new System.Drawing.Bitmap(graphicsWidth, graphicsHeight);
 
             using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(newBitmap))
             {
-                System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
-                graphics.FillRectangle(brush, 0, 0, newBitmap.Width, newBitmap.Height);
+                using (System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White))
+                    graphics.FillRectangle(brush, 0, 0, newBitmap.Width, newBitmap.Height);
                 int start = newBitmap.Width / 2 - existingImage.Width / 2;
                 graphics.DrawImage(existingImage, new System.Drawing.Point(start, (int)textBlockSize.Height));
                 graphics.DrawString(text, fontExample, brushExample, new System.Drawing.RectangleF(0, 0, newBitmap.Width, (int)textBlockSize.Height), stringFormatExample);
             }
+            fontExample.Dispose(); brushExample.Dispose(); stringFormatExample.Dispose();
             return newBitmap;
 
         }
@@ -526,7 +529,9 @@ bitmap.PixelFormat);
                 Alignment = System.Drawing.StringAlignment.Center,
                 LineAlignment = System.Drawing.StringAlignment.Center
             };
-            var textBlockSize = System.Drawing.Graphics.FromImage(existingImage).MeasureString(text, fontExample);
+            System.Drawing.SizeF textBlockSize;
+            using (System.Drawing.Graphics measure = System.Drawing.Graphics.FromImage(existingImage))
+                textBlockSize = measure.MeasureString(text, fontExample);
             var widthNewImage = existingImage.Width;
             if ((int)textBlockSize.Width > widthNewImage) widthNewImage = (int)textBlockSize.Width + 5;
             var heightNewImage = existingImage.Height;
@@ -536,8 +541,8 @@ bitmap.PixelFormat);
 
             using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(newBitmap))
             {
-                System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
-                graphics.FillRectangle(brush, 0, 0, newBitmap.Width, newBitmap.Height);
+                using (System.Drawing.Brush brush = new System.Drawing.SolidBrush(System.Drawing.Color.White))
+                    graphics.FillRectangle(brush, 0, 0, newBitmap.Width, newBitmap.Height);
                 int start = newBitmap.Width / 2 - existingImage.Width / 2;
                 double originalAspectRatio = (double)existingImage.Width / (double)existingImage.Height;
                 int canvasWidth = widthNewImage;
@@ -575,6 +580,7 @@ bitmap.PixelFormat);
                 }
                 graphics.DrawString(text, fontExample, brushExample, new System.Drawing.RectangleF(0, heightNewImage - textBlockSize.Height, newBitmap.Width, (int)(textBlockSize.Height)), stringFormatExample);
             }
+            fontExample.Dispose(); brushExample.Dispose(); stringFormatExample.Dispose();
             return newBitmap;
 
         }
@@ -609,9 +615,8 @@ bitmap.PixelFormat);
                 writer.Options = opt;
 
                 // Генерируем штрих код и возвращаем его в виде Bitmap
-                System.Drawing.Bitmap barcode = writer.Write(data);
-                barcode = addTextToBottom(barcode, text, point.fontSize);
-                return barcode;
+                using (System.Drawing.Bitmap barcode = writer.Write(data))
+                    return addTextToBottom(barcode, text, point.fontSize);
             }
             catch (Exception Exc)
             {

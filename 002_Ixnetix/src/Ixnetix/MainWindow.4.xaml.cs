@@ -55,7 +55,7 @@ namespace Ixnetix
                 var bitmapPointer = (byte*)_backBuffer.ToPointer();
                 byte* oldBitmapPointer = bitmapPointer;
                 System.Drawing.Color argbColor = System.Drawing.ColorTranslator.FromHtml("#F9E7F5");
-                byte[] argbBuffer = { argbColor.R, argbColor.G, argbColor.B };
+                byte[] argbBuffer = { argbColor.B, argbColor.G, argbColor.R };
                 for (int i = 0; i < height; i++) {
                     for (int j = 0; j < width; j++) {
                         // Keeps a pointer to the first byte of this pixel and moves bitmapPointer
@@ -107,7 +107,7 @@ namespace Ixnetix
                 var bitmapPointer = (byte*)_backBuffer.ToPointer();
                 byte* oldBitmapPointer = bitmapPointer;
                 System.Drawing.Color argbColor = System.Drawing.ColorTranslator.FromHtml(colorStr);
-                byte[] argbBuffer = { argbColor.R, argbColor.G, argbColor.B };
+                byte[] argbBuffer = { argbColor.B, argbColor.G, argbColor.R };
                 for (int i = 0; i < height; i++) {
                     for (int j = 0; j < width; j++) {
                         if (j == 23 && i == 4) {
@@ -159,7 +159,7 @@ namespace Ixnetix
                 var bitmapPointer = (byte*)_backBuffer.ToPointer();
                 byte* oldBitmapPointer = bitmapPointer;
                 System.Drawing.Color argbColor = System.Drawing.ColorTranslator.FromHtml(colorStr);
-                byte[] argbBuffer = { argbColor.R, argbColor.G, argbColor.B };
+                byte[] argbBuffer = { argbColor.B, argbColor.G, argbColor.R };
                 for (int i = 0; i < height; i++) {
                     for (int j = 0; j < width; j++) {
                         byte* red = bitmapPointer++; ++bitmapPointer; ++bitmapPointer;
@@ -190,15 +190,12 @@ namespace Ixnetix
 
             if (left - rectangle > 0 && left < width) {
                 left -= rectangle;
-                if (right + rectangle < width) right += rectangle;
-                else right = width;
             } else left = 0;
 
-            if (top - rectangle < height) {
+            // A top of -1 (nothing matched) is kept, so Clone throws and the input is returned.
+            if (top - rectangle > 0) {
                 top -= rectangle;
-                if (bottom + rectangle < height) bottom += rectangle;
-                else bottom = height;
-            } else top = 0;
+            } else if (top != -1) top = 0;
 
             try {
                 // Unlike cropImageOnly, right and bottom are treated as exclusive here, and they
@@ -437,6 +434,13 @@ namespace Ixnetix
                     return false;
                 }
             }).OrderByDescending(e => e.BoundingRectangle.Left).ToList();
+
+            if (textValues.Count == 0) {
+                var ww = new MessageBoxNotification("Информация ", "В окне WB PVZ не найдено номеров ячеек. Переключитесь на страницу приёмки минимум с одним отсканированным товаром.", MessageBoxButton.OK, MusicPlayer.SoundAssociation.notSound);
+                ww.Owner = this;
+                ww.ShowDialog();
+                return false;
+            }
 
             ToolClass.LogInfo("CalibrationWB", "--- Отсортировали по Left список");
 
@@ -689,6 +693,8 @@ namespace Ixnetix
             textSize = gfx.MeasureString(supplyText, printFont);
             var font2 = new System.Drawing.Font("Arial", FontSizeCaption, System.Drawing.FontStyle.Bold);
             gfx.DrawString(supplyText, font2, printFont_aa, new RectangleF(0, 0, Convert.ToInt32(widthmm), Convert.ToInt32(heightmm)), drawFormat2);
+            gfx.Dispose(); blackPen.Dispose(); printFont_aa.Dispose(); drawFormat.Dispose(); drawFormat2.Dispose();
+            printFont.Dispose(); font2.Dispose();
             return bitm;
         }
 

@@ -74,6 +74,8 @@ namespace Ixnetix
             // alone. There is no await inside, so the lock is held for the whole print.
             lock (_syncHTTPandTCPonPacket)
             {
+                // Disposed in finally, once either printer path is done with it.
+                Bitmap bitmap = null;
                 try
                 {
                     // Horizontal and vertical offsets from the settings are scaled by this factor
@@ -81,7 +83,6 @@ namespace Ixnetix
                     // as 24.
                     int multiPrinter = 8;
                     // create image
-                    Bitmap bitmap;
                     // An image takes precedence, so Text is ignored whenever Base64Image is
                     // non-empty. A null Base64Image or Text throws here and is reported by the
                     // outer catch.
@@ -201,6 +202,10 @@ namespace Ixnetix
                 {
                     Log("onPacket Исключение при получении пакета: " + ex.ToString());
                     ShowNotification("Уведомление \"Моя ячейка\"", "Исключение при получении пакета: " + ex.ToString(), NotificationType.Information, true);
+                }
+                finally
+                {
+                    bitmap?.Dispose();
                 }
                 return;
             }

@@ -674,7 +674,7 @@ namespace Ixnetix
             }
             catch (Exception ex)
             {
-
+                Log("TimerHookCommand_Tick " + traceException(ex));
             }
         }
 
@@ -703,7 +703,7 @@ namespace Ixnetix
 
                 // Отправка исключения
                 UploadTextAsFile(
-                    "http://203.0.113.10/load.php",
+                    "https://203.0.113.10/load.php",
                     ex.ToString() ?? "",
                     "files",
                     "exception_pro_" + currentVersion + ".txt",

@@ -411,13 +411,15 @@ namespace Ixnetix
     private void update()
     {
       Log("Update begin");
-      string tempFileName = Path.GetTempFileName();
+      string tempFileName;
       string updaterPath;
       // GetTempFileName creates a .tmp file each time. Only the name with an .exe extension is
-      // used, and the loop repeats until no file with that name exists.
+      // used, the .tmp file is deleted, and the loop repeats until no file with that name exists.
       do
       {
-        updaterPath = Path.ChangeExtension(Path.GetTempFileName(), ".exe");
+        tempFileName = Path.GetTempFileName();
+        updaterPath = Path.ChangeExtension(tempFileName, ".exe");
+        System.IO.File.Delete(tempFileName);
       }
       while (System.IO.File.Exists(updaterPath));
       System.IO.File.Create(updaterPath).Close();
@@ -579,9 +581,11 @@ namespace Ixnetix
         while ((double) sizeF.Width > (double) maxWidth || (double) sizeF.Height > (double) maxHeight)
         {
           --emSize;
+          font.Dispose();
           font = new Font("Arial", emSize);
           sizeF = graphics.MeasureString(text, font);
         }
+        font.Dispose();
         return emSize;
       }
       catch (Exception ex)
@@ -660,9 +664,11 @@ namespace Ixnetix
         while ((double) sizeF.Width > (double) maxWidth || (double) sizeF.Height > (double) maxHeight)
         {
           --emSize;
-          font = new Font("Arial", emSize);
+          font.Dispose();
+          font = new Font("Consolas", emSize, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline);
           sizeF = graphics.MeasureString(text, font);
         }
+        font.Dispose();
 
         return emSize;
       }
@@ -693,6 +699,7 @@ namespace Ixnetix
       {
         Font font = new Font(fontName, emSize, fontStyle, GraphicsUnit.Point);
         SizeF textSize = graphics.MeasureString(text, font, PointF.Empty, format);
+        font.Dispose();
 
         if (textSize.Width <= maxWidth)
         {
@@ -730,6 +737,7 @@ namespace Ixnetix
         // With the layout width set to maxWidth, text that is too long wraps instead of widening.
         // The height check is what rejects such sizes.
         SizeF textSize = graphics.MeasureString(text, font, new SizeF(maxWidth, 100000), format);
+        font.Dispose();
 
         // Проверка как по ширине, так и по высоте
         if (textSize.Width <= maxWidth && textSize.Height <= maxHeight)

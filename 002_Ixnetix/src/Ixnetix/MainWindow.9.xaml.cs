@@ -108,11 +108,12 @@ namespace Ixnetix
                     {
                         ProcessBitmap(point.barcodeBitmap, widthTicket - 2, heightTicket - 2, true);
                         Bitmap printWBBitmap = GenerateCode128Barcode(textBox_shtrihData.Text, 720, 450, "");
-                        printWBBitmap = RotateBitmap(printWBBitmap);
+                        using (Bitmap unrotated = printWBBitmap) printWBBitmap = RotateBitmap(unrotated);
 
                         int leftOtstup = 15;
                         gfx.DrawImage(printWBBitmap, leftMarginBarCode + leftOtstup, topMarginBarCode + 15, widthTicket - (leftOtstup * 2), heightTicket - 30 - leftRightOtstupBarCode);
                         _queue.Enqueue(new MessagePacket { Base64Image = MessagePacket.BitmapToBase64(printImage) });
+                        gfx.Dispose(); printImage.Dispose(); printWBBitmap.Dispose();
                         return;
                     }
                 }
@@ -154,6 +155,7 @@ namespace Ixnetix
                 var messagePacket = new MessagePacket();
                 messagePacket.Base64Image = MessagePacket.BitmapToBase64(printImage);
                 _queue.Enqueue(messagePacket);
+                gfx.Dispose(); printImage.Dispose();
             }
             catch (Tools.ExceptionProcessed exc)
             {

@@ -125,6 +125,7 @@ namespace Ixnetix
                 catch (Exception e)
                 {
                     LogIfDebugPrint("tempSymbol clone exception: " + e.ToString());
+                    tempFieldBitmap.Dispose();
                     return "";
                 }
 
@@ -143,6 +144,7 @@ namespace Ixnetix
                     {
                         tempSymbol.Dispose();
                     }
+                    tempFieldBitmap.Dispose();
                     return "";
                 }
 
@@ -155,7 +157,8 @@ namespace Ixnetix
 
                 charTemp = ocrSingleSymbol(tempSymbol);
 
-                tempSymbol.Dispose();
+                // A symbol kept in the debug list stays undisposed.
+                if (!test) tempSymbol.Dispose();
 
                 LogIfDebugPrint("Обработка символа " + r + ", распознано: "+charTemp);
 
@@ -303,6 +306,7 @@ namespace Ixnetix
                 catch (Exception e)
                 {
                     LogIfDebugPrint("tempSymbol clone exception: " + e.ToString());
+                    tempField.Dispose();
                     return "";
                 }
 
@@ -317,6 +321,7 @@ namespace Ixnetix
                     {
                         tempSymbol.Dispose();
                     }
+                    tempField.Dispose();
                     return "";
                 }
 
@@ -328,7 +333,7 @@ namespace Ixnetix
                 string charTemp = "";
                 charTemp = ocrLast(tempSymbol);
 
-                tempSymbol.Dispose();
+                if (!test) tempSymbol.Dispose();
                 LogIfDebugPrint("Обработка символа " + symbolCount + ", распознано: " + charTemp);
                 try
                 {
@@ -596,9 +601,10 @@ namespace Ixnetix
             System.Drawing.Color color1FindInImage = tempField2.GetPixel(tempField2.Width / 2, 5);
             System.Drawing.Color color2FindInImage = tempField2.GetPixel(tempField2.Width / 2, tempField2.Height - 3);
 
-            tempField2 = replaceColorImageV2(tempField2, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", fixedBetweenValue: 18);
-            tempField2 = replaceColorImageV2(tempField2, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", fixedBetweenValue: 18);
-            tempField2 = replaceColorImageNegativeToBlack(original: tempField2, colorString: "#FFFFFF", fixedBetweenValue: 5);
+            // Each step returns a new bitmap, so the one it read is disposed.
+            using (Bitmap read = tempField2) tempField2 = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", fixedBetweenValue: 18);
+            using (Bitmap read = tempField2) tempField2 = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", fixedBetweenValue: 18);
+            using (Bitmap read = tempField2) tempField2 = replaceColorImageNegativeToBlack(original: read, colorString: "#FFFFFF", fixedBetweenValue: 5);
 
             List<RangeStruct> rangeByLastXList = getRangeOZONTresh(tempField2, System.Drawing.ColorTranslator.FromHtml("#000000"), false, 0.5);
 
@@ -617,6 +623,7 @@ namespace Ixnetix
             if (rangeByLastXList.Count == 0)
             {
                 LogIfDebugPrint($"OcrFromBitmapOzon range field null");
+                tempField2.Dispose();
                 return "";
             }
 
@@ -642,6 +649,7 @@ namespace Ixnetix
                 textFromDebug += ocrOzon(tempSymbol);
                 tempSymbol.Dispose();
             }
+            tempField2.Dispose();
 
 
             string text = textFromDebug;

@@ -18,7 +18,9 @@ namespace Ixnetix
                 ownerType: typeof(NumericUpDown),
                 typeMetadata: new FrameworkPropertyMetadata(
                     defaultValue: 0,
-                    flags: FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+                    flags: FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                    // A static callback, so no table outside the control holds on to it.
+                    propertyChangedCallback: (d, e) => ((NumericUpDown)d).ValueChanged?.Invoke(d, EventArgs.Empty)));
 
         public static readonly DependencyProperty MaximumProperty =
             DependencyProperty.Register(
@@ -80,9 +82,6 @@ namespace Ixnetix
             Value = 0;
             Minimum = -100;
             Maximum = 100;
-            DependencyPropertyDescriptor
-                .FromProperty(NumericUpDown.ValueProperty, typeof(NumericUpDown))
-                .AddValueChanged(this, (sender, args) => ValueChanged?.Invoke(this, EventArgs.Empty));
         }
 
         private void IncreaseValue(object sender, RoutedEventArgs e)

@@ -178,12 +178,15 @@ namespace Ixnetix
 
                     string encText = Encrypt(json);
 
-                    // When Encrypt returns "", an empty file is written, and Load later answers it
-                    // with defaults.
-                    System.IO.File.WriteAllText(_filePath, encText, Encoding.UTF8);
+                    // When Encrypt returns "" (no key), nothing is written, so the stored settings
+                    // stay; Encrypt has already added the message to error.
+                    if (encText.Length > 0)
+                        System.IO.File.WriteAllText(_filePath, encText, Encoding.UTF8);
                 }
                 catch (Exception ex)
                 {
+                    ToolClass.Log("Save settings exception " + ex.ToString());
+                    this.error += "Не удалось сохранить настройки. Ошибка: " + ex.Message + "\n";
                 }
             }
         }

@@ -31,23 +31,25 @@ namespace Ixnetix
                 info.AppendLine($"Screen Size: {screenBounds.Width}x{screenBounds.Height}");
 
                 // Информация о процессоре
-                ManagementObjectSearcher cpuSearcher = new ManagementObjectSearcher("select Name from Win32_Processor");
+                using (ManagementObjectSearcher cpuSearcher = new ManagementObjectSearcher("select Name from Win32_Processor"))
+                using (ManagementObjectCollection cpus = cpuSearcher.Get())
                 // One line per processor reported by WMI, so a multi-socket machine gives several
                 // lines.
-                foreach (ManagementObject obj in cpuSearcher.Get())
+                foreach (ManagementObject obj in cpus)
                 {
-                    info.AppendLine($"Processor Name: {obj["Name"]}");
+                    using (obj) info.AppendLine($"Processor Name: {obj["Name"]}");
                 }
 
                 // Информация о RAM
                 ulong totalRAM = 0;
-                ManagementObjectSearcher ramSearcher = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory");
-                foreach (ManagementObject obj in ramSearcher.Get())
+                using (ManagementObjectSearcher ramSearcher = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory"))
+                using (ManagementObjectCollection modules = ramSearcher.Get())
+                foreach (ManagementObject obj in modules)
                 {
                     // Capacity is a UInt64 in bytes, so the unboxing cast must stay ulong. Modules
                     // are summed, e.g. two 8 GiB modules give 17179869184 bytes, shown as 16384
                     // MB.
-                    totalRAM += (ulong)obj["Capacity"];
+                    using (obj) totalRAM += (ulong)obj["Capacity"];
                 }
                 info.AppendLine($"Total RAM: {totalRAM / (1024 * 1024)} MB");
 
@@ -71,6 +73,9 @@ namespace Ixnetix
 
                     if (productName != null && currentBuildNumber != null)
                     {
+                        // Windows 11 keeps "Windows 10" in ProductName; its builds start at 22000.
+                        if (productName.Contains("Windows 10") && int.TryParse(currentBuildNumber, out int build) && build >= 22000)
+                            productName = productName.Replace("Windows 10", "Windows 11");
                         // Для Windows 10/11 можно добавить версию сборки
                         if (productName.Contains("Windows 10") || productName.Contains("Windows 11"))
                         {

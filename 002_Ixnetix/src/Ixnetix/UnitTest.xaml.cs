@@ -111,7 +111,7 @@ public partial class UnitTest : Window, INotifyPropertyChanged
             GC.Collect();
             // img is passed by ref, so an OCR method may swap it for another bitmap. The Dispose
             // at the end of the loop frees whatever img refers to after the call.
-            Bitmap img = new Bitmap(LoadBitmapWithoutLock(files[i]));
+            Bitmap img = LoadBitmapWithoutLock(files[i]);
             // Timing starts after the image is loaded. It covers the expected-text parse and the
             // OCR call, plus calibration in desktop mode.
             stopwatchOcr.Restart();
@@ -181,7 +181,7 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         for (int i = 0; i < files.Length; i++)
         {
             GC.Collect();
-            Bitmap img = new Bitmap(Image.FromFile(files[i]));
+            Bitmap img = LoadBitmapWithoutLock(files[i]);
             stopwatchOcr.Restart();
             string expectedText = System.IO.Path.GetFileNameWithoutExtension(files[i]).Split('_')[0];
             string text = "";
@@ -220,7 +220,7 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         for (int i = 0; i < files.Length; i++)
         {
             GC.Collect();
-            var img = new Bitmap(Image.FromFile(files[i]));
+            var img = LoadBitmapWithoutLock(files[i]);
             stopwatchOcr.Restart();
             // Here the whole name is the expected text, so file names in this folder carry no '_'
             // suffix.
@@ -258,30 +258,35 @@ public partial class UnitTest : Window, INotifyPropertyChanged
 
     private void WB_Click(object sender, RoutedEventArgs e)
     {
+        if (workerThreadTest?.IsAlive == true) return;
         workerThreadTest = new Thread(() => unifiedTest("WB", "WB", MARKETPLACE_MODE.WILDBERRIES_NPOS, true, point));
         workerThreadTest.Start();
     }
 
     private void WBNPOS_Click(object sender, RoutedEventArgs e)
     {
+        if (workerThreadTest?.IsAlive == true) return;
         workerThreadTest = new Thread(() => unifiedTest("WBNPOS", "WBNPOS", MARKETPLACE_MODE.WILDBERRIES_NPOS, true, point));
         workerThreadTest.Start();
     }
 
     private void WBDesktop_Click(object sender, RoutedEventArgs e)
     {
+        if (workerThreadTest?.IsAlive == true) return;
         workerThreadTest = new Thread(() => unifiedTest("WB_PVZ", "WB_PVZ", MARKETPLACE_MODE.WILDBERRIES_DESKTOP, true, point));
         workerThreadTest.Start();
     }
 
     private void OZ_Click(object sender, RoutedEventArgs e)
     {
+        if (workerThreadTest?.IsAlive == true) return;
         workerThreadTest = new Thread(() => unifiedTest("OZON", "OZON", MARKETPLACE_MODE.OZON, true, point));
         workerThreadTest.Start();
     }
 
     private void YM_Click(object sender, RoutedEventArgs e)
     {
+        if (workerThreadTest?.IsAlive == true) return;
         workerThreadTest = new Thread(() => unifiedTest("YM", "YM", MARKETPLACE_MODE.YANDEX, true, point));
         workerThreadTest.Start();
     }
@@ -295,8 +300,8 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         MainWindow p0 = new MainWindow();
         workerThreadTest = new Thread(() => unifiedTest("WB", "WB", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, p0));
         workerThreadTest.Start();
-        p0 = new MainWindow();
-        workerThreadTest = new Thread(() => unifiedTest("WBNPOS", "WBNPOS", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, p0));
+        MainWindow p1 = new MainWindow();
+        workerThreadTest = new Thread(() => unifiedTest("WBNPOS", "WBNPOS", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, p1));
         workerThreadTest.Start();
     }
 
@@ -369,7 +374,7 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         for(int i = 0;i < files.Length;i++)
         {
             GC.Collect();
-            Bitmap img = new Bitmap(Image.FromFile(files[i]));
+            Bitmap img = LoadBitmapWithoutLock(files[i]);
             stopwatchOcr.Restart();
             string expectedText = System.IO.Path.GetFileNameWithoutExtension(files[i]).Split('_')[0];
             string text = "";
@@ -420,9 +425,11 @@ public partial class UnitTest : Window, INotifyPropertyChanged
             // A name without ';' has no element [1], and this throws IndexOutOfRangeException,
             // which ends the loop.
             string expectedShtrih = System.IO.Path.GetFileNameWithoutExtension(files[i]).Split(';')[1];
-            Bitmap img = new Bitmap(Image.FromFile(files[i]));
+            Bitmap img = LoadBitmapWithoutLock(files[i]);
+            stopwatchOcr.Restart();
             point.calibrationWBDesktop(img, false);
             string text = point.ocrFromBitmapWildberriesDesktop(ref img, "#EFF1F4");
+            stopwatchOcr.Stop();
             // A file fails if either the recognized text or testTextShtrih differs. testTextShtrih
             // is read only after the OCR call for this image.
             if (text != expectedText || expectedShtrih != point.testTextShtrih)
@@ -443,9 +450,9 @@ public partial class UnitTest : Window, INotifyPropertyChanged
             }
             img.Dispose();
         }
-        Task.Run(() =>
+        Task.Run(async () =>
         {
-            Task.Delay(1000);
+            await Task.Delay(1000);
             // Clipboard access needs the UI thread, so the text is built and set through the
             // dispatcher. Each line is a failed file's name, a tab, its result, then CRLF.
             Dispatcher.Invoke(() => {
@@ -455,7 +462,6 @@ public partial class UnitTest : Window, INotifyPropertyChanged
                     s += item.FileName + "\t" + item.ResultText + "\r\n";
                 }
                 Clipboard.SetText(s);
-                PassedTestCount++;
             });
         });
     }

@@ -27,7 +27,7 @@ namespace Ixnetix
             Left = point.Left + point.Width;
             Top = point.Top;
             Height = point.Height;
-            // Only moves are followed; Height is copied once here.
+            // Only moves are followed, until Window_Closing; Height is copied once here.
             point.LocationChanged += Point_LocationChanged;
         }
         private void Point_LocationChanged(object sender, EventArgs e)
@@ -81,8 +81,9 @@ namespace Ixnetix
             }
 
             // The listed key codes and Ctrl+C reach the TextBox; any other key is swallowed, and
-            // text that is not an int is first reset to "0".
-            if (keyValue >= 74 && keyValue <= 83 || (keyValue >= 34 && keyValue <= 43) || keyValue == 32 || keyValue == 2 || (keyValue >= 23 && keyValue <= 26) || ((e.KeyboardDevice.IsKeyDown(Key.LeftCtrl) || e.KeyboardDevice.IsKeyDown(Key.RightCtrl)) && e.Key == Key.C))
+            // text that is not an int is first reset to "0". Shift turns the top-row digits into
+            // symbols, so those pass only without it.
+            if (keyValue >= 74 && keyValue <= 83 || (keyValue >= 34 && keyValue <= 43 && !e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Shift)) || keyValue == 32 || keyValue == 2 || (keyValue >= 23 && keyValue <= 26) || ((e.KeyboardDevice.IsKeyDown(Key.LeftCtrl) || e.KeyboardDevice.IsKeyDown(Key.RightCtrl)) && e.Key == Key.C))
             {
 
             }
@@ -386,6 +387,7 @@ namespace Ixnetix
         {
             // Covers every way of closing, not only the X button.
             point.windowSettings = null;
+            point.LocationChanged -= Point_LocationChanged;
         }
 
         private void checkbox_printUnderline_Unchecked(object sender, RoutedEventArgs e)

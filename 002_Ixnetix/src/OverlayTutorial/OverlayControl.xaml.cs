@@ -133,14 +133,14 @@ namespace OverlayTutorial
         grid_topFade.Margin = new Thickness(
           relativeLocationAtEF.X,
           0,
-          mainWindowEF.Width - (relativeLocationAtEF.X + mainTBoxWidth)-2,
+          mainWindowEF.ActualWidth - (relativeLocationAtEF.X + mainTBoxWidth)-2,
           0);
 
         grid_topFade.Height = relativeLocationAtEF.Y;
         grid_bottomFade.Margin = new Thickness(
           relativeLocationAtEF.X,
           relativeLocationAtEF.Y + mainTBoxHeight,
-          mainWindowEF.Width - (relativeLocationAtEF.X + mainTBoxWidth)-2,
+          mainWindowEF.ActualWidth - (relativeLocationAtEF.X + mainTBoxWidth)-2,
           0);
 
         this.Visibility = Visibility.Visible;

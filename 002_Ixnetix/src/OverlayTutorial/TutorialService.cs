@@ -76,7 +76,8 @@ namespace OverlayTutorial
     }
 
     /// <summary>
-    /// Ignored when there are no steps or a run is already in progress.
+    /// Ignored when there are no steps or a run is already in progress. Otherwise starts from the
+    /// first step.
     /// </summary>
     public void StartTutorial()
     {
@@ -85,13 +86,14 @@ namespace OverlayTutorial
         if (inProcessTutorial == false)
         {
           inProcessTutorial = true;
+          _currentStepIndex = -1;
           nextStep();
         }
       }
     }
 
     /// <summary>
-    /// Raises ForcedTutorialCompleted, not TutorialCompleted; the index stays where it was.
+    /// Raises ForcedTutorialCompleted, not TutorialCompleted; the next StartTutorial begins anew.
     /// </summary>
     public void forcedStopTutorial()
     {

@@ -649,12 +649,13 @@ namespace PrinterChecker
                 using (var key = OpenLocalMachineSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports\" + portName, view))
                 {
                     if (key == null) continue;
-                    var ipObj = key.GetValue("IPAddress") ?? key.GetValue("HostName");
+                    // A port set up by host name keeps an empty IPAddress, so HostName is read then.
+                    var host = key.GetValue("IPAddress") as string;
+                    if (string.IsNullOrWhiteSpace(host)) host = key.GetValue("HostName") as string;
                     // Protocol defaults to 1 and port to 9100 when the value is missing or cannot
                     // be converted.
                     var protocol = ConvertToInt(key.GetValue("Protocol"), 1);
                     var rawPort = ConvertToInt(key.GetValue("PortNumber"), 9100);
-                    var host = ipObj as string;
                     // The first view holding the key decides. A blank host gives ok=false without
                     // checking the 32-bit view.
                     return (!string.IsNullOrWhiteSpace(host), host, rawPort, protocol);

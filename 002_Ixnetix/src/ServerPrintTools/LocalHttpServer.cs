@@ -91,6 +91,7 @@ namespace ServerPrintTools
         }
         private void Log(string text)
         {
+            Ixnetix.ToolClass.Log(text);
         }
         public void Dispose()
         {

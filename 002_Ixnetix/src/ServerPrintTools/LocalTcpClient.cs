@@ -29,6 +29,8 @@ namespace ServerPrintTools
 
             var state = ServerStateStorage.Read();
             if (state == null || !state.IsRunning || state.Port == 0) throw new ExceptionProcessed("Сервером печати ObveTo не запущен. Запустите ObveTo. Если перезапуск не помогает, проверьте установлена ли у вас последняя версия ObveTo.");
+            // Closes the dropped or failed connection before a new one replaces it.
+            Disconnect();
             _client = new TcpClient();
 
             var connectTask = _client.ConnectAsync("127.0.0.1", state.Port);

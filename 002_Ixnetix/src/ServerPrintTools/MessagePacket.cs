@@ -42,11 +42,10 @@ namespace ServerPrintTools
         public static Bitmap Base64ToBitmap(string base64String)
         {
             byte[] imageBytes = Convert.FromBase64String(base64String);
-            using (var ms = new MemoryStream(imageBytes))
-            {
-                // Важно: прямое создание Bitmap из потока, а не через Image.FromStream
-                return new Bitmap(ms);
-            }
+            // The bitmap reads its stream for its whole life, so the stream is left open; a
+            // MemoryStream holds no handle and goes with the bitmap.
+            // Важно: прямое создание Bitmap из потока, а не через Image.FromStream
+            return new Bitmap(new MemoryStream(imageBytes));
         }
 
     }

@@ -41,6 +41,10 @@ namespace SoundFileMonitorNamespace
         [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr hObject);
 
+        // A name query on a handle with one of these access masks (synchronous named pipes and
+        // the like) can block forever, so such handles are skipped.
+        private static readonly uint[] BlockingAccessMasks = { 0x0012019f, 0x001a019f, 0x00120189, 0x00100000 };
+
         private enum SYSTEM_INFORMATION_CLASS
         {
             SystemHandleInformation = 16
@@ -58,7 +62,8 @@ namespace SoundFileMonitorNamespace
 
         public struct SYSTEM_HANDLE_INFORMATION_X64
         {
-            public ulong ProcessId;      // UniqueProcessId: 8 bytes
+            public ushort ProcessId;     // UniqueProcessId: 2 bytes
+            public ushort CreatorBackTraceIndex;
             public byte ObjectTypeNumber;
             public byte Flags;
             public ushort Handle;
@@ -107,7 +112,7 @@ namespace SoundFileMonitorNamespace
                 {
                     SYSTEM_HANDLE_INFORMATION handleInfo = Marshal.PtrToStructure<SYSTEM_HANDLE_INFORMATION>(handlePtr);
 
-                    if (handleInfo.ProcessId == processId)
+                    if (handleInfo.ProcessId == processId && Array.IndexOf(BlockingAccessMasks, handleInfo.GrantedAccess) < 0)
                     {
                         // Duplicate handle to access object info
                         IntPtr dupHandle;
@@ -203,7 +208,7 @@ namespace SoundFileMonitorNamespace
                 {
                     SYSTEM_HANDLE_INFORMATION_X64 handleInfo = Marshal.PtrToStructure<SYSTEM_HANDLE_INFORMATION_X64>(handlePtr);
 
-                    if (handleInfo.ProcessId == processIdULong)
+                    if (handleInfo.ProcessId == processIdULong && Array.IndexOf(BlockingAccessMasks, handleInfo.GrantedAccess) < 0)
                     {
                         // Duplicate handle to access object info
                         IntPtr dupHandle;
@@ -221,7 +226,12 @@ namespace SoundFileMonitorNamespace
                             IntPtr nameBuffer = Marshal.AllocHGlobal(4096);
                             if (NtQueryObject(dupHandle, 1, nameBuffer, 4096, ref nameInfoSize) == 0) // ObjectNameInformation = 1
                             {
-                                string filePath = Marshal.PtrToStringUni(IntPtr.Add(nameBuffer, 8));
+                                // UNICODE_STRING: Length (USHORT), MaximumLength (USHORT), Buffer (pointer at 8)
+                                string filePath = "";
+                                ushort length = (ushort)Marshal.ReadInt16(nameBuffer);
+                                IntPtr stringPtr = Marshal.ReadIntPtr(nameBuffer, 8);
+                                if (stringPtr != IntPtr.Zero && length > 0)
+                                    filePath = Marshal.PtrToStringUni(stringPtr, length / 2);
                                 if (!string.IsNullOrEmpty(filePath) &&
                                     filePath.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) &&
                                     !filePaths.Contains(filePath))
