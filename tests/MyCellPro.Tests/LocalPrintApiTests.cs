@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using ServerPrintTools;
@@ -52,6 +54,39 @@ namespace MyCellPro.Tests
             {
                 server.Stop();
                 server.Queue.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task PrintServerClientDropsTheConnectionWhenTheReplyIsLate()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var tcp = new TcpClient();
+                await tcp.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                // The client finds the print server through a state file in Windows' Public folder,
+                // which Mono does not resolve, so the test hands it the open connection.
+                var client = new LocalTcpClient();
+                typeof(LocalTcpClient).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, tcp);
+                typeof(LocalTcpClient).GetField("_stream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, tcp.GetStream());
+                using (var server = await listener.AcceptTcpClientAsync())
+                {
+                    var sent = client.SendAsync(new MessagePacket { Text = "A-17" }, 100);
+                    var serverStream = server.GetStream();
+                    await serverStream.ReadAsync(new byte[1256], 0, 1256);
+                    await Task.Delay(500);
+                    var late = Encoding.UTF8.GetBytes("ok");
+                    await serverStream.WriteAsync(late, 0, late.Length);
+
+                    Assert.False(await sent);
+                    Assert.False(client.IsConnected);
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 

@@ -175,10 +175,16 @@ namespace Ixnetix
                 }
             }
 
-            // Digits are read most significant first, so [4,0,7] gives 407, [0,5] gives "5", and
-            // an empty list gives "0", not "". A parsed value above 9 is not split, so [1,12]
-            // gives 22. In the default unchecked context, totals above 2,147,483,647 wrap without
-            // an exception.
+            if (digits.Count == 0)
+            {
+                LogIfDebugPrint("ocrFromBitmapYM Выход: ни один символ не распознан как цифра");
+                tempFieldBitmap.Dispose();
+                return "";
+            }
+
+            // Digits are read most significant first, so [4,0,7] gives 407 and [0,5] gives "5".
+            // A parsed value above 9 is not split, so [1,12] gives 22. In the default unchecked
+            // context, totals above 2,147,483,647 wrap without an exception.
             int z = 1;
             int sum = 0;
 
@@ -349,8 +355,14 @@ namespace Ixnetix
 
             }
 
-            // Same assembly as in ocrFromBitmapYMPartner: leading zeros are lost, no parsed digits
-            // returns "0", and large totals wrap.
+            if (digits.Count == 0)
+            {
+                LogIfDebugPrint("ocrFromBitmapYM Выход: ни один символ не распознан как цифра");
+                tempField.Dispose();
+                return "";
+            }
+
+            // Same assembly as in ocrFromBitmapYMPartner: leading zeros are lost and large totals wrap.
             int z = 1;
             int sum = 0;
 

@@ -70,7 +70,11 @@ namespace ServerPrintTools
             {
                 try
                 {
-                    var read = await _stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                    var readTask = _stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                    // NetworkStream не прерывает начатое чтение по токену, поэтому ждём его не дольше таймаута
+                    if (await Task.WhenAny(readTask, Task.Delay(System.Threading.Timeout.Infinite, cts.Token)) != readTask)
+                        throw new OperationCanceledException(cts.Token);
+                    var read = await readTask;
                     var response = Encoding.UTF8.GetString(buffer, 0, read);
 
                     // Наличие подстроки "ok" (без учета регистра)
@@ -78,7 +82,8 @@ namespace ServerPrintTools
                 }
                 catch (OperationCanceledException)
                 {
-                    // Таймаут
+                    // Таймаут: соединение закрывается, чтобы запоздавший ответ не достался следующей отправке
+                    Disconnect();
                     return false;
                 }
             }
