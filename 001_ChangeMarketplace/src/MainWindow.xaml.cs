@@ -46,16 +46,16 @@ namespace ChangeMarketplace
             // The click position is hit-tested instead of reading SelectedItem, so only a release
             // over an actual item changes the mode. A click on empty space between items does
             // nothing.
-            System.Windows.Media.HitTestResult hitTestResult = System.Windows.Media.VisualTreeHelper.HitTest(listView_marketplace, e.GetPosition(listView_marketplace));
+            HitTestResult hitTestResult = VisualTreeHelper.HitTest(listView_marketplace, e.GetPosition(listView_marketplace));
             if (hitTestResult != null)
             {
-                var originalSource = hitTestResult.VisualHit as System.Windows.DependencyObject;
+                DependencyObject originalSource = hitTestResult.VisualHit;
                 // Walks up from the visual that was hit, which may be the Image or the TextBlock,
                 // until it reaches the containing ListViewItem.
-                while (originalSource != null && !(originalSource is System.Windows.Controls.ListViewItem))
-                    originalSource = System.Windows.Media.VisualTreeHelper.GetParent(originalSource);
+                while (originalSource != null && !(originalSource is ListViewItem))
+                    originalSource = VisualTreeHelper.GetParent(originalSource);
 
-                if (originalSource is System.Windows.Controls.ListViewItem item)
+                if (originalSource is ListViewItem item)
                 {
                     if (item.DataContext is ListItem listItem)
                     {
@@ -136,9 +136,9 @@ namespace ChangeMarketplace
                     break;
                 case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS:
                 case MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE:
-                    var item_pvz = GetItemFromMode(mode);
-                    item_pvz.Image = (DrawingImage)Resources["WBNPOS_ok"];
-                    item_pvz.Opacity = 1;
+                    var item_npos_plus = GetItemFromMode(mode);
+                    item_npos_plus.Image = (DrawingImage)Resources["WBNPOS_ok"];
+                    item_npos_plus.Opacity = 1;
                     break;
                 case MARKETPLACE_MODE.WILDBERRIES_DESKTOP:
                     var item_wb = GetItemFromMode(mode);
@@ -188,7 +188,7 @@ namespace ChangeMarketplace
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("Ошибка во время запуска файла. Exception:  " + ex.Message);
+                MessageBox.Show("Ошибка во время запуска файла. Exception:  " + ex.Message);
             }
 
         }
@@ -200,8 +200,8 @@ namespace ChangeMarketplace
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult rezult = MessageBox.Show("Чтобы изменить маркетплейс, вам нужно будет переустановить программу. Вы правильно выбрали маркетплейс с которым будете работать?", "Предупреждение", MessageBoxButton.YesNo);
-            if (rezult == MessageBoxResult.Yes)
+            MessageBoxResult result = MessageBox.Show("Чтобы изменить маркетплейс, вам нужно будет переустановить программу. Вы правильно выбрали маркетплейс с которым будете работать?", "Предупреждение", MessageBoxButton.YesNo);
+            if (result == MessageBoxResult.Yes)
             {
                 SettingsService.Instance.Current.NeedShowWindowChangeMarketPlace = false;
                 SettingsService.Instance.Save();
@@ -218,8 +218,8 @@ namespace ChangeMarketplace
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            MessageBoxResult rezult = MessageBox.Show("Чтобы изменить маркетплейс, вам нужно будет переустановить программу. Вы точно хотите выйти без выбора?", "Предупреждение", MessageBoxButton.YesNo);
-            if(rezult == MessageBoxResult.Yes)
+            MessageBoxResult result = MessageBox.Show("Чтобы изменить маркетплейс, вам нужно будет переустановить программу. Вы точно хотите выйти без выбора?", "Предупреждение", MessageBoxButton.YesNo);
+            if(result == MessageBoxResult.Yes)
             {
                 SettingsService.Instance.Current.NeedShowWindowChangeMarketPlace = false;
                 SettingsService.Instance.Save();
