@@ -1,868 +1,817 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics;
+using System.Collections.ObjectModel;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Linq;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
-using System.Xml.Linq;
-using Microsoft.Win32;
+using System.Windows.Threading;
+using Ixnetix.Tools;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Notification.Wpf;
 using Tesseract;
-using Clipboard = System.Windows.Clipboard;
-using Image = System.Windows.Controls.Image;
-using Rectangle = System.Drawing.Rectangle;
-using TextBox = System.Windows.Controls.TextBox;
+using ToolsCommon;
+using ToolsUIAutomation;
 
 namespace Ixnetix
 {
     /// <summary>
-    /// Interaction logic for MainWindow.xaml
+    /// Логика взаимодействия для MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window
     {
-        public string ocrFromBitmapYMPartner(ref Bitmap bitmap, string color = "#73AD35", bool test = false)
+        private List<System.Drawing.Color> usedColors = new List<System.Drawing.Color>();
+        private Random random = new Random();
+
+        private readonly int NetworkError = -1;
+        private readonly string NetworkErrorDescription = "Возникли проблемы с подключением к интернету. Пожалуйста, проверьте ваше соединение.";
+
+        FolderWatcher.FolderWatchControlStruct _controlFolderWatcher = new FolderWatcher.FolderWatchControlStruct();
+
+        private string pathToScreenShot = "";
+        private int countScreenPass = 3;
+
+        private string currentVersion = "0.0";
+
+        #region ////AutoFindPVZForm
+
+        SlotDetector slotDetectorNewWBfind = new SlotDetector();
+
+        UIAutomationPvzHelperElementData lastCellsData = new UIAutomationPvzHelperElementData();
+
+        #endregion
+
+        /// <summary>
+        /// Filled in the constructor from every Key value. The four tables map virtual-key codes to
+        /// and from Key values and their names.
+        /// </summary>
+        Dictionary<Key, int> keyToInt = new Dictionary<Key, int>();
+        Dictionary<int, Key> intToKey = new Dictionary<int, Key>();
+
+        Dictionary<int, string> intToString = new Dictionary<int, string>();
+        Dictionary<string, int> stringToInt = new Dictionary<string, int>();
+
+        // ************* Методы перемещения окна
+        void MainWindow_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            listDebugBitmap.Clear();
-            LogIfDebugPrint($"ocrFromBitmapYM screen width {bitmap.Width} height {bitmap.Height}");
-            List<RangeStruct> listRangeStruct = getRangeNew(bitmap, System.Drawing.ColorTranslator.FromHtml(color), diffNoColor: 7, rectHeightMin: 0.4, rectWidthMin: 0.9, searchAreaWidthMax: 0.8, searchAreaWidthMaxYNext: 1, minFillPercentTableFindHorizontal: 25);
-
-            // If the first colour finds nothing usable, the search repeats with the second colour,
-            // which then also feeds replaceColor for every symbol.
-            if (listRangeStruct.Count == 0 || listRangeStruct[0].x.length() == 0 || listRangeStruct[0].y.length() == 0)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM not range #369B6E, change to #209a6c");
-                color = "#209a6c";
-                // The fallback passes its thresholds by position, so reordering same-typed
-                // parameters of getRangeNew would change this call without a compile error.
-                listRangeStruct = getRangeNew(bitmap, System.Drawing.ColorTranslator.FromHtml(color), true, 7, 0.1, 0.4, 0.8, 1, 5);
-
-                if (listRangeStruct.Count == 0)
-                {
-                    LogIfDebugPrint("ocrFromBitmapYM not range");
-                    return "";
-                }
-
-            }
-
-            LogIfDebugPrint($"ocrFromBitmapYM width {listRangeStruct[0].x.length()} height {listRangeStruct[0].y.length()}");
-
-            Bitmap tempFieldBitmap = null;
-
             try
             {
-                tempFieldBitmap = bitmap.Clone(new Rectangle(listRangeStruct[0].x.StartIndex,
-                    listRangeStruct[0].y.StartIndex, listRangeStruct[0].x.length(), listRangeStruct[0].y.length()),
-                bitmap.PixelFormat);
+                this.DragMove();
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogIfDebugPrint("ocrFromBitmapYM Clone tempField exception: " + e.ToString());
-                return "";
+
             }
-
-            // White rows are searched only from 30% of the field height down to its bottom.
-            List<Range> rangeByDigitsColumn = getListRangeYColor(ref tempFieldBitmap,  System.Drawing.ColorTranslator.FromHtml("#FFFFFF"), fixedBetweenValue: 2,
-                threshold: 45, minY: Convert.ToInt32(tempFieldBitmap.Height * 0.3),
-                maxY: tempFieldBitmap.Height);
-
-            if (rangeByDigitsColumn.Count == 0)
-            {
-                LogIfDebugPrint($"ocrFromBitmapYM Выход за отсутствием символов");
-                tempFieldBitmap.Dispose();
-                return "";
-            }
-            Range rangeByDigitsColumnTemp = new Range(0, 0);
-            foreach (var yRange in rangeByDigitsColumn)
-            {
-                // The comparison uses the current best's length after expand(1), so a later band
-                // must beat the widened length to replace it.
-                if (yRange.length() > rangeByDigitsColumnTemp.length())
-                {
-                    rangeByDigitsColumnTemp = yRange;
-                    rangeByDigitsColumnTemp.expand(1);
-                }
-            }
-
-            List<RangeStruct> rangeStructBySymbols = getRangeSymbolV2YMParter(tempFieldBitmap, System.Drawing.ColorTranslator.FromHtml("#FFFFFF"), rangeByDigitsColumnTemp, fixedBetweenColorValue: 2,
-                    threshold: 45);
-
-            LogIfDebugPrint("Найдено символов: " +  rangeStructBySymbols.Count);
-            if (rangeStructBySymbols.Count == 0)
-            {
-                LogIfDebugPrint($"ocrFromBitmapYM Выход за отсутствием символов");
-                tempFieldBitmap.Dispose();
-                return "";
-            }
-
-            List<int> digits = new List<int>();
-
-            int r = 0;
-
-            foreach (RangeStruct XRange in rangeStructBySymbols)
-            {
-                LogIfDebugPrint("Символ " + r +" range " + XRange);
-                r++;
-
-                Bitmap tempSymbol = null;
-                try
-                {
-                    // The clone starts one column left of the symbol and is one column wider. A
-                    // symbol at x = 0 gives x = -1, Clone throws and the whole read returns "".
-                    tempSymbol = tempFieldBitmap.Clone(
-                    new Rectangle(XRange.x.StartIndex - 1, rangeByDigitsColumnTemp.StartIndex, XRange.x.length() + 1, rangeByDigitsColumnTemp.length()),
-                    tempFieldBitmap.PixelFormat
-                    );
-                }
-                catch (Exception e)
-                {
-                    LogIfDebugPrint("tempSymbol clone exception: " + e.ToString());
-                    tempFieldBitmap.Dispose();
-                    return "";
-                }
-
-                tempSymbol = replaceColor(tempSymbol, "#FFFFFF", color, fixedBetweenValue: 7);
-
-                try
-                {
-                    // getBitmapWhiteField disposes the bitmap it receives, so tempSymbol has to
-                    // take its return value.
-                    tempSymbol = getBitmapWhiteField(ref tempSymbol, 10);
-                }
-                catch (Exception e)
-                {
-                    LogIfDebugPrint("getBitmapWhiteField exception: " + e.ToString());
-                    if(tempSymbol != null)
-                    {
-                        tempSymbol.Dispose();
-                    }
-                    tempFieldBitmap.Dispose();
-                    return "";
-                }
-
-                if (test)
-                {
-                    listDebugBitmap.Add(tempSymbol);
-                }
-                
-                string charTemp = "";
-
-                charTemp = ocrSingleSymbol(tempSymbol);
-
-                // A symbol kept in the debug list stays undisposed.
-                if (!test) tempSymbol.Dispose();
-
-                LogIfDebugPrint("Обработка символа " + r + ", распознано: "+charTemp);
-
-                try
-                {
-                    // Any result that is not an integer is logged and dropped, and the remaining
-                    // digits close up: "4", "?", "7" gives 47.
-                    int d = int.Parse(charTemp);
-
-                    digits.Add(d);
-                }catch(Exception ex)
-                {
-                    LogIfDebugPrint("Преобразование в int символа " + r + ", exception: "+ex.ToString());
-                }
-            }
-
-            if (digits.Count == 0)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM Выход: ни один символ не распознан как цифра");
-                tempFieldBitmap.Dispose();
-                return "";
-            }
-
-            // Digits are read most significant first, so [4,0,7] gives 407 and [0,5] gives "5".
-            // A parsed value above 9 is not split, so [1,12] gives 22. In the default unchecked
-            // context, totals above 2,147,483,647 wrap without an exception.
-            int z = 1;
-            int sum = 0;
-
-            for (int i = digits.Count - 1; i >= 0; i--)
-            {
-                sum += digits[i] * z;
-                z *= 10;
-            }
-
-            tempFieldBitmap.Dispose();
-            LogIfDebugPrint("ocrFromBitmapYM text: "+sum);
-            return sum.ToString();
         }
 
-        public string ocrFromBitmapYM(ref Bitmap bitmap, string color, bool test = false)
+
+        int lastWidth = -1;
+        int lastHeight = -1;
+
+        private string siteNameForDownloadVersion = "";
+
+        private string lastShtrihString = "";
+
+        /// <summary>
+        /// Defaults, replaced by the ButtonStart, ButtonPrintLast and ButtonStop settings when
+        /// those change.
+        /// </summary>
+        int buttonStart = 116;
+        int buttonPrintLast = 117;
+        int buttonStop = 119;
+
+        /// <summary>
+        /// Initial and maximum count are both 1, so at most one holder at a time.
+        /// </summary>
+        SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
+
+        // InformCell
+
+        PageMarketplace.PageWBNPOS pageWBNPOS = new PageMarketplace.PageWBNPOS();
+        PageMarketplace.PageWB_PVZ pageWB_PVZ = new PageMarketplace.PageWB_PVZ();
+        PageMarketplace.PageOZON pageOzon = new PageMarketplace.PageOZON();
+        PageMarketplace.PageYM pageYM = new PageMarketplace.PageYM();
+        PageMarketplace.PageYMPartner pageYMPartner = new PageMarketplace.PageYMPartner();
+
+        Dictionary<System.Drawing.Point, System.Drawing.Color> mapWBPVZProduct = new Dictionary<System.Drawing.Point, System.Drawing.Color>();
+
+
+        DispatcherTimer timerHookCommand = new DispatcherTimer();
+
+        public Queue<int> queueCommandHook = new Queue<int>();
+
+        /// <summary>
+        /// Members travel as ints through queueCommandHook, so reordering them changes what the
+        /// queued numbers mean.
+        /// </summary>
+        enum ENUM_COMMAND
         {
-            listDebugBitmap.Clear();
-            LogIfDebugPrint($"ocrFromBitmapYM screen width {bitmap.Width} height {bitmap.Height}");
-            List<RangeStruct> listRangeStruct = getRange(bitmap, System.Drawing.ColorTranslator.FromHtml(color), true);
+            OnOff,
+            PrintLast
+        }
 
-            if (listRangeStruct.Count == 0)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM not range");
-                return "";
-            }
+        DispatcherTimer timerUpdateEtiketka = new DispatcherTimer();
 
-            if (listRangeStruct[0].x.length() == 0 || listRangeStruct[0].y.length() == 0)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM null range");
-                return "";
-            }
-            LogIfDebugPrint($"ocrFromBitmapYM width {listRangeStruct[0].x.length()} height {listRangeStruct[0].y.length()}");
+        DispatcherTimer timerObveToMessage = new DispatcherTimer();
 
-            // Looks for the #E8E8E8 line from the field's left edge on its bottom row. -1 means no
-            // anchor; the +1 below starts the crop just past it.
-            int lineBegin = findLineBegin(bitmap, System.Drawing.ColorTranslator.FromHtml("#E8E8E8"), listRangeStruct[0].x.StartIndex, listRangeStruct[0].y.EndIndex);
-       
-     
-            if (lineBegin == -1)
-            {
-                LogIfDebugPrint($"ocrFromBitmapYM Не обнаружен якорь №1");
+        long timeLastPrint = -1;
 
-                return "";
-            }
+        public Dictionary<string, string> dataSafe = new Dictionary<string, string>();
 
-            lineBegin = lineBegin + 1;
-           
-            // The crop starts 30% of the field height above the field's bottom edge and is as tall
-            // as the field. For a field 40 rows high ending at y = 140, dopOffsetY is 12, so the
-            // crop starts at y = 128 and runs about 40 rows down, mostly below the field.
-            int dopOffsetY = (int)(listRangeStruct[0].y.length() * 0.3);
-            int lastNewPointY = listRangeStruct[0].y.EndIndex - dopOffsetY;
+        public ObservableCollection<PVZInformation> observableCollectionPVZInformation { get; set; } = new ObservableCollection<PVZInformation>();
 
-            // Horizontally the crop runs from just past the anchor to the field's left edge. If
-            // the anchor is not left of the field, the width is not positive, Clone throws and the
-            // method returns "".
-            RangeStruct calculatedByStart = new RangeStruct(
-                new Range(lineBegin, listRangeStruct[0].x.StartIndex),
-                new Range(lastNewPointY, lastNewPointY + listRangeStruct[0].y.length()));
+        Notification.Wpf.NotificationManager notificationManager = new Notification.Wpf.NotificationManager();
 
 
-            Bitmap tempField = null;
+        private readonly object _syncHTTPandTCPonPacket = new object();
 
+        private readonly ServerPrintTools.MessageProcessingQueue _queue = new ServerPrintTools.MessageProcessingQueue();
+
+        #region //// Debug AutoFindPVZ   ////
+
+        List<Bitmap> listDebugBitmap = new List<Bitmap>();
+        Bitmap screenshot_debugAutoFind = new Bitmap(10, 10);
+        
+        #endregion
+        #region //// InformCell ////
+
+        public int fontSize = 12;
+
+        public MARKETPLACE_MODE mode = MARKETPLACE_MODE.WILDBERRIES_NPOS;
+
+        #endregion
+
+        public string textTicketLast = "56";
+
+        bool WBRepeatNumberPrint = true;
+
+        /// <summary>
+        /// -1 means not set yet; finishTutorial checks for it.
+        /// </summary>
+        public int WBDesktopCorrection = -1;
+
+        public string testTextShtrih = "";
+
+        private ObservableCollection<ListItem> listMarketplace = new ObservableCollection<ListItem>();
+
+        public MainWindow()
+        {
+            // The log is trimmed before the first Log call of this run.
+            ToolClass.ClearLogFileIfOldOneDay();
+            Log("Start MyCellPro");
+            // currentVersion is Major.Minor only, e.g. "1.5" for 1.5.2.0.
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
+            currentVersion = $"{version.Major}.{version.Minor}";
+            Log($"version MyCellPro {version.Major}.{version.Minor}");
+            Log($"MAC: {GetMacAddress()}");
             try
             {
-                tempField = bitmap.Clone(new Rectangle(calculatedByStart.x.StartIndex,
-                    calculatedByStart.y.StartIndex, calculatedByStart.x.length(), calculatedByStart.y.length()),
-                bitmap.PixelFormat);
+                // Nothing later works without the XAML controls, so a failure here ends the
+                // process with code 1.
+                InitializeComponent();
+                DataContext = this;
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogIfDebugPrint("ocrFromBitmapYM Clone tempField exception: " + e.ToString());
-                return "";
+                string innerException = "";
+                if (ex.InnerException != null)
+                {
+                    innerException = ex.InnerException.Message;
+                }
+                System.Windows.Forms.MessageBox.Show("При включении программы возникло исключение: " + ex.ToString() + " " + innerException);
+                Environment.Exit(1);
+                return;
             }
+
+
+            MusicPlayer player = MusicPlayer.Instance;
+
+            // Version 6.1 is Windows 7 / Server 2008 R2, where the .NET Framework default
+            // protocols may not include TLS 1.2. This replaces the allowed protocol set rather
+            // than adding to it.
+            if (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1)
+            {
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            }
+
+            Random rnd = new Random();
+            int timeoutBaseInSec = 30;
+            // Next(0, 7) yields 0–6, so the interval is 30–36 s; a draw of 4 gives 34 s. It is
+            // chosen once per run, so clients started together don't all poll in the same second.
+            int rndWait = rnd.Next(0, 7);
+            timerUpdateEtiketka.Interval = TimeSpan.FromSeconds(timeoutBaseInSec + rndWait);
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+
+            version = Assembly.GetExecutingAssembly().GetName().Version;
+            // The title forces the minor version to two characters: 5 becomes "50" and 123 becomes
+            // "12". currentVersion keeps the raw form, e.g. "1.5", which is what the requests, the
+            // print server name and the crash file name use.
+            string vName = version.Minor.ToString().Length >= 2 ? version.Minor.ToString().Substring(0, 2) : version.Minor.ToString().PadRight(2, '0');
+            textBox_title.Text = $"Моя ячейка Pro {(version.Major).ToString() + "." + vName}";
+            siteNameForDownloadVersion = "https://updates.example/src_pro/version.txt";
+            Log($"Command line arguments {string.Join(" ", Environment.GetCommandLineArgs())}");
+            // Honoured only when it is the sole argument. Index 0 is the program path, so combined
+            // with --marketplace it is ignored.
+            if (Environment.GetCommandLineArgs().Length == 2 && Environment.GetCommandLineArgs()[1] == "--testUpdate")
+            {
+                flagTestUpdate = true;
+                siteNameForDownloadVersion = "https://updates.example/src_pro_test/version.txt";
+            }
+
+            string programDataPath = "MyCellPro";
+            string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), programDataPath);
+            // CreateDirectory does nothing if the folder already exists, so this can run on every
+            // start.
+            Directory.CreateDirectory(appDataPath);
+
+            pathToScreenShot = appDataPath + @"\Screenshots";
+            Directory.CreateDirectory(pathToScreenShot);
+
+            timerUpdateEtiketka.Tick += TimerUpdateEtiketka_Tick;
+ 
+
+            // Hook commands run from this dispatcher timer, so OnOff and printLast execute on the
+            // UI thread, roughly within 300 ms of being queued.
+            timerHookCommand.Interval = TimeSpan.FromMilliseconds(300);
+            timerHookCommand.Tick += TimerHookCommand_Tick;
+            timerHookCommand.Start();
+
+            // Начать сообщение 
+            timerObveToMessage.Interval = TimeSpan.FromHours(4);
+            // Fires every 4 hours from start-up, independent of login.
+            timerObveToMessage.Tick += TimerObveToMessage_Tick;
+            timerObveToMessage.Start();
+
+            MouseLeftButtonDown += MainWindow_MouseLeftButtonDown;
+
+            numericCorrectGorisontal_shtrih.ValueChanged += NumericCorrectGorisontal_shtrih_ValueChanged;
+            numericCorrectVertical_shtrih.ValueChanged += NumericCorrectVertical_shtrih_ValueChanged;
+            numericCorrectMarginLeftRight_shtrih.ValueChanged += NumericCorrectMarginLeftRight_shtrih_ValueChanged;
+
+            numericUpDownDouble_timeoutAuto.ValueChanged += NumericUpDownDouble_timeoutAuto_ValueChanged;
+
+            Log("Initialize Tesseract");
+
+            // Environment.Exit on failure means the engines are never used unset below. The three
+            // eng_best engines are separate instances because page segmentation mode and variables
+            // are set per engine.
+            try
+            {
+                ocrengine = new TesseractEngine("tessdata\\", "eng_best", EngineMode.Default);
+                ocrengine_word = new TesseractEngine("tessdata\\", "eng", EngineMode.Default);
+                ocrengine_OZON = new TesseractEngine("tessdata\\", "rus", EngineMode.Default);
+                ocrengine_symbol = new TesseractEngine("tessdata\\", "eng_best", EngineMode.Default);
+                ocrengine_symbol_single = new TesseractEngine("tessdata\\", "eng_best", EngineMode.Default);
+            }
+            catch (Exception ex)
+            {
+                Log("EXIT: Отсутствуют или повреждены файлы программы. При инициализации библиотек произошло исключение : " + ex.ToString());
+                System.Windows.Forms.MessageBox.Show("Отсутствуют или повреждены файлы программы. При инициализации библиотек произошло исключение : " + ex.ToString());
+                Environment.Exit(1);
+            }
+
+            Log("Initialize Tesseract Complete");
+
+            // Every engine disables learning and the adaptive matcher, so one recognition does not
+            // shift the next. The whitelists limit output to digits; OZON also allows the hyphen
+            // and a few Cyrillic letters.
+            ocrengine.DefaultPageSegMode = Tesseract.PageSegMode.SingleLine;
+            ocrengine.SetVariable("tessedit_char_whitelist", "0123456789");
+            ocrengine.SetVariable("classify_enable_learning", "0");
+            ocrengine.SetVariable("classify_enable_adaptive_matcher", "0");
+
+            ocrengine_word.DefaultPageSegMode = Tesseract.PageSegMode.SingleWord;
+            ocrengine_word.SetVariable("tessedit_char_whitelist", "0123456789");
+            ocrengine_word.SetVariable("classify_enable_learning", "0");
+            ocrengine_word.SetVariable("classify_enable_adaptive_matcher", "0");
+
+            ocrengine_OZON.DefaultPageSegMode = Tesseract.PageSegMode.SingleLine;
+            ocrengine_OZON.SetVariable("tessedit_char_whitelist", "0123456789-Дропф");
+            ocrengine_OZON.SetVariable("classify_enable_learning", "0");
+            ocrengine_OZON.SetVariable("classify_enable_adaptive_matcher", "0");
+
+            ocrengine_symbol.DefaultPageSegMode = Tesseract.PageSegMode.SingleWord;
+            ocrengine_symbol.SetVariable("tessedit_char_whitelist", "0123456789");
+            ocrengine_symbol.SetVariable("classify_enable_learning", "0");
+            ocrengine_symbol.SetVariable("classify_enable_adaptive_matcher", "0");
+
+            ocrengine_symbol_single.DefaultPageSegMode = Tesseract.PageSegMode.SingleChar;
+            ocrengine_symbol_single.SetVariable("tessedit_char_whitelist", "0123456789");
+            ocrengine_symbol_single.SetVariable("classify_enable_learning", "0");
+            ocrengine_symbol_single.SetVariable("classify_enable_adaptive_matcher", "0");
+
+            // Must be assigned before the settings handler below is attached, since that handler
+            // calls through point.
+            point = this;
+
+            // Добавим размеры этикеток.
+            comboBox_size.Items.Add("30 x 20");
+            comboBox_size.Items.Add("30 x 30");
+            comboBox_size.Items.Add("30 x 40");
+            comboBox_size.Items.Add("40 x 30");
+            comboBox_size.Items.Add("40 x 40");
+            comboBox_size.Items.Add("43 x 25");
+            comboBox_size.Items.Add("58 x 30");
+            comboBox_size.Items.Add("58 x 40");
+            comboBox_size.Items.Add("58 x 60");
+            comboBox_size.Items.Add("60 x 60");
+            comboBox_size.Items.Add("80 x 80");
+            comboBox_size.Items.Add("75 x 120");
+
+            comboBox_typeShtrih.Items.Add("Штрихкод");
+            comboBox_typeShtrih.Items.Add("Qr-код");
+
+            // Sizes 1 to 98, so an item's index is its size minus one.
+            for (int i = 1; i < 99; i++)
+            {
+                comboBox_fontSizeShtrih.Items.Add(i.ToString());
+            }
+            // Keys
+
+            foreach (Key key in Enum.GetValues(typeof(Key)))
+            {
+                // Several Key values share one virtual-key code, and some Key names alias the same
+                // value. The ContainsKey checks keep the first entry seen, so later duplicates
+                // never overwrite a mapping, and a reverse lookup returns the first Key met for
+                // that code.
+                int vkCode = KeyInterop.VirtualKeyFromKey(key);
+
+                if (!keyToInt.ContainsKey(key))
+                {
+                    keyToInt[key] = vkCode;
+                    stringToInt[key.ToString()] = vkCode;
+                }
+
+                if (!intToKey.ContainsKey(vkCode))
+                {
+                    intToKey[vkCode] = key;
+                    intToString[vkCode] = key.ToString();
+                }
+            }
+
+            combobox_KeyStartChange.Items.Add(Key.F4.ToString());
+            combobox_KeyStartChange.Items.Add(Key.F5.ToString());
+
+            combobox_KeyRepeatPrintChange.Items.Add(Key.F6.ToString());
+            combobox_KeyRepeatPrintChange.Items.Add(Key.F9.ToString());
+            combobox_KeyRepeatPrintChange.Items.Add(Key.Enter.ToString());
+            combobox_KeyRepeatPrintChange.Items.Add(Key.Space.ToString());
+
+
+            combobox_KeyStopAutomatic.Items.Add(Key.F8.ToString());
+            combobox_KeyStopAutomatic.Items.Add(Key.F10.ToString());
+            combobox_KeyStopAutomatic.Items.Add(Key.F11.ToString());
+
+
+            Log("Start hook");
+            startHook();
+            Log("Start hook Complete");
+
+            // The tutorial service and its completion handlers are set up before the first steps
+            // are built.
+            _tutorialService = new OverlayTutorial.TutorialService(overlayControl);
+            Log("Tutorial complete");
+            _tutorialService.TutorialCompleted += finishTutorial;
+            _tutorialService.ForcedTutorialCompleted += finishTutorialForced;
+
+            Log("First complete");
+            
+            // Первый этап обучения, когда еще открыться не смогли.
+            createFirstStepTutorial();
 
             
-            try
+
+            Log("Settings complete");
+
+            SettingsService.Instance.Current.PropertyChanged += (sender, e) =>
             {
-                tempField = cropImageOnly(tempField, "#FFFFFF");
-            }
-            catch (Exception e)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM cropImageOnly exception: " + e.ToString());
-
-                return "";
-            }
-
-            try
-            {
-                filterImage(ref tempField);
-            }
-            catch (Exception e)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM filterImage exception: " + e.ToString());
-
-                return "";
-            }
-
-            List<RangeStruct> rangeByLastXList = getRangeSymbol(tempField, System.Drawing.ColorTranslator.FromHtml("#000000"), false);
-
-            LogIfDebugPrint("Найдено символов: " + rangeByLastXList.Count);
-            if (rangeByLastXList.Count == 0)
-            {
-                LogIfDebugPrint($"ocrFromBitmapYM Выход за отсутствием символов");
-                tempField.Dispose();
-                return "";
-            }
-
-            int symbolCount = 0;
-            List<int> digits = new List<int>();
-
-            foreach (var yRange in rangeByLastXList)
-            {
-                LogIfDebugPrint("Символ " + symbolCount + " range "+yRange);
-                symbolCount++;
-
-                Bitmap tempSymbol = null;
-                try
+                // PropertyChanged may come from any thread. Invoke runs the handler on the UI
+                // thread and blocks the caller until it finishes.
+                this.Dispatcher.Invoke(new Action(() =>
                 {
-                    tempSymbol = tempField.Clone(
-                    new Rectangle(yRange.x.StartIndex - 1, yRange.y.StartIndex, yRange.x.length() + 1, yRange.y.length()),
-                    tempField.PixelFormat
-                    );
-                }
-                catch (Exception e)
-                {
-                    LogIfDebugPrint("tempSymbol clone exception: " + e.ToString());
-                    tempField.Dispose();
-                    return "";
-                }
-
-                try
-                {
-                    tempSymbol = getBitmapWhiteField(ref tempSymbol, 10);
-                }
-                catch (Exception e)
-                {
-                    LogIfDebugPrint("getBitmapWhiteField exception: " + e.ToString());
-                    if (tempSymbol != null)
+                    if (e.PropertyName == "WBRepeatNumberPrint")
                     {
-                        tempSymbol.Dispose();
+                        this.WBRepeatNumberPrint = SettingsService.Instance.Current.WBRepeatNumberPrint;
                     }
-                    tempField.Dispose();
-                    return "";
-                }
-
-                if (test)
-                {
-                    listDebugBitmap.Add(tempSymbol);
-                }
-
-                string charTemp = "";
-                charTemp = ocrLast(tempSymbol);
-
-                if (!test) tempSymbol.Dispose();
-                LogIfDebugPrint("Обработка символа " + symbolCount + ", распознано: " + charTemp);
-                try
-                {
-                    int d = int.Parse(charTemp);
-
-                    digits.Add(d);
-                }
-                catch (Exception e)
-                {
-                    LogIfDebugPrint("Преобразование в int символа " + symbolCount + ", exception: " + e.ToString());
-                }
 
 
-            }
-
-            if (digits.Count == 0)
-            {
-                LogIfDebugPrint("ocrFromBitmapYM Выход: ни один символ не распознан как цифра");
-                tempField.Dispose();
-                return "";
-            }
-
-            // Same assembly as in ocrFromBitmapYMPartner: leading zeros are lost and large totals wrap.
-            int z = 1;
-            int sum = 0;
-
-            for (int i = digits.Count - 1; i >= 0; i--)
-            {
-                sum += digits[i] * z;
-                z *= 10;
-            }
-
-            tempField.Dispose();
-            LogIfDebugPrint("ocrFromBitmapYM text: " + sum);
-            return sum.ToString();
-        }
-
-        /// <summary>
-        /// Returns a new bitmap with margin white pixels on every side: an 8×14 symbol becomes
-        /// 28×34 with margin 10. srcBitmap is disposed here, so the caller owns only the returned
-        /// bitmap.
-        /// </summary>
-        private Bitmap getBitmapWhiteField(ref Bitmap srcBitmap, int margin = 10)
-        {
-            Bitmap tempField = new Bitmap(srcBitmap.Width + margin * 2, srcBitmap.Height + margin * 2);
-
-            using (Graphics a = Graphics.FromImage(tempField))
-            {
-                a.Clear(System.Drawing.Color.White);
-
-                a.DrawImage(srcBitmap, margin, margin);
-            }
-
-            srcBitmap.Dispose();
-            return tempField;
-        }
-        /// <summary>
-        /// Like getBitmapWhiteField, but with a separate vertical margin: 8×14 with the defaults
-        /// becomes 28×24. It also disposes srcBitmap.
-        /// </summary>
-        private Bitmap getBitmapWhiteFieldWithoutHeight(ref Bitmap srcBitmap, int margin = 10, int marginY = 5)
-        {
-            Bitmap tempField = new Bitmap(srcBitmap.Width + margin * 2, srcBitmap.Height + marginY * 2);
-
-            using (Graphics a = Graphics.FromImage(tempField))
-            {
-                a.Clear(System.Drawing.Color.White);
-
-                a.DrawImage(srcBitmap, margin, marginY);
-            }
-
-            srcBitmap.Dispose();
-            return tempField;
-        }
-        /// <summary>
-        /// Draws bmp stretched into a new newWidth × newHeight bitmap. SourceCopy copies alpha
-        /// instead of blending it. bmp is not disposed. Graphics.FromImage throws on indexed
-        /// formats, so bmp must not be indexed.
-        /// </summary>
-        private Bitmap ResizeBitmap(Bitmap bmp, int newWidth, int newHeight)
-        {
-            Bitmap result = new Bitmap(newWidth, newHeight);
-            using (Graphics graph = System.Drawing.Graphics.FromImage(result))
-            {
-                graph.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                graph.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                graph.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
-                graph.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp))
-                {
-                    g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-
-                    graph.DrawImage(bmp, new Rectangle(0, 0, result.Width, result.Height),
-                        0, 0, bmp.Width, bmp.Height, System.Drawing.GraphicsUnit.Pixel);
-                }
-            }
-            return result;
-        }
-        /// <summary>
-        /// Same copy at the original size, producing a bitmap in the default 32bpp ARGB format.
-        /// </summary>
-        private Bitmap ResizeBitmap(Bitmap bmp)
-        {
-            Bitmap result = new Bitmap(bmp.Width, bmp.Height);
-            using (Graphics graph = System.Drawing.Graphics.FromImage(result))
-            {
-                graph.CompositingMode = CompositingMode.SourceCopy;
-                graph.CompositingQuality = CompositingQuality.HighQuality;
-                graph.InterpolationMode = InterpolationMode.High;
-                graph.SmoothingMode = SmoothingMode.HighQuality;
-
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp))
-                {
-                    g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-
-                    graph.DrawImage(bmp, new Rectangle(0, 0, result.Width, result.Height),
-                        0, 0, bmp.Width, bmp.Height, System.Drawing.GraphicsUnit.Pixel);
-                }
-            }
-            return result;
-        }
-        private System.Drawing.Color GetUniqueContrastColor()
-        {
-            int red, green, blue;
-            // Генерация случайных значений для создания разных цветов
-            do
-            {
-                // The upper bound of Next is exclusive, so each channel stays below WM_KEYDOWN.
-                red = random.Next(WM_KEYDOWN);
-                green = random.Next(WM_KEYDOWN);
-                blue = random.Next(WM_KEYDOWN);
-            }
-            while (usedColors.Exists(c => ColorContrast(c, System.Drawing.Color.FromArgb(red, green, blue)) < 50));
-
-            usedColors.Add(System.Drawing.Color.FromArgb(red, green, blue));
-
-            return System.Drawing.Color.FromArgb(red, green, blue);
-        }
-        /// <summary>
-        /// Функция подсчет контрастности двух цветов
-        /// </summary>
-        private double ColorContrast(System.Drawing.Color color1, System.Drawing.Color color2)
-        {
-            // Euclidean RGB distance, from 0 for equal colours up to about 441.7 for black against
-            // white.
-            double r = Math.Pow((color1.R - color2.R), 2) + Math.Pow((color1.G - color2.G), 2) +
-                       Math.Pow((color1.B - color2.B), 2);
-            return Math.Sqrt(r);
-        }
-
-        public string ocrFromBitmapOzon(ref Bitmap bitmap, string color = "#CDDCE0")
-        {
-            LogIfDebugPrint(
-                $"OcrFromBitmapOzon screen width {bitmap.Width} height {bitmap.Height}");
-
-            // When a button range is configured, reading returns "" unless checkRangeOzonButton
-            // succeeds.
-            if (SettingsService.Instance.Current.RangeStructOzonButtonPriemkaRange!=null)
-            {
-                bool checkOzonButtonBool = checkRangeOzonButton();
-
-                if (!checkOzonButtonBool)
-                {
-                    return "";
-                }
-            }
-
-            List<System.Drawing.Color> colors = new List<System.Drawing.Color>
-            {
-                ColorTranslator.FromHtml(color),
-                ColorTranslator.FromHtml("#e7e3d4"),
-                ColorTranslator.FromHtml("#d5d8d0"),
-                ColorTranslator.FromHtml("#c2d8d6"),
-                ColorTranslator.FromHtml("#C3E3D0"),
-                ColorTranslator.FromHtml("#E1DDCF"),
-
-            };
-            // Rows are searched only between 20% and 90% of the screen height, for example 200 to
-            // 900 on a 1000-pixel screen.
-            List<Range> rangesYDayRealisation = getListRangeYColorArray(ref bitmap, colors, 7, 15, (int)
-                (bitmap.Height * 0.2),
-                (int)(bitmap.Height * 0.9));
-            List<Range> rangesYDayRealisationFilter = new List<Range>();
-            for (int i = 0; i < rangesYDayRealisation.Count; i++)
-            {
-                if (rangesYDayRealisation[i].length() > 30)
-                {
-                    rangesYDayRealisationFilter.Add(rangesYDayRealisation[i]);
-                }
-            }
-            rangesYDayRealisation.Clear();
-            rangesYDayRealisation = rangesYDayRealisationFilter;
-
-            if (rangesYDayRealisation.Count == 0)
-            {
-                LogIfDebugPrint($"OcrFromBitmapOzon Y not range");
-                return "";
-            }
-
-            Stopwatch w = new Stopwatch();
-            w.Start();
-            List<Range> rangeAllXFieldForYLines = new List<Range>();
-            List<RangeStruct> allXFieldForYLinesStruct = new List<RangeStruct>();
-            foreach (var a in rangesYDayRealisation)
-            {
-                List<Range> firstXRange = getListRangeXColorArray(ref bitmap, colors, a, fixedBetweenValue: 1, threshold: 20);
-
-
-                for (int i = 0; i < firstXRange.Count; i++)
-                {
-                    // Runs of 40 pixels or fewer are dropped; each kept run is paired with the
-                    // band it came from.
-                    if (firstXRange[i].length() > 40)
+                    if (e.PropertyName == "WBMinimalValue")
                     {
-                        rangeAllXFieldForYLines.Add(firstXRange[i]);
-                        allXFieldForYLinesStruct.Add(new RangeStruct(firstXRange[i], a));
+                        ChangeWBMinimal(sender, e);
                     }
-                }
-            }
 
-            if (rangeAllXFieldForYLines.Count == 0)
-            {
-                LogIfDebugPrint($"OcrFromBitmapOzon X not range");
-                return "";
-            }
-
-            int height = 20;
-            List<RangeStruct> listRealFieldXY = new List<RangeStruct>();
-
-            //позиция находится справа
-
-            for (int i = 0; i < allXFieldForYLinesStruct.Count; i++)
-            {
-                // Only candidates starting in the right 60% of the screen are checked; at 1920
-                // pixels wide, x must be 768 or more.
-                if (allXFieldForYLinesStruct[i].x.StartIndex < bitmap.Width * 0.4)
-                {
-                    continue;
-                }
-                if (IsSolidBlockFast(bitmap, allXFieldForYLinesStruct[i], colors, colorTolerance: height))
-                {
-
-                    listRealFieldXY.Add(allXFieldForYLinesStruct[i]);
-                }
-            }
-
-            if (listRealFieldXY.Count == 0)
-            {
-                LogIfDebugPrint($"OcrFromBitmapOzon listRealFieldXY 0 count (allXFieldForYLinesStruct {allXFieldForYLinesStruct.Count} count)");
-                return "";
-            }
-            w.Stop();
-
-
-            RangeStruct firstrangeBalanceTemp = listRealFieldXY[0];
-            // With this setting on and at least two candidates, the second one is read.
-            if(listRealFieldXY.Count >= 2 && SettingsService.Instance.Current.IsCheckPrintOzonRecomendation)
-            {
-                firstrangeBalanceTemp = listRealFieldXY[1];
-            }
-
-
-            LogIfDebugPrint($"OcrFromBitmapOzon width {firstrangeBalanceTemp.x.length()} height {firstrangeBalanceTemp.y.length()}");
-
-            Bitmap tempField2 = bitmap.Clone(new Rectangle(firstrangeBalanceTemp.x.StartIndex, firstrangeBalanceTemp.y.StartIndex, firstrangeBalanceTemp.x.length(), firstrangeBalanceTemp.y.length()),
-                bitmap.PixelFormat);
-
-            // The background is sampled at mid-width on row 5 and three rows above the bottom.
-            // Bands of 30 rows or fewer were dropped earlier, so both rows are inside the field.
-            System.Drawing.Color color1FindInImage = tempField2.GetPixel(tempField2.Width / 2, 5);
-            System.Drawing.Color color2FindInImage = tempField2.GetPixel(tempField2.Width / 2, tempField2.Height - 3);
-
-            // Each step returns a new bitmap, so the one it read is disposed.
-            using (Bitmap read = tempField2) tempField2 = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", fixedBetweenValue: 18);
-            using (Bitmap read = tempField2) tempField2 = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", fixedBetweenValue: 18);
-            using (Bitmap read = tempField2) tempField2 = replaceColorImageNegativeToBlack(original: read, colorString: "#FFFFFF", fixedBetweenValue: 5);
-
-            List<RangeStruct> rangeByLastXList = getRangeOZONTresh(tempField2, System.Drawing.ColorTranslator.FromHtml("#000000"), false, 0.5);
-
-            List<RangeStruct> rangeBySymbols = new List<RangeStruct>();
-            for (int i = 0; i < rangeByLastXList.Count; i++)
-            {
-                // Boxes under 3 pixels in either direction are dropped before reading.
-                if (rangeByLastXList[i].x.length() >= 3 && rangeByLastXList[i].y.length() >= 3)
-                {
-                    rangeBySymbols.Add(rangeByLastXList[i]);
-                }
-            }
-
-            rangeByLastXList = rangeBySymbols;
-
-            if (rangeByLastXList.Count == 0)
-            {
-                LogIfDebugPrint($"OcrFromBitmapOzon range field null");
-                tempField2.Dispose();
-                return "";
-            }
-
-
-            rangeByLastXList[0].y.expand(1);
-
-            var textFromDebug = "";
-            //обход
-            foreach (RangeStruct yRange in rangeByLastXList)
-            {
-                Bitmap tempSymbol = tempField2.Clone(
-                    new Rectangle(yRange.x.StartIndex, yRange.y.StartIndex, yRange.x.length(), yRange.y.length()),
-                bitmap.PixelFormat);
-
-                // This reads the top-left pixel of the whole field, not the symbol, so every
-                // iteration replaces the same colour.
-                System.Drawing.Color colorTopLeftSymbol = tempField2.GetPixel(0, 0);
-
-                tempSymbol = replaceColorImageV2(tempSymbol, System.Drawing.ColorTranslator.ToHtml(colorTopLeftSymbol), "#FFFFFF", fixedBetweenValue: 18);
-
-                tempSymbol = getBitmapWhiteField(ref tempSymbol, 10);
-                // Results are joined with no separator; a symbol that yields "" leaves no trace.
-                textFromDebug += ocrOzon(tempSymbol);
-                tempSymbol.Dispose();
-            }
-            tempField2.Dispose();
-
-
-            string text = textFromDebug;
-            // With "Дроп" present, "Дроп-офф-" is shortened to "Дроп-" and no letters are swapped.
-            // Otherwise every "о" becomes the digit 0, so "12о45" becomes "12045".
-            if (text.Contains("Дроп"))
-            {
-                text = text.Replace("Дроп-офф-", "Дроп-");
-            }
-            else
-            {
-                text = text.Replace("о", "0");
-            }
-
-            // This comparison runs before the dash trimming below, so lastShtrihString keeps the
-            // full recognised text, including anything after the last dash.
-            if (WBRepeatNumberPrint && lastShtrihString != text)
-            {
-                Log("Обнаружен другой штрихкод. Запомненный " + lastShtrihString + " новый " + text);
-                textTicketLast = "";
-                lastShtrihString = text;
-            }
-
-            // Unless the setting is on, everything from the last dash is cut: "123-45-6" becomes
-            // "123-45" and "Дроп-7" becomes "Дроп".
-            if (!SettingsService.Instance.Current.IsCheckPrintOzonAfterDefice &&
-                text.Contains("-"))
-            {
-                text = text.Substring(0, text.LastIndexOf('-'));
-            }
-
-            // Text made only of dashes, or empty, is returned as "".
-            if (text.Count(c => c == '-') == text.Length)
-            {
-                text = "";
-            }
-
-            return text;
-        }
-
-        /// <summary>
-        /// Matches when every channel is within tol of any one listed colour, a per-channel box
-        /// rather than a distance. An empty list never matches.
-        /// </summary>
-        private static bool IsTargetColor(byte blue, byte green, byte red, List<System.Drawing.Color> colors, int tol)
-        {
-            foreach (System.Drawing.Color color in colors)
-            {
-                if (Math.Abs(blue - color.B) <= tol &&
-                    Math.Abs(green - color.G) <= tol &&
-                    Math.Abs(red - color.R) <= tol)
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
-        // Быстрая (без Parallel) версия: LockBits + унсейф, сравнение байтов напрямую
-        public static unsafe bool IsSolidBlockFast(
-            System.Drawing.Bitmap bmp,
-            RangeStruct r,
-            List<System.Drawing.Color> targetColors,
-            int colorTolerance = 20,
-            int step = 2,
-            double rowFillThreshold = 0.6,
-            double goodRowsThreshold = 0.4)
-        {
-            // Samples every step-th row and column of r. r must lie fully inside bmp, because the
-            // raw pointer reads are not bounds-checked.
-            var rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-            // Locking as Format24bppRgb yields 3 bytes per pixel in B, G, R order whatever the
-            // bitmap's own format, which the pointer arithmetic relies on. Rows are addressed
-            // through Stride because each row may be padded.
-            var data = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-
-            try
-            {
-                int stride = data.Stride;
-                byte* scan0 = (byte*)data.Scan0;
-
-                int goodRows = 0;
-                int totalRows = 0;
-
-                // Быстрый проход по сетке с шагом step
-                for (int y = r.y.StartIndex; y <= r.y.EndIndex; y += step)
-                {
-                    totalRows++;
-                    int maxRun = 0;
-                    int run = 0;
-
-                    byte* row = scan0 + y * stride;
-
-                    for (int x = r.x.StartIndex; x <= r.x.EndIndex; x += step)
+                    if (e.PropertyName == "Interval")
                     {
-                        byte* p = row + x * 3; // BGR
-                        byte b = p[0], g = p[1], rIm = p[2];
+                        this.interval = SettingsService.Instance.Current.Interval;
+                    }
 
-                        if (IsTargetColor(b, g, rIm, targetColors, colorTolerance))
+                    if (e.PropertyName == "ButtonStart")
+                    {
+                        this.buttonStart = SettingsService.Instance.Current.ButtonStart;
+                    }
+
+                    if (e.PropertyName == "ButtonPrintLast")
+                    {
+                        this.buttonPrintLast = SettingsService.Instance.Current.ButtonPrintLast;
+                    }
+
+                    if (e.PropertyName == "ButtonStop")
+                    {
+                        this.buttonStop = SettingsService.Instance.Current.ButtonStop;
+                    }
+
+                    if (e.PropertyName == "FontSizeCaption")
+                    {
+                        // InvokeAsync, unlike the outer Invoke, queues the preview to run after
+                        // this handler returns.
+                        this.Dispatcher.InvokeAsync(() =>
                         {
-                            run++;
-                            if (run > maxRun) maxRun = run;
+                            previewImage(this.textTicketLast);
+                        });
+                    }
+
+                    if (e.PropertyName == "IsCheckPrintWBMinimalValue")
+                    {
+                        if (SettingsService.Instance.Current.IsCheckPrintWBMinimalValue)
+                        {
+                            textBox_settingsPrint_porog.Text = string.Format("Мин. Порог вкл: {0}", SettingsService.Instance.Current.WBMinimalValue);
+                            textBox_settingsPrint_porog.Visibility = Visibility.Visible;
                         }
                         else
                         {
-                            run = 0;
+                            textBox_settingsPrint_porog.Visibility = Visibility.Collapsed;
                         }
                     }
 
-                    // A row is good only when its longest unbroken run of matches exceeds
-                    // rowFillThreshold of the sampled width. A width of 100 with step 2 gives 50,
-                    // so maxRun must reach 31. A width below step divides by zero in double: any
-                    // match gives Infinity and the row counts; no match gives NaN and it does not.
-                    int rowsCheckedInX = r.x.lengthClone() / step;
-                    if (((double)maxRun / rowsCheckedInX) > rowFillThreshold)
+                    if (e.PropertyName == "IsCheckPrintOzonAfterDefice")
                     {
-                        goodRows++;
+                        // The hyphen note is shown only in OZON mode. In any other mode it stays
+                        // hidden whatever the setting.
+                        if (mode == MARKETPLACE_MODE.OZON)
+                        {
+                            if (SettingsService.Instance.Current.IsCheckPrintOzonAfterDefice)
+                            {
+                                textBox_settingsPrint_defis.Visibility = Visibility.Visible;
+                            }
+                            else
+                            {
+                                textBox_settingsPrint_defis.Visibility = Visibility.Collapsed;
+                            }
+                        }
+                        else
+                        {
+                            textBox_settingsPrint_defis.Visibility = Visibility.Collapsed;
+                        }
                     }
+
+                    // Runs on every settings change, including names not matched above.
+                    point.updateCountAdditionalSettings();
+                }));
+
+            };
+
+            Log("Settings Load complete");
+            
+            // The three NPOS modes share one page instance, as do both Yandex modes. State set on
+            // a page therefore carries over when switching between modes that share it.
+            // pageYMPartner is not in this map.
+            dictionaryInformPage = new Dictionary<MARKETPLACE_MODE, System.Windows.Controls.Page>()
+            {
+                {MARKETPLACE_MODE.WILDBERRIES_DESKTOP,pageWB_PVZ },
+                {MARKETPLACE_MODE.WILDBERRIES_NPOS,pageWBNPOS },
+                {MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS,pageWBNPOS },
+                {MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS_OFFLINE,pageWBNPOS },
+                {MARKETPLACE_MODE.OZON,pageOzon },
+                {MARKETPLACE_MODE.YANDEX,pageYM },
+                {MARKETPLACE_MODE.YANDEX_PARTNER,pageYM }
+            };
+
+
+
+            try
+            {
+                var args = ToolsCommon.ParserArgs.getArgsDictionaryOld();
+                string keyMarketplace = "--marketplace";
+                if (args.ContainsKey(keyMarketplace))
+                {
+                    // The value is upper-cased before Enum.Parse, so "ozon" works. An unknown name
+                    // throws and is logged below; mode then stays at its default and
+                    // needIgnoreSettingsMarketplace stays unset. The local mode shadows the field,
+                    // hence the explicit this.mode.
+                    MARKETPLACE_MODE mode = (MARKETPLACE_MODE)Enum.Parse(typeof(MARKETPLACE_MODE), args[keyMarketplace].ToUpper());
+                    this.mode = mode;
+                    needIgnoreSettingsMarketplace = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log($"Constructor ParserArgs exception {ex.ToString()}");
+            }
+
+            try
+            {
+                // The handler is attached before Start so early messages reach it. A failure here
+                // ends the program, unlike a print-server failure below.
+                _queue.MessageReceived += OnPacket;
+                _queue.Start();
+            }
+            catch (Exception ex)
+            {
+                Log($"Constructor query print exception {ex.ToString()}");
+                System.Windows.Forms.MessageBox.Show("Ошибка при инициализации очереди печати. При инициализации очереди печати произошло исключение : " + ex.ToString());
+                Environment.Exit(1);
+            }
+
+            Task.Run(async () =>
+            {
+                try
+                {
+                    // Runs on the thread pool so start-up does not wait for the listener on port
+                    // 9165. A failure only shows a notification, and the rest of the program keeps
+                    // working. The name passed is e.g. "my_cell_pro/1.5".
+                    serverHttpTcpLocal = new ServerPrintTools.LocalTcpHttpServer(9165, OnPacketExtension, "my_cell_pro/" + currentVersion);
+                    await serverHttpTcpLocal.Start();
+                }
+                catch (Exception ex)
+                {
+                    Log($"serverPrint exception: {ex.ToString()}");
+                    ShowNotification("Уведомление \"Моя ячейка\"", ex.ToString(), NotificationType.Information, true);
+                }
+            });
+
+            Log("Complete construct");
+
+        }
+        void ObveToNotification()
+        {
+        }
+
+        private void TimerObveToMessage_Tick(object sender, EventArgs e)
+        {
+
+            ObveToNotification();
+
+        }
+
+        /// <summary>
+        /// Clears first, so calling this again (as finishTutorialForced does) rebuilds the steps
+        /// rather than appending them. Steps show in the order added.
+        /// </summary>
+        void createFirstStepTutorial()
+        {
+            _tutorialService.ClearStep();
+
+            _tutorialService.AddStep(new OverlayTutorial.TutorialStep()
+            {
+                Description = "Приветствуем вас в приложении\nМоя ячейка\n\nДля начала пройдем небольшой курс ознакомления, чтобы понимать как работать с программой!",
+                needNextButton = true
+            });
+
+            _tutorialService.AddStep(new OverlayTutorial.TutorialStep()
+            {
+                Description = "Это поле ввода логина сотрудника. Будьте внимательны, логин именно сотрудника, а не вашего аккаунта на сайте. Создать сотрудников и установить им пароли и логины, вы можете в личном кабинете на сайте.",
+                TargetElement = textBox_login,
+                needNextButton = true,
+                needPrevButton = true
+            });
+
+            _tutorialService.AddStep(new OverlayTutorial.TutorialStep()
+            {
+                Description = "Это поле ввода пароля сотрудника. ",
+                TargetElement = textBox_password,
+                needNextButton = true,
+                needPrevButton = true
+            });
+
+            _tutorialService.AddStep(new OverlayTutorial.TutorialStep()
+            {
+                Description = "Это переключатель, позволяющий запомнить логин/пароль, чтобы не вводить их каждый раз после перезапуска программы. ",
+                TargetElement = checkBox_remember,
+                needNextButton = true,
+                needPrevButton = true
+            });
+
+            _tutorialService.AddStep(new OverlayTutorial.TutorialStep()
+            {
+                Description = "Это кнопка входа в приложении. Проверьте правильность ввода логина/пароля сотрудника и нажмите на неё, чтобы войти в программу и продолжить обучение.",
+                TargetElement = button_login,
+                needPrevButton = true,
+                needNextButton = true
+            });
+
+            _tutorialService.AddStep(new OverlayTutorial.TutorialStep()
+            {
+                Description = "",
+                needSkipStep = true
+            });
+        }
+        /// <summary>
+        /// After a forced finish, the first-step tutorial is rebuilt so it can run again. Settings
+        /// are re-enabled, and the tutorial is marked done.
+        /// </summary>
+        void finishTutorialForced()
+        {
+            _tutorialService.ClearStep();
+            createFirstStepTutorial();
+            button_settings.IsEnabled = true;
+            SettingsService.Instance.Current.Tutorial = true;
+        }
+
+        void finishTutorial()
+        {
+            _tutorialService.ClearStep();
+
+            SettingsService.Instance.Current.Tutorial = true;
+
+            var _LabelAvailable = SettingsService.Instance.Current.LabelAvailable;
+
+            // In WB desktop mode, while WBDesktopCorrection is still -1, the marketplace change is
+            // applied again once the tutorial ends.
+            if (mode == MARKETPLACE_MODE.WILDBERRIES_DESKTOP && WBDesktopCorrection == -1)
+            {
+                updateMarketplaceChange(mode);
+            }
+
+        }
+
+        void TimerHookCommand_Tick(object sender, EventArgs e)
+        {
+            try
+            {
+
+                // Drains every queued command in one tick. If a command throws, the rest stay
+                // queued for the next tick, but the one that threw has already been dequeued.
+                while (true)
+                {
+                    if (queueCommandHook.Count == 0)
+                    {
+                        return;
+                    }
+
+                    // The queue holds ENUM_COMMAND values as ints (OnOff 0, PrintLast 1). Any
+                    // other number matches no case and is dropped.
+                    ENUM_COMMAND command = (ENUM_COMMAND)queueCommandHook.Dequeue();
+
+                    switch (command)
+                    {
+                        case ENUM_COMMAND.OnOff:
+                            OnOff();
+                            break;
+                        case ENUM_COMMAND.PrintLast:
+                            printLast();
+                            break;
+                    }
+
                 }
 
-                // If r.y is empty, totalRows is 0 and 0/0 gives NaN, so the block is reported as
-                // not solid.
-                return ((double)goodRows / totalRows) > goodRowsThreshold;
+
+            }
+            catch (Exception ex)
+            {
+                Log("TimerHookCommand_Tick " + traceException(ex));
+            }
+        }
+
+        /// <summary>
+        /// A non-Exception object is ignored. The report is uploaded before the message box, so it
+        /// goes out even if the box is never closed. File name example: "exception_pro_1.5.txt".
+        /// date_send is UTC in ISO 8601 form with milliseconds.
+        /// </summary>
+        void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        {
+            Exception ex = e.ExceptionObject as Exception;
+            if (ex != null)
+            {
+                // Логирование исключения
+                Log($"Произошло необработанное исключение:\n\n{ex.Message}");
+                Log(traceException(ex));
+
+                // Настройка параметров для отправки запроса
+                var parameters = new System.Collections.Specialized.NameValueCollection
+                {
+                    { "pvz_id", SettingsService.Instance.Current.PvzId },
+                    { "login", SettingsService.Instance.Current.Login },
+                    { "date_send", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") },
+                    { "user_pvz_id", SettingsService.Instance.Current.UserPvzId },
+                };
+
+                // Отправка исключения
+                UploadTextAsFile(
+                    "https://203.0.113.10/load.php",
+                    ex.ToString() ?? "",
+                    "files",
+                    "exception_pro_" + currentVersion + ".txt",
+                    parameters);
+
+                // Показать окно с информацией об ошибке
+                System.Windows.MessageBox.Show($"Произошло необработанное исключение:\n\n{ex.ToString()}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+        }
+
+        private void NumericCorrectMarginLeftRight_shtrih_ValueChanged(Object sender, EventArgs e)
+        {
+            leftRightOtstupBarCode = Convert.ToInt32(numericCorrectMarginLeftRight_shtrih.Value);
+            regenerateBarCodePreview();
+            SettingsService.Instance.Current.LeftRightOtstupBarCode = leftRightOtstupBarCode;
+        }
+
+        /// <summary>
+        /// Stops itself first and restarts in finally, so a slow request never overlaps the next
+        /// tick, and the 30–36 s gap counts from when the previous check ended. It is async void,
+        /// so every failure must be caught here. The catch only logs, and the timer keeps running.
+        /// </summary>
+        async void TimerUpdateEtiketka_Tick(object sender, EventArgs e)
+        {
+            timerUpdateEtiketka.Stop();
+
+            try
+            {
+                if (flagLoginSuccefull)
+                {
+                    j<string> json = new j<string>(currentVersion);
+                    string jsonString = JsonConvert.SerializeObject(json);
+
+                    var response = await SendRequestBasicAuthorize("GET", $"user-pvz/pvz/list/{SettingsService.Instance.Current.PvzId}", "", jsonString);
+                    string responseString = response.Item1;
+                    string networkError = response.Item2;
+                    // Runs before the network-error check, so an unauthorised status is handled
+                    // even when the body is empty.
+                    stopAndExitFromUnauth(response.Item3, "", responseString);
+
+                    if (networkError.Length > 0)
+                    {
+                        Log($"timerUpdateEtiketka error : {networkError}");
+                    }
+                    else
+                    {
+                        // An empty body with no network error is treated as a failure. It goes to
+                        // the catch and skips the label update for this round.
+                        if (responseString.Length == 0)
+                        {
+                            throw new Exception($"Incorrent server empty answer: {responseString}");
+                        }
+                        Log(responseString);
+
+                        JObject ob5 = JObject.Parse(responseString);
+
+                        if (ob5.ContainsKey("error"))
+                        {
+                            throw new Exception($"Error: {ob5["error"]} Body response: {responseString}");
+                        }
+
+                        // Это проверка на этикетки. (когда подключено соединение легкое)
+                        if (flagIsOffline)
+                        {
+                            // In offline mode the reply only confirms that the server answered. A
+                            // positive LabelPrinted count is resent, and the PVZ data is not read.
+                            if (SettingsService.Instance.Current.LabelPrinted > 0)
+                            {
+                                await resendLabel(SettingsService.Instance.Current.LabelPrinted);
+                            }
+                        }
+                        else
+                        {
+                            var person = new PVZInformation(ob5);
+                            SettingsService.Instance.Current.FirmCaptionUnlock = person.HasUnlockFirmwareCaption;
+
+                            SettingsService.Instance.Current.HasViewLabelCounter = person.HasViewLabelCounter;
+
+                            if (SettingsService.Instance.Current.HasViewLabelCounter)
+                            {
+                                textBlock_printedEtiketka.Visibility = Visibility.Visible;
+                            }
+                            else
+                            {
+                                textBlock_printedEtiketka.Visibility = Visibility.Collapsed;
+                            }
+
+                            // Int64.Parse throws on a missing or non-numeric value. That ends this
+                            // tick in the catch and leaves LabelAvailable unchanged.
+                            SettingsService.Instance.Current.LabelAvailable = Int64.Parse(person.AvailableLabel);
+                            updateLabelAvailable();
+                        }
+                    }
+
+
+                }
+
+            }
+            catch (Exception ex)
+            {
+                Log($"TimerUpdateEtiketka_Tick incomplete {SettingsService.Instance.Current.Login} AdditionalData {ex.ToString()}");
+                Log(traceException(ex));
             }
             finally
             {
-                // Unlocking in finally matters because LockBits on a bitmap that is still locked
-                // throws.
-                bmp.UnlockBits(data);
+                Log($"TimerUpdateEtiketka_Tick complete");
+                timerUpdateEtiketka.Start();
             }
-        }
-
-        public static (double hue, double saturation, string valueHtml) AnalyzeBitmap(Bitmap bitmap, string color1Str, string color2Str)
-        {
-            var color1 = ColorTranslator.FromHtml(color1Str);
-            var color2 = ColorTranslator.FromHtml(color2Str);
-
-            const int sampleSize = 4; // 4x4 сетка
-            int width = bitmap.Width;
-            int height = bitmap.Height;
-
-            double maxDistance = Math.Sqrt(65025 + 65025 + 65025);
-            // 255^2 + 255^2 + 255^2
-
-            double totalProximity1 = 0;
-            double totalProximity2 = 0;
-            var colorFrequency = new Dictionary<System.Drawing.Color, int>();
-
-            // Сэмплирование картинки
-            for (int dy = 0; dy < sampleSize; dy++)
-            {
-                for (int dx = 0; dx < sampleSize; dx++)
-                {
-                    // Samples fall at 0, 1/5, 2/5 and 3/5 of each side, so the right and bottom
-                    // fifths are never read: width 100 gives x = 0, 20, 40, 60. A 0-wide or 0-high
-                    // bitmap makes GetPixel throw.
-                    int x = dx * width / (sampleSize + 1);
-                    int y = dy * height / (sampleSize + 1);
-
-                    var pixel = bitmap.GetPixel(x, y);
-
-                    // Частота цветов
-                    if (colorFrequency.ContainsKey(pixel))
-                        colorFrequency[pixel]++;
-                    else
-                        colorFrequency[pixel] = 1;
-
-                    // Вычисляем процент схожести относительно каждого целевого цвета
-                    totalProximity1 += GetColorProximityPercent(pixel, color1, maxDistance);
-                    totalProximity2 += GetColorProximityPercent(pixel, color2, maxDistance);
-                }
-            }
-
-            // Среднее по всем точкам
-            double percentageSolid = totalProximity1 / 16.0; // 4x4 = 16 точек
-            double percentageDatePriemki = totalProximity2 / 16.0;
-
-            // Наиболее встречающийся цвет
-            string valueHtml = ColorTranslator.ToHtml(colorFrequency.OrderByDescending(c => c.Value).First().Key);
-
-            // The first two values are average proximity percentages to color1 and color2.
-            // OrderByDescending is stable, so a tie for valueHtml goes to the colour the
-            // dictionary enumerates first.
-            return (percentageSolid, percentageDatePriemki, valueHtml);
-        }
-
-        private static double GetColorProximityPercent(System.Drawing.Color colorA, System.Drawing.Color colorB, double maxDistance)
-        {
-            // Вычисляем евклидово расстояние
-            int dr = colorA.R - colorB.R;
-            int dg = colorA.G - colorB.G;
-            int db = colorA.B - colorB.B;
-            double distance = Math.Sqrt(dr * dr + dg * dg + db * db);
-
-            // Преобразуем в проценты
-            double proximity = 100 * (1 - (distance / maxDistance));
-            // 100 means identical colours and 0 means black against white. Pure red against black
-            // is 255 apart, which gives about 42.3.
-            return proximity;
         }
     }
-
 }
