@@ -1,7 +1,6 @@
 using static Ixnetix.MusicPlayer;
 using Notification.Wpf;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -59,7 +58,7 @@ namespace Ixnetix
         int index = 0;
         // If the saved size matches no item, index ends equal to Items.Count and the second item
         // is chosen as the fallback.
-        foreach (object obj in (IEnumerable) this.comboBox_size.Items)
+        foreach (object obj in this.comboBox_size.Items)
         {
           if (obj.ToString() == size)
             break;
@@ -72,9 +71,7 @@ namespace Ixnetix
         this.textBlock_sizeEtiketka.Text = this.comboBox_size.SelectedItem.ToString();
         try
         {
-          double interval = 0.0;
-          double interval2 = SettingsService.Instance.Current.Interval;
-          interval = interval2;
+          double interval = SettingsService.Instance.Current.Interval;
           // The value is rounded before it is checked, so the accepted range is 0.6 to 1.0. For
           // example, 0.64 becomes 0.6 and is kept, 1.04 becomes 1.0 and is kept, and 1.06 becomes
           // 1.1 and is clamped to 1.0.
@@ -106,7 +103,7 @@ namespace Ixnetix
         this.fontSize = SettingsService.Instance.Current.FontSize;
         this.leftRightOtstupBarCode = SettingsService.Instance.Current.LeftRightOtstupBarCode;
         this.buttonStart = SettingsService.Instance.Current.ButtonStart;
-        foreach (object obj in (IEnumerable) this.combobox_KeyStartChange.Items)
+        foreach (object obj in this.combobox_KeyStartChange.Items)
         {
           // If no item matches the saved key, the selection and the button caption stay as they
           // were.
@@ -118,7 +115,7 @@ namespace Ixnetix
           }
         }
         this.buttonPrintLast = SettingsService.Instance.Current.ButtonPrintLast;
-        foreach (object obj in (IEnumerable) this.combobox_KeyRepeatPrintChange.Items)
+        foreach (object obj in this.combobox_KeyRepeatPrintChange.Items)
         {
           if (obj.ToString() == this.intToString[this.buttonPrintLast])
           {
@@ -128,7 +125,7 @@ namespace Ixnetix
           }
         }
         this.buttonStop = SettingsService.Instance.Current.ButtonStop;
-        foreach (object obj in (IEnumerable) this.combobox_KeyStopAutomatic.Items)
+        foreach (object obj in this.combobox_KeyStopAutomatic.Items)
         {
           if (obj.ToString() == this.intToString[this.buttonStop])
           {
@@ -150,14 +147,13 @@ namespace Ixnetix
           this.mode = (MARKETPLACE_MODE) Enum.Parse(typeof (MARKETPLACE_MODE), SettingsService.Instance.Current.Mode);
         // dictionaryInformPage needs an entry for every mode. A missing key throws, and the
         // settings that follow are not applied.
-        this.frame_marketplacePage.Content = (object) this.dictionaryInformPage[this.mode];
+        this.frame_marketplacePage.Content = this.dictionaryInformPage[this.mode];
         this.comboBox_typeShtrih.SelectedIndex = SettingsService.Instance.Current.ComboBoxTypeShtrih;
         this.comboBox_shtrihOneTextAndCode.IsChecked = new bool?(SettingsService.Instance.Current.FlagCheckBoxShtrihOneValueTextAndGenerate);
         this.checkBox_raw180Degree.IsChecked = new bool?(SettingsService.Instance.Current.Raw180Degree);
         this.numericUpDown_offsetVertical.Value = SettingsService.Instance.Current.PrinterOffsetVertical;
         this.numericUpDown_offsetHorizontal.Value = SettingsService.Instance.Current.PrinterOffsetHorizontal;
-        int printerMode = SettingsService.Instance.Current.PrinterMode;
-        this.combobox_mode.SelectedIndex = printerMode;
+        this.combobox_mode.SelectedIndex = SettingsService.Instance.Current.PrinterMode;
         this.numericCorrectGorisontal_shtrih.Value = this.leftMarginBarCode;
         this.numericCorrectVertical_shtrih.Value = this.topMarginBarCode;
         this.numericCorrectMarginLeftRight_shtrih.Value = this.leftRightOtstupBarCode;
@@ -227,7 +223,7 @@ namespace Ixnetix
         {
           if (manifestResourceStream == null)
             return;
-          manifestResourceStream.CopyTo((Stream) fileStream);
+          manifestResourceStream.CopyTo(fileStream);
         }
       }
     }
@@ -483,7 +479,7 @@ namespace Ixnetix
           this.textBox_statusWork.Visibility = Visibility.Collapsed;
           this.textBox_statusDescript.Visibility = Visibility.Collapsed;
           this.textBox_statusNotWork.Visibility = Visibility.Visible;
-          this.image_Work.Source = (ImageSource) (DrawingImage) this.Resources[(object) "notWork"];
+          this.image_Work.Source = (DrawingImage) this.Resources["notWork"];
           this.button_Start.Visibility = Visibility.Visible;
           this.button_Stop.Visibility = Visibility.Collapsed;
           this.ShowNotification("Уведомление \"Моя ячейка\"", "Автоматическое распознавание остановлено.", NotificationType.Information);
@@ -519,7 +515,7 @@ namespace Ixnetix
           this.textBox_statusWork.Visibility = Visibility.Visible;
           this.textBox_statusDescript.Visibility = Visibility.Visible;
           this.textBox_statusNotWork.Visibility = Visibility.Collapsed;
-          this.image_Work.Source = (ImageSource) (DrawingImage) this.Resources[(object) "work"];
+          this.image_Work.Source = (DrawingImage) this.Resources["work"];
           this.button_Start.Visibility = Visibility.Collapsed;
           this.button_Stop.Visibility = Visibility.Visible;
           this.ShowNotification("Уведомление \"Моя ячейка\"", "Автоматическое распознавание запущено.", NotificationType.Information);
@@ -964,7 +960,7 @@ namespace Ixnetix
       }
       try
       {
-        Action action = (Action) (() => this.previewImage(text));
+        Action action = () => this.previewImage(text);
         // The preview is posted to the UI thread without waiting, so recognition is not held up by
         // drawing.
         this.Dispatcher.InvokeAsync(action);
