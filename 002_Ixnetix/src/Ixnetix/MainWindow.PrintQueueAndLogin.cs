@@ -92,11 +92,7 @@ namespace Ixnetix
                     }
                     else if (p.Text.Length > 0)
                     {
-                        string text = p.Text;
-                        bool PrintUnderline = p.PrintUnderline;
-                        string PrintSignature = p.Signature;
-                        int PrintSignatureFont = p.SignatureFont;
-                        bitmap = generateBitmapFromText(text, PrintUnderline, PrintSignature, p.SignaturePrintDateTimeInsteadText, PrintSignatureFont, p.BackgroundId);
+                        bitmap = generateBitmapFromText(p.Text, p.PrintUnderline, p.Signature, p.SignaturePrintDateTimeInsteadText, p.SignatureFont, p.BackgroundId);
                     }
                     else
                     {
@@ -109,8 +105,8 @@ namespace Ixnetix
                     {
                         XPrinterSDK.PrinterTSPL.PrinterCreator(ref printer, "");
                         string connectStr = "USB,";
-                        int port = XPrinterSDK.PrinterTSPL.OpenPort(printer, connectStr);
-                        if (port == 0)
+                        int openResult = XPrinterSDK.PrinterTSPL.OpenPort(printer, connectStr);
+                        if (openResult == 0)
                         {
                             Log(" OnPacket: Server printer Open port success!");
                             printerMode = PRINTER_MODE.XPRINTER;
@@ -238,15 +234,15 @@ namespace Ixnetix
         private int getAdditionalSettingsCount()
         {
             int result = 0;
-            if ((mode == MARKETPLACE_MODE.WILDBERRIES_DESKTOP || mode == MARKETPLACE_MODE.OZON) && Convert.ToBoolean(SettingsService.Instance.Current.WBRepeatNumberPrint))
+            if ((mode == MARKETPLACE_MODE.WILDBERRIES_DESKTOP || mode == MARKETPLACE_MODE.OZON) && SettingsService.Instance.Current.WBRepeatNumberPrint)
             {
                 ++result;
             }
-            if (Convert.ToBoolean(SettingsService.Instance.Current.NoPrintWhileAutoScan))
+            if (SettingsService.Instance.Current.NoPrintWhileAutoScan)
             {
                 ++result;
             }
-            if (Convert.ToBoolean(SettingsService.Instance.Current.IsChangeSign))
+            if (SettingsService.Instance.Current.IsChangeSign)
             {
                 ++result;
             }
@@ -305,9 +301,7 @@ namespace Ixnetix
                 {
                     // A list_pvz reply must also carry user_pvz_id. Without it ToString throws,
                     // and the outer catch turns the login into a failure.
-                    var user_pvz_id = json["user_pvz_id"].ToString();
-                    SettingsService.Instance.Current.UserPvzId = user_pvz_id;
-                    var saved_id = SettingsService.Instance.Current.PvzId;
+                    SettingsService.Instance.Current.UserPvzId = json["user_pvz_id"].ToString();
                     // The collection is bound to the UI, so it is cleared and refilled on the
                     // dispatcher thread.
                     await Dispatcher.InvokeAsync(() =>
