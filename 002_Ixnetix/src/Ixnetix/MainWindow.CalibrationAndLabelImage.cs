@@ -134,8 +134,7 @@ namespace Ixnetix
             try {
                 // The bounds are inclusive, hence the +1. For example, left 3 and right 7 give a
                 // width of 5.
-                var croppedBitmap = bitmapCrop.Clone(new Rectangle(left, top, right - left + 1, bottom - top + 1), bitmapCrop.PixelFormat);
-                return croppedBitmap;
+                return bitmapCrop.Clone(new Rectangle(left, top, right - left + 1, bottom - top + 1), bitmapCrop.PixelFormat);
             } catch {
                 return bitmapCrop;
             }
@@ -200,8 +199,7 @@ namespace Ixnetix
             try {
                 // Unlike cropImageOnly, right and bottom are treated as exclusive here, and they
                 // may equal width or height after clamping.
-                var croppedBitmap = bitmapCrop.Clone(new Rectangle(left, top, right - left, bottom - top), bitmapCrop.PixelFormat);
-                return croppedBitmap;
+                return bitmapCrop.Clone(new Rectangle(left, top, right - left, bottom - top), bitmapCrop.PixelFormat);
             } catch {
                 return bitmapCrop;
             }
@@ -300,14 +298,14 @@ namespace Ixnetix
         /// screenshot field.
         /// </summary>
         private bool CheckWBPVZUpdate() {
-            int x20 = getFirstColorFromCenter(ref screenshot, ColorTranslator.FromHtml("#FFFFFF"), 0.1, 0.9);
+            int firstWhiteX = getFirstColorFromCenter(ref screenshot, ColorTranslator.FromHtml("#FFFFFF"), 0.1, 0.9);
 
             List<int> randomX = getFirstColorRandom(ref screenshot, ColorTranslator.FromHtml("#FFFFFF"));
             // Any count other than six returns false without a message.
             if (randomX.Count != 6) return false;
             int maxRightRandom = 0;
             foreach (var r in randomX) if (r > maxRightRandom) maxRightRandom = r;
-            if (x20 != maxRightRandom) {
+            if (firstWhiteX != maxRightRandom) {
                 MusicPlayer.Instance.PlaySound(MusicPlayer.SoundAssociation.sound21);
                 var ww = new MessageBoxNotification("Информация", "Обнаружено, что WB_PVZ требует обновления. Проверьте, последняя ли у вас установлена версия WB_PVZ. Если нет, скачайте и установите. Потом произведите калибровку программы Моя ячейка, согласно инструкции.", MessageBoxButton.OK, MusicPlayer.SoundAssociation.notSound);
                 ww.Owner = this;
@@ -456,8 +454,8 @@ namespace Ixnetix
 
             // The element name is expected to hold the cell number on its second non-empty line.
             // With fewer than two lines, cellStr is null and the "no number" branch runs.
-            var splitTempArray = finalVariant.name.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            string cellStr = splitTempArray.Length > 1 ? splitTempArray[1].Trim() : null;
+            var nameLines = finalVariant.name.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string cellStr = nameLines.Length > 1 ? nameLines[1].Trim() : null;
 
             if (!string.IsNullOrEmpty(cellStr)) {
                 // This only checks that the text parses as an int. The trimmed string itself, not
@@ -641,7 +639,7 @@ namespace Ixnetix
             int width = (int)Math.Ceiling(widthmm * dpi / 25.4f);
             int height = (int)Math.Ceiling(heightmm * dpi / 25.4f);
             var bitm = new Bitmap(width, height);
-            bitm.SetResolution(203, 203);
+            bitm.SetResolution(dpi, dpi);
             Graphics gfx = Graphics.FromImage(bitm);
             // Rendering text with no anti-aliasing keeps every glyph pixel fully black or white.
             gfx.TextRenderingHint = System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
@@ -650,29 +648,29 @@ namespace Ixnetix
             gfx.PageUnit = GraphicsUnit.Millimeter;
             gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             var rect = new System.Drawing.Rectangle(0, 0, Convert.ToInt32(widthmm), Convert.ToInt32(heightmm));
-            bool isDigit = false;
+            bool hasNonDigit = false;
             for (int n = 0; n < text.Length; n++) {
-                // isDigit becomes true when the text contains any character other than a digit or
+                // hasNonDigit becomes true when the text contains any character other than a digit or
                 // '-'. Such text gets Consolas and a font two points smaller.
                 if (!char.IsDigit(text[n]) && text[n] != '-') {
-                    isDigit = true;
+                    hasNonDigit = true;
                     break;
                 }
             }
-            int maxSize = ResizeFont6(gfx, rect.Width, rect.Height, text, isDigit, underline);
-            if (isDigit) maxSize -= 2;
+            int maxSize = ResizeFont6(gfx, rect.Width, rect.Height, text, hasNonDigit, underline);
+            if (hasNonDigit) maxSize -= 2;
             System.Drawing.Pen blackPen = new System.Drawing.Pen(System.Drawing.Color.Black, 0.1f);
             gfx.DrawRectangle(blackPen, rect);
-            var printFont_aa = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
+            var blackBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
             StringFormat drawFormat = new StringFormat();
             drawFormat.Alignment = StringAlignment.Center;
             drawFormat.LineAlignment = StringAlignment.Center;
             System.Drawing.Font printFont;
             if (underline) {
-                if (isDigit) printFont = new System.Drawing.Font("Consolas", maxSize, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline);
+                if (hasNonDigit) printFont = new System.Drawing.Font("Consolas", maxSize, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline);
                 else printFont = new System.Drawing.Font("Arial", maxSize, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline);
             } else {
-                if (isDigit) printFont = new System.Drawing.Font("Consolas", maxSize, System.Drawing.FontStyle.Bold);
+                if (hasNonDigit) printFont = new System.Drawing.Font("Consolas", maxSize, System.Drawing.FontStyle.Bold);
                 else printFont = new System.Drawing.Font("Arial", maxSize, System.Drawing.FontStyle.Bold);
             }
             string supplyText = captionFirmware;
@@ -682,18 +680,16 @@ namespace Ixnetix
             if (FirmCaptionPrintDate) supplyText = DateTime.Now.ToString("dd.MM.yy HH:mm");
 
             rect = new System.Drawing.Rectangle(0, 0, Convert.ToInt32(widthmm), Convert.ToInt32(heightmm));
-            gfx.DrawString(text, printFont, printFont_aa, rect, drawFormat);
+            gfx.DrawString(text, printFont, blackBrush, rect, drawFormat);
 
             StringFormat drawFormat2 = StringFormat.GenericTypographic; //нижняя подпись
             drawFormat2.Alignment = StringAlignment.Center;
             // Far line alignment puts the caption at the bottom edge of the label, centred
             // horizontally.
             drawFormat2.LineAlignment = StringAlignment.Far;
-            SizeF textSize;
-            textSize = gfx.MeasureString(supplyText, printFont);
             var font2 = new System.Drawing.Font("Arial", FontSizeCaption, System.Drawing.FontStyle.Bold);
-            gfx.DrawString(supplyText, font2, printFont_aa, new RectangleF(0, 0, Convert.ToInt32(widthmm), Convert.ToInt32(heightmm)), drawFormat2);
-            gfx.Dispose(); blackPen.Dispose(); printFont_aa.Dispose(); drawFormat.Dispose(); drawFormat2.Dispose();
+            gfx.DrawString(supplyText, font2, blackBrush, new RectangleF(0, 0, Convert.ToInt32(widthmm), Convert.ToInt32(heightmm)), drawFormat2);
+            gfx.Dispose(); blackPen.Dispose(); blackBrush.Dispose(); drawFormat.Dispose(); drawFormat2.Dispose();
             printFont.Dispose(); font2.Dispose();
             return bitm;
         }
