@@ -78,7 +78,7 @@ namespace PrinterChecker
                     foreach (var com in comPorts)
                     {
                         (bool opened, bool busy) = Native.TryProbeComPort(com);
-                        // ถ้าเปิดได้หรือเจอ "กำลังถูกใช้งาน" ให้ถือเป็น signal ว่ามีสถานะไปทาง printer stack
+                        // If it opens or is found "in use", treat that as a signal that a printer stack is there
                         comProbeAny |= opened | busy;
                     }
                 }
@@ -167,7 +167,7 @@ namespace PrinterChecker
                 probeOk is null ? "PortProbe=?" :
                 (probeOk.Value ? "PortProbe=[OK]" : "PortProbe=[X]");
 
-                // สร้างบรรทัดรวม (คงของเดิม + เพิ่ม Spooler/PortProbe + Diag)
+                // Build the combined line (keep the original + add Spooler/PortProbe + Diag)
                 baseLine = $"{baseLine} | {spTxt} | {probeTxt}";
                 // The diag text is appended only for USB ports. TCP and COM diag strings are left
                 // out of the line.
@@ -188,12 +188,12 @@ namespace PrinterChecker
             {
             }
 
-            // USBPRINT Device Interfaces แบบดิบๆ
+            // Raw USBPRINT device interfaces
             DumpUsbPrintInterfaces();
 
         }
 
-        // ========= Port Probe (สั้น/เร็ว) อ่านเฉพาะสถานะหลัก =========
+        // ========= Port Probe (short/fast), reads only the main status =========
         private static (bool? ok, string diag) ProbeByPortSimple(string printerName, string portName)
         {
             // A null result means unknown: no registry settings for an IP_ port, a WSD/IPP/other
@@ -213,7 +213,7 @@ namespace PrinterChecker
 
                     (string vid, string pid) = SetupApi.TryParseVidPid(bestId);
 
-                    // 1) มี stub USBPRINT ตรงๆ ไหม (ชั้นที่ make-model อ่านจาก DeviceInterfaceVidPid)
+                    // 1) Is there a USBPRINT stub directly? (the layer that make-model reads from DeviceInterfaceVidPid)
                     bool usbInterface = SetupApi.IsUsbPrinterInterfacePresentByVidPid(vid, pid);
 
                     (bool found, string deviceId, string port2, bool fallback) =
@@ -228,7 +228,7 @@ namespace PrinterChecker
                         comProbeAny |= ok;
                     }
 
-                    // 3) fallback: VID/PID ที่รู้จากโมนิเตอร์ มี PnP ใด ๆ ใน ENUM ปัจจุบันไหม
+                    // 3) fallback: does the VID/PID known from the monitor have any PnP device in the current ENUM?
                     bool anyPresent = SetupApi.IsAnyPresentDeviceWithVidPid(vid, pid);
 
                     // Same OR as CheckPrinterName. Spooler state only affects the diag text.
@@ -244,12 +244,12 @@ namespace PrinterChecker
                     (bool ok, string host, int rawPort, int protocol) = TryGetTcpSettingsFromRegistry(portName);
                     if (!ok)
                     {
-                        return (null, "TCPDiag=[no-reg]"); // สถานะไม่ทราบ (มีบางเคส TCP แต่ไม่อ่าน)
+                        return (null, "TCPDiag=[no-reg]"); // status unknown (some cases are TCP but are not read)
                     }
 
                     // Here any protocol other than 1 is probed on 515. CheckPrinterName instead
                     // returns false for protocols other than 1 and 2.
-                    int p = (protocol == 1) ? rawPort : 515; // RAW หรือ LPR/LPD
+                    int p = (protocol == 1) ? rawPort : 515; // RAW or LPR/LPD
                     // Uses a shorter 300 ms timeout than the 700 ms default, because every printer
                     // in the list is probed in turn.
                     bool port9100Open = CanConnectTcp(host, p, timeoutMs: 300);
@@ -266,7 +266,7 @@ namespace PrinterChecker
                 }
                 else
                 {
-                    // WSD/IPP เราไม่มีการอ่านแบบเน้นพอร์ตที่นี่
+                    // WSD/IPP: we have no port-focused read here
                     return (null, "");
                 }
             }
@@ -358,7 +358,7 @@ namespace PrinterChecker
 
         private static void DumpUsbPrintInterfaces()
         {
-            // สแกนเฉพาะ GUID ของ USB Print
+            // Scan only the USB Print GUID
             var items = SetupApi.EnumeratePresentUsbPrintInterfaces().ToList();
             if (items.Count == 0)
             {
@@ -372,7 +372,7 @@ namespace PrinterChecker
         }
 
 
-        // ====== 0) Dump Port Monitor ของพอร์ตเป้าหมาย (แสดงหลังบ้าน) ======
+        // ====== 0) Dump the Port Monitor of the target port (shown behind the scenes) ======
         private static string DumpPortMonitorFor(string portName)
         {
             // Returns the first monitor, 64-bit view first, that has a Ports subkey for this port.
@@ -395,7 +395,7 @@ namespace PrinterChecker
                                 object v = pk.GetValue(valueName);
                                 if (v == null) continue;
 
-                                // แสดงค่าตามชนิดของ registry
+                                // Show the value according to its registry type
                                 string text;
 
                                 if (v is byte[] bytes)
@@ -431,7 +431,7 @@ namespace PrinterChecker
         }
 
 
-        // ====== A) ดึง VID/PID จาก Port Monitor (รองรับ MULTI_SZ + binary RAW) — ส่ง "ทุกตัว" ======
+        // ====== A) Get VID/PID from the Port Monitor (supports MULTI_SZ + raw binary) — return "all of them" ======
         private static string TryGetBestUsbIdFromMonitors(string portName, out string sourceName, out List<string> allCandidates)
         {
             // sourceName stays "" and the result is null when no value looks like a USB PnP ID.
@@ -509,7 +509,7 @@ namespace PrinterChecker
             {
                 if (string.IsNullOrWhiteSpace(str)) return;
 
-                // หยิบเฉพาะที่ "คล้าย USB PnP"
+                // Take only those that "look like USB PnP"
                 if (str.IndexOf(@"USBPRINT\", StringComparison.OrdinalIgnoreCase) < 0 &&
                     str.IndexOf(@"USB\VID_", StringComparison.OrdinalIgnoreCase) < 0 &&
                     str.IndexOf(@"USB#VID_", StringComparison.OrdinalIgnoreCase) < 0)
@@ -520,10 +520,10 @@ namespace PrinterChecker
                           + ScoreValueString(str)
                           + ScoreVidPid(vid, pid);
 
-                // เก็บทุกตัว
+                // Keep every one
                 cands.Add((valueName, str, score, vid, pid));
 
-                // ส่งเป็น "valueName:rawString"
+                // Pass on as "valueName:rawString"
                 collected.Add(valueName + ":" + str);
             }
 
@@ -533,43 +533,43 @@ namespace PrinterChecker
             return best.idStr;
         }
 
-        // คะแนนจากชื่อ ValueName
+        // Score from the ValueName
         private static int ScoreValueName(string name)
         {
             string n = name.ToLowerInvariant();
             // Order matters. "parent device id" skips this rule and scores 0 below, while "device
             // id" alone scores 300.
             if (n.Contains("device id") && !n.Contains("parent")) return 300;
-            if (n.Contains("device path")) return 200;   // เช่น PrinterCopy
-            if (n.Contains("parent")) return 0;        // Parent Device หลอก (DevThatNeverWas)
+            if (n.Contains("device path")) return 200;   // e.g. PrinterCopy
+            if (n.Contains("parent")) return 0;        // fake Parent Device (DevThatNeverWas)
             return 100;
         }
 
-        // คะแนนจากเนื้อหาที่พบ
+        // Score from the content found
         private static int ScoreValueString(string s)
         {
             int sc = 0;
             string U = s.ToUpperInvariant();
             // Compared in upper case, so the match ignores the case of the stored string.
             if (U.Contains(@"USBPRINT\")) sc += 400;
-            if (U.Contains(@"&MI_")) sc += 50; // composite printer มักมี MI_xx
+            if (U.Contains(@"&MI_")) sc += 50; // composite printers often have MI_xx
             return sc;
         }
 
-        // คะแนนจาก VID/PID ที่สกัดได้
+        // Score from the extracted VID/PID
         private static int ScoreVidPid(string vid, string pid)
         {
             if (string.IsNullOrEmpty(vid)) return 0;
             string V = vid.ToUpperInvariant();
 
-            // USB hub / root hub — ให้ติดลบ
+            // USB hub / root hub — give a negative score
             if (V == "8087" || V == "05E3" || V == "1A40" || V == "1D6B") return -500;
 
-            // หมายเหตุ: ไม่บังคับ blacklist รุ่นสแกนเนอร์ที่นี่ (SP K230 ฯลฯ)
+            // Note: scanner models (SP K230 etc.) are not forced onto a blacklist here
             return 0;
         }
 
-        // ====== B) เอา COM ทุกตัวที่ปรากฎใน Monitor = ไม่ match แบบ boundary กัน COM11->COM1 ======
+        // ====== B) Take every COM that appears in the Monitor; boundary matching keeps COM11 from matching as COM1 ======
         private static List<string> FindComPortsInMonitor(string portName)
         {
             var result = new List<string>();
@@ -643,7 +643,7 @@ namespace PrinterChecker
         private static (bool ok, string host, int port, int protocol) TryGetTcpSettingsFromRegistry(string portName)
         {
             // HKLM\SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports\<PortName>
-            // มีค่า: IPAddress/HostName, Protocol(1=RAW,2=LPR), PortNumber (เช่น 9100/515)
+            // Values: IPAddress/HostName, Protocol(1=RAW,2=LPR), PortNumber (e.g. 9100/515)
             foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
                 using (var key = OpenLocalMachineSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports\" + portName, view))
