@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using ToolsCommon;
-using static System.Net.Mime.MediaTypeNames;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using MessageBox = System.Windows.MessageBox;
 
 namespace PrinterChecker
 {
@@ -66,7 +60,7 @@ namespace PrinterChecker
 
                 bool usbInterface = SetupApi.IsUsbPrinterInterfacePresentByVidPid(vid, pid);
 
-                (bool found, string deviceId, string port2, bool fallback) =
+                (bool found, string deviceId, string friendlyName, bool unknownPrinter) =
                     SetupApi.FindUsbPrintPnpByPort(port);
 
                 // (1) Check COM from monitors and test it
@@ -216,7 +210,7 @@ namespace PrinterChecker
                     // 1) Is there a USBPRINT stub directly? (the layer that make-model reads from DeviceInterfaceVidPid)
                     bool usbInterface = SetupApi.IsUsbPrinterInterfacePresentByVidPid(vid, pid);
 
-                    (bool found, string deviceId, string port2, bool fallback) =
+                    (bool found, string deviceId, string friendlyName, bool unknownPrinter) =
                         SetupApi.FindUsbPrintPnpByPort(portName);
 
                     var comPorts = FindComPortsInMonitor(portName);
@@ -224,20 +218,19 @@ namespace PrinterChecker
                     foreach (var com in comPorts)
                     {
                         (bool opened, bool busy) = Native.TryProbeComPort(com);
-                        bool ok = opened | busy;
-                        comProbeAny |= ok;
+                        comProbeAny |= opened | busy;
                     }
 
                     // 3) fallback: does the VID/PID known from the monitor have any PnP device in the current ENUM?
                     bool anyPresent = SetupApi.IsAnyPresentDeviceWithVidPid(vid, pid);
 
                     // Same OR as CheckPrinterName. Spooler state only affects the diag text.
-                    bool ok2 = usbInterface | found | comProbeAny | anyPresent;
+                    bool ok = usbInterface | found | comProbeAny | anyPresent;
                     // Example: interface found, no PnP match, spooler online, VID/PID present
                     // gives USBDiag=[if:1 pnp:N stub:N sp:OK com:0 vidpid:1].
-                    string diag2 = $"USBDiag=[if:{(usbInterface ? 1 : 0)} pnp:{(found ? "Y" : "N")} stub:{(fallback ? "Y" : "N")} sp:{(spOk ? "OK" : "X")} com:{(comProbeAny ? 1 : 0)} vidpid:{(anyPresent ? 1 : 0)}]";
+                    string diag = $"USBDiag=[if:{(usbInterface ? 1 : 0)} pnp:{(found ? "Y" : "N")} stub:{(unknownPrinter ? "Y" : "N")} sp:{(spOk ? "OK" : "X")} com:{(comProbeAny ? 1 : 0)} vidpid:{(anyPresent ? 1 : 0)}]";
 
-                    return (ok2, diag2);
+                    return (ok, diag);
                 }
                 else if (portName.StartsWith("IP_", StringComparison.OrdinalIgnoreCase))
                 {
@@ -252,10 +245,10 @@ namespace PrinterChecker
                     int p = (protocol == 1) ? rawPort : 515; // RAW or LPR/LPD
                     // Uses a shorter 300 ms timeout than the 700 ms default, because every printer
                     // in the list is probed in turn.
-                    bool port9100Open = CanConnectTcp(host, p, timeoutMs: 300);
+                    bool portOpen = CanConnectTcp(host, p, timeoutMs: 300);
 
-                    string diag = $"TCPDiag=[host:{host} port:{p} ok:{(port9100Open ? 1 : 0)}]";
-                    return (port9100Open, diag);
+                    string diag = $"TCPDiag=[host:{host} port:{p} ok:{(portOpen ? 1 : 0)}]";
+                    return (portOpen, diag);
                 }
                 else if (portName.StartsWith("COM", StringComparison.OrdinalIgnoreCase))
                 {
