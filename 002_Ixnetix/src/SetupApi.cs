@@ -98,8 +98,7 @@ internal static class SetupApi
             // reqSize counts the terminating null as 2 bytes. Example: "ABC" reports 8 bytes, of
             // which 6 are decoded. A size of 2 or less means an empty value.
             if (reqSize <= 2) return null;
-            var str = System.Text.Encoding.Unicode.GetString(buf, 0, (int)(reqSize - 2)); // без \0\0
-            return str;
+            return System.Text.Encoding.Unicode.GetString(buf, 0, (int)(reqSize - 2)); // без \0\0
         }
         return null;
     }

@@ -321,8 +321,7 @@ namespace SoundFileMonitorNamespace
                                 lastSeen.Clear();
                                 lastSeen[fileName] = DateTime.Now;
 
-                                string fn = System.IO.Path.GetFileNameWithoutExtension(fileName);
-                                PrintQueue.Enqueue(fn);
+                                PrintQueue.Enqueue(nameWithoutExt);
                                 Log($"Записан/распечатан новый файл: {fileName}");
                             }
                         } //if (!initialFiles.Contains(fileName))
