@@ -45,7 +45,6 @@ namespace Ixnetix
                 // there are not returned.
                 int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight + 20;
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                int bytesPerMile = bmpData.Stride;
                 // Rows from half the bitmap height downward are not read either. Points that the
                 // shift pushes below that line are dropped.
                 int gradHeight = (int)(bitmap.Height * 0.5);
@@ -154,11 +153,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
                 // Window bounds are fractions of the size and are inclusive. Example: w 1000 with
                 // minXPercent 0.2 and maxXPercent 0.5 gives columns 200 to 500. With the default
                 // of 1 the bound equals w, so the whole row is used.
@@ -206,7 +202,6 @@ namespace Ixnetix
                 }
 
                 bitmap.UnlockBits(bmpData);
-                List<Range> resultRangeY = new List<Range>();
                 List<Range> rangeYData = new List<Range>();
                 int currentStartIndexY = -1;
                 int currentLastIndexY = -1;
@@ -269,11 +264,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
                 // Only columns from 10% to 90% of the width are counted, with both bounds
                 // inclusive. For w 1000 that is columns 100 to 900.
                 int gradStartX = (int)(w * 0.1);
@@ -339,7 +331,6 @@ namespace Ixnetix
                 }
 
                 bitmap.UnlockBits(bmpData);
-                List<Range> resultRangeY = new List<Range>();
                 List<Range> rangeYData = new List<Range>();
                 int currentStartIndexY = -1;
                 int currentLastIndexY = -1;
@@ -396,11 +387,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
                 // Columns greater than gradStartX are skipped. For w 1000 that leaves columns 0 to
                 // 900.
                 int gradStartX = (int)(w * 0.9);
@@ -447,7 +435,6 @@ namespace Ixnetix
                 }
 
                 bitmap.UnlockBits(bmpData);
-                List<Range> resultRangeY = new List<Range>();
                 List<Range> rangeYData = new List<Range>();
                 int currentStartIndexY = -1;
                 int currentLastIndexY = -1;
@@ -505,11 +492,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
 
                 int[] sumPositionArray = new int[bitmap.Height];
                 unsafe
@@ -541,7 +525,6 @@ namespace Ixnetix
                 }
 
                 bitmap.UnlockBits(bmpData);
-                List<Range> resultRangeY = new List<Range>();
                 List<Range> rangeYData = new List<Range>();
                 int currentStartIndexY = -1;
                 int currentLastIndexY = -1;
@@ -598,11 +581,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
 
                 int[] sumArray = new int[bitmap.Width];
                 // Without a limit, the full height and width are used. Lower limits are exclusive
@@ -730,11 +710,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
 
                 int[] sumArray = new int[bitmap.Width];
                 int minHeight = 0;
@@ -854,11 +831,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
 
                 int[] sumArray = new int[bitmap.Width];
                 int minHeight = 0;
@@ -971,11 +945,8 @@ namespace Ixnetix
                 int w = bitmap.Width;
                 int h = bitmap.Height;
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                int int_Caption = System.Windows.Forms.SystemInformation.CaptionHeight;
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Узнаем количество байт на строку, + выравнивание памяти.
-                int bytesPerMile = bmpData.Stride;
 
                 int[] sumArray = new int[bitmap.Width];
                 int minHeight = 0;
