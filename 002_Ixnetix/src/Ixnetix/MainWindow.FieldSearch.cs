@@ -68,7 +68,6 @@ namespace Ixnetix
             try
             {
                 IntPtr ptrFirstPixel = bitmapData.Scan0;
-                _ = bitmapData.Stride;
                 LogIfDebugPrint("getRange start unsafe");
                 byte* pixelPointer = (byte*)(void*)ptrFirstPixel;
                 byte* rowPointer = pixelPointer;
@@ -234,8 +233,6 @@ namespace Ixnetix
         private List<RangeStruct> getRangeOZONTreshNew(Bitmap bitmap, List<System.Drawing.Color> colorList, bool needOnly = true, double minimalFieldMod = 0.5)
         {
             LogIfDebugPrint($"getRangeWBDesktopTresh start w:{bitmap.Width} h:{bitmap.Height} need only {needOnly}");
-            int width = bitmap.Width;
-            int height = bitmap.Height;
 
             var listRangeY = getListRangeYColorArray(ref bitmap, colorList, 1, 5, 0, bitmap.Height);
             if (listRangeY.Count == 0)
@@ -291,8 +288,6 @@ namespace Ixnetix
         private List<RangeStruct> getRangeOZONTresh(Bitmap bitmap, System.Drawing.Color color, bool needOnly = true, double minimalFieldMod = 0.5)
         {
             LogIfDebugPrint($"getRangeWBDesktopTresh start w:{bitmap.Width} h:{bitmap.Height} need only {needOnly}");
-            int width = bitmap.Width;
-            int height = bitmap.Height;
 
             var listRangeY = getListRangeYColor(ref bitmap, color, 1, 40, 0, bitmap.Height);
             if (listRangeY.Count == 0)
@@ -345,8 +340,6 @@ namespace Ixnetix
         private List<RangeStruct> getRangeWBDesktopTresh(Bitmap bitmap, System.Drawing.Color color, bool needOnly = true, double minimalFieldMod = 0.5)
         {
             LogIfDebugPrint($"getRangeWBDesktopTresh start w:{bitmap.Width} h:{bitmap.Height} need only {needOnly}");
-            int width = bitmap.Width;
-            int height = bitmap.Height;
 
             var listRangeY = getListRangeYColorNegative(ref bitmap, System.Drawing.ColorTranslator.FromHtml("#EFF1F4"), 1, 5);
             if (listRangeY.Count == 0)
@@ -413,7 +406,6 @@ namespace Ixnetix
             try
             {
                 IntPtr ptrFirstPixel = bitmapData.Scan0;
-                _ = bitmapData.Stride;
                 LogIfDebugPrint("getRange start unsafe");
                 byte* pixelPointer = (byte*)(void*)ptrFirstPixel;
                 byte* rowPointer = pixelPointer;
@@ -555,7 +547,6 @@ namespace Ixnetix
             try
             {
                 IntPtr ptrFirstPixel = bitmapData.Scan0;
-                _ = bitmapData.Stride;
                 LogIfDebugPrint("getRange start unsafe");
                 byte* pixelPointer = (byte*)(void*)ptrFirstPixel;
                 byte* rowPointer = pixelPointer;
@@ -895,7 +886,6 @@ namespace Ixnetix
             try
             {
                 IntPtr ptrFirstPixel = bitmapData.Scan0;
-                int stride = bitmapData.Stride;
                 LogIfDebugPrint("getRange start unsafe");
 
                 byte* pointerToFirstPixel = (byte*)ptrFirstPixel;
