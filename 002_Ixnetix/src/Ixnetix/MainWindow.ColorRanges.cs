@@ -56,9 +56,9 @@ namespace Ixnetix
                 // Example: a field.y.length() of 40 gives an offset of 60, so the samples fall
                 // below the area, not inside it.
                 int offsetY = (int)(lengthY * 1.5);
-                // Each point is packed into one int as x + y * hafa. Keys stay unique only while x
-                // is below hafa, and y * hafa fits in an int only for y up to 2147.
-                int hafa = 1000000;
+                // Each point is packed into one int as x + y * rowKeyFactor. Keys stay unique only while x
+                // is below rowKeyFactor, and y * rowKeyFactor fits in an int only for y up to 2147.
+                int rowKeyFactor = 1000000;
                 void AddPoints(double stepX, double stepY)
                 {
                     // Steps the fraction from 0.1 towards 0.9 on both axes, tracing the diagonal
@@ -73,7 +73,7 @@ namespace Ixnetix
                         int y = (int)(startY + (lengthY * currentgradY) + offsetY);
                         // Example: startX 100, lengthX 200, startY 50, lengthY 40 and fraction 0.5
                         // give x = 200 and y = 50 + 20 + 60 = 130, so the key is 130000200.
-                        int v = x + y * hafa;
+                        int v = x + y * rowKeyFactor;
                         pointSet.Add(v);
                     }
                 }
@@ -87,7 +87,7 @@ namespace Ixnetix
                     {
                         int x = (int)(startX + (lengthX * currentgradX));
                         int y = (int)(startY + (lengthY * currentgradY) + offsetY);
-                        int v = x + y * hafa;
+                        int v = x + y * rowKeyFactor;
                         pointSet.Add(v);
                     }
                 }
@@ -96,7 +96,7 @@ namespace Ixnetix
                 AddPointsNegative(0.1, 0.1);
                 AddPoints(0.1, 0.1);
 
-                Dictionary<System.Drawing.Point, System.Drawing.Color> color_default = new Dictionary<System.Drawing.Point, System.Drawing.Color>();
+                Dictionary<System.Drawing.Point, System.Drawing.Color> sampledColors = new Dictionary<System.Drawing.Point, System.Drawing.Color>();
 
                 // start walks pixel by pixel, while right always holds the start of the current
                 // row. Each row therefore begins Stride bytes after the previous one, and the
@@ -123,9 +123,9 @@ namespace Ixnetix
                         byte red = *start++;
                         // The test uses the same packing as the sample keys, so only sampled
                         // points are stored.
-                        if (pointSet.Contains(x + y * hafa))
+                        if (pointSet.Contains(x + y * rowKeyFactor))
                         {
-                            color_default[new System.Drawing.Point(x, y)] = System.Drawing.Color.FromArgb(red, green, blue);
+                            sampledColors[new System.Drawing.Point(x, y)] = System.Drawing.Color.FromArgb(red, green, blue);
                             pointSet.Remove(x + y * w);
                         }
                     }
@@ -133,7 +133,7 @@ namespace Ixnetix
                     start = right;
                 }
                 bitmap.UnlockBits(bmpData);
-                return color_default;
+                return sampledColors;
             }
             catch (Exception)
             {
@@ -389,9 +389,9 @@ namespace Ixnetix
                 System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 // Узнаем начальное смещение битового массива в памяти
                 IntPtr ptrFirstPixel = bmpData.Scan0;
-                // Columns greater than gradStartX are skipped. For w 1000 that leaves columns 0 to
+                // Columns greater than gradEndX are skipped. For w 1000 that leaves columns 0 to
                 // 900.
-                int gradStartX = (int)(w * 0.9);
+                int gradEndX = (int)(w * 0.9);
 
                 int[] sumPositionArray = new int[bitmap.Height];
                 unsafe
@@ -418,7 +418,7 @@ namespace Ixnetix
                             byte blue = *start++;
                             byte green = *start++;
                             byte red = *start++;
-                            if (x > gradStartX)
+                            if (x > gradEndX)
                             {
                                 continue;
                             }
