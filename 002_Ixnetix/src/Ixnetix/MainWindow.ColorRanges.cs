@@ -1,20 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
 using System.Windows;
-using System.Windows.Media;
-using Tesseract;
-using System.Windows.Automation;
-using System.Drawing.Imaging;
-using System.Windows.Controls;
-using Newtonsoft.Json;
-using System.Net.Http;
-using System.Windows.Interop;
-using ZXing;
-using System.Windows.Forms;
 
 namespace Ixnetix
 {
