@@ -420,7 +420,7 @@ namespace Ixnetix
                         byte valueB = *(pixelPointer++);
                         byte valueG = *(pixelPointer++);
                         byte valueR = *(pixelPointer++);
-                        if (y >= startY && y <= endY && Math.Abs(valueR - targetR) < 5 && Math.Abs(targetB - valueB) < 5 && Math.Abs(targetG - valueG) < 5)
+                        if (y >= startY && y <= endY && Math.Abs(valueR - targetR) < fixedBetweenValue && Math.Abs(targetB - valueB) < fixedBetweenValue && Math.Abs(targetG - valueG) < fixedBetweenValue)
                         {
                             arrX[x]++;
                             arrY[y]++;
@@ -564,7 +564,7 @@ namespace Ixnetix
                         // Row counts include matches from every column, so a large area of the
                         // colour anywhere on a row can lift that row over the threshold, even
                         // outside the chosen X run.
-                        if (Math.Abs(valueR - targetR) < 5 && Math.Abs(targetB - valueB) < 5 && Math.Abs(targetG - valueG) < 5)
+                        if (Math.Abs(valueR - targetR) < fixedBetweenValue && Math.Abs(targetB - valueB) < fixedBetweenValue && Math.Abs(targetG - valueG) < fixedBetweenValue)
                         {
                             arrX[x]++;
                             arrY[y]++;
@@ -906,7 +906,7 @@ namespace Ixnetix
 
                         // The tolerance is fixed at 5 per channel, with the same strict comparison
                         // as the other scans.
-                        if (j >= startX && Math.Abs(valueR - R) < 5 && Math.Abs(B - valueB) < 5 && Math.Abs(G - valueG) < 5)
+                        if (j >= startX && Math.Abs(valueR - R) < fixedBetweenValue && Math.Abs(B - valueB) < fixedBetweenValue && Math.Abs(G - valueG) < fixedBetweenValue)
                         {
                             arrX[j]++;
                             arrY[i]++;
