@@ -109,38 +109,38 @@ namespace OverlayTutorial
       Panel.SetZIndex(currentElement, 50);
       currentElement.IsEnabled = false;
 
-      Window mainWindowEF = Window.GetWindow(currentElement);
+      Window window = Window.GetWindow(currentElement);
 
-      if (mainWindowEF != null)
+      if (window != null)
       {
         // Element's top-left corner in window coordinates; all four panels are laid out from it.
-        var relativeLocationAtEF = currentElement.TransformToAncestor(mainWindowEF).Transform(new Point(0, 0));
+        var elementLocation = currentElement.TransformToAncestor(window).Transform(new Point(0, 0));
 
-        double mainTBoxHeight = 0;
-        double mainTBoxWidth = 0;
+        double elementHeight = 0;
+        double elementWidth = 0;
 
         if (currentElement is FrameworkElement fe)
         {
-          mainTBoxHeight = fe.ActualHeight;
-          mainTBoxWidth = fe.ActualWidth;
+          elementHeight = fe.ActualHeight;
+          elementWidth = fe.ActualWidth;
         }
 
         // Example: element at (100, 40), 200×30, window width 800: left panel 100 wide, right
         // panel from x 300, top panel height 40 with right margin 498, bottom panel from y 70.
-        grid_leftFade.Width = relativeLocationAtEF.X;
+        grid_leftFade.Width = elementLocation.X;
 
-        grid_rightFade.Margin = new Thickness(relativeLocationAtEF.X + mainTBoxWidth, 0, 0, 0);
+        grid_rightFade.Margin = new Thickness(elementLocation.X + elementWidth, 0, 0, 0);
         grid_topFade.Margin = new Thickness(
-          relativeLocationAtEF.X,
+          elementLocation.X,
           0,
-          mainWindowEF.ActualWidth - (relativeLocationAtEF.X + mainTBoxWidth)-2,
+          window.ActualWidth - (elementLocation.X + elementWidth)-2,
           0);
 
-        grid_topFade.Height = relativeLocationAtEF.Y;
+        grid_topFade.Height = elementLocation.Y;
         grid_bottomFade.Margin = new Thickness(
-          relativeLocationAtEF.X,
-          relativeLocationAtEF.Y + mainTBoxHeight,
-          mainWindowEF.ActualWidth - (relativeLocationAtEF.X + mainTBoxWidth)-2,
+          elementLocation.X,
+          elementLocation.Y + elementHeight,
+          window.ActualWidth - (elementLocation.X + elementWidth)-2,
           0);
 
         this.Visibility = Visibility.Visible;
