@@ -141,17 +141,17 @@ namespace Ixnetix
                 }
 
                 // сокрытие пароля
-                AppSettings console = JsonConvert.DeserializeObject<AppSettings>(json);
+                AppSettings settingsCopyPass = JsonConvert.DeserializeObject<AppSettings>(json);
 
                 // обязательные поля
-                console.Password = "";
+                settingsCopyPass.Password = "";
 
                 // необязательные поля
-                foreach (var item in console.SomeoneList)
+                foreach (var item in settingsCopyPass.SomeoneList)
                     item.Password = "";
 
                 var pretty = JsonConvert.SerializeObject(
-                    console,
+                    settingsCopyPass,
                     Formatting.Indented);
                 ToolClass.Log("SettingsService " + pretty);
             }

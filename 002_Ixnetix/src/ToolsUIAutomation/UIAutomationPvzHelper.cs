@@ -20,15 +20,14 @@ namespace ToolsUIAutomation {
             var condition = new PropertyCondition(AutomationElement.NameProperty, windowTitle);
             // Matches the exact name among top-level windows only. Returns null when there is
             // none.
-            var root = AutomationElement.RootElement.FindFirst(TreeScope.Children, condition);
-            return root;
+            return AutomationElement.RootElement.FindFirst(TreeScope.Children, condition);
         }
         /// <summary>
         /// Ищем ячейки, перебираем окна
         /// </summary>
         public static List<UIAutomationPvzHelperElementData> FindCells(AutomationElement root) {
             LogInfo(nameof(UIAutomationPvzHelper),"FindCells start");
-            var arr = new List<UIAutomationPvzHelperElementData>();
+            var cells = new List<UIAutomationPvzHelperElementData>();
             var walker = TreeWalker.RawViewWalker;
             var stack = new Stack<AutomationElement>();
             // Starts from the cached subtree when it still responds, otherwise from the window
@@ -45,8 +44,8 @@ namespace ToolsUIAutomation {
                 stack.Push(root);
             }
             bool found = false;
-            string s1 = "Принять товар без ШК";
-            string s2 = "Ячейка";
+            string acceptanceCaption = "Принять товар без ШК";
+            string cellCaption = "Ячейка";
             try {
                 while (stack.Count > 0) {
                     var current = stack.Pop();
@@ -54,7 +53,7 @@ namespace ToolsUIAutomation {
                         // If an element's properties can't be read, its own data is skipped, but
                         // its children are still walked.
                         string name = current.Current.Name;
-                        if (!string.IsNullOrEmpty(name) && name.Contains(s2)) {
+                        if (!string.IsNullOrEmpty(name) && name.Contains(cellCaption)) {
                             if (parent == null) {
                                 LogInfo(nameof(UIAutomationPvzHelper), "Установили parent");
                                 // Caches the element three levels above the first cell found, so
@@ -79,9 +78,9 @@ namespace ToolsUIAutomation {
                                 }
                                 child = walker.GetNextSibling(child);
                             }
-                            arr.Add(element);
+                            cells.Add(element);
                         }
-                        if (!string.IsNullOrEmpty(name) && name.Contains(s1)) {
+                        if (!string.IsNullOrEmpty(name) && name.Contains(acceptanceCaption)) {
                             LogInfo(nameof(UIAutomationPvzHelper), "Обнаружили страницу приёмки");
                             found = true;
                         }
@@ -91,10 +90,10 @@ namespace ToolsUIAutomation {
                     }
                     // Depth-first walk. Siblings are pushed in order, so the last child is visited
                     // first.
-                    var child2 = walker.GetFirstChild(current);
-                    while (child2 != null) {
-                        stack.Push(child2);
-                        child2 = walker.GetNextSibling(child2);
+                    var childToVisit = walker.GetFirstChild(current);
+                    while (childToVisit != null) {
+                        stack.Push(childToVisit);
+                        childToVisit = walker.GetNextSibling(childToVisit);
                     }
                 }
             } finally {
@@ -102,13 +101,13 @@ namespace ToolsUIAutomation {
                 // When walking the cached subtree, that caption must lie inside it, or an empty
                 // list is returned.
                 if (found) {
-                    LogInfo(nameof(UIAutomationPvzHelper), $"Отправляем ячейки {arr.Count}");
+                    LogInfo(nameof(UIAutomationPvzHelper), $"Отправляем ячейки {cells.Count}");
                 } else {
                     LogInfo(nameof(UIAutomationPvzHelper), $"Не страница приёмки, возвращаем пустой список");
-                    arr = new List<UIAutomationPvzHelperElementData>();
+                    cells = new List<UIAutomationPvzHelperElementData>();
                 }
             }
-            return arr;
+            return cells;
         }
         /// <summary>
         /// Only ElementNotAvailableException is caught here. Other exceptions reach the caller.

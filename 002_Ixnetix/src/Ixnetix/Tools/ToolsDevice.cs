@@ -79,7 +79,7 @@ namespace Ixnetix.Tools {
             }
             seenDevInst.Add(devInst);
 
-            PrintDeviceStatus(devInst, ref listString);
+            AddDeviceId(devInst, ref listString);
 
             int result = CM_Get_Child(out uint childDevInst, devInst, 0);
             if (result == CR.SUCCESS) {
@@ -94,7 +94,7 @@ namespace Ixnetix.Tools {
             }
         }
 
-        private static void PrintDeviceStatus(uint devInst, ref List<String> listString) {
+        private static void AddDeviceId(uint devInst, ref List<String> listString) {
             var sb = new StringBuilder(MAX_DEVICE_ID_LEN);
             if (CM_Get_Device_ID(devInst, sb, MAX_DEVICE_ID_LEN, 0) != CR.SUCCESS) {
                 sb.Append("Unknown Device");
