@@ -69,7 +69,6 @@ namespace Ixnetix
                 {
                     string productName = key.GetValue("ProductName") as string;
                     string currentBuildNumber = key.GetValue("CurrentBuild") as string;
-                    object releaseId = key.GetValue("ReleaseId");
 
                     if (productName != null && currentBuildNumber != null)
                     {

@@ -10,9 +10,7 @@ namespace Ixnetix
             InitializeComponent();
 
             double screenW = SystemParameters.PrimaryScreenWidth;
-            double screenH = SystemParameters.PrimaryScreenHeight;
             double winW = Width;
-            double winH = Height;
 
             // Width is read after InitializeComponent so the XAML value 800 applies; a 1920-wide
             // screen gives Left 1120.

@@ -70,7 +70,6 @@ namespace Ixnetix.Tools {
             using (Ping pingSender = new Ping()) {
                 try {
                     PingReply reply = pingSender.Send(host, timeout); // Timeout в мс
-                    IPStatus status = reply.Status;
                     return (reply, "");
                 } catch (Exception ex) {
                     return (null, ex.ToString());
