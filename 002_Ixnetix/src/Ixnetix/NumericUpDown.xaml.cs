@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-using System;
 using System.ComponentModel;
 
 namespace Ixnetix

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using System.Management;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
