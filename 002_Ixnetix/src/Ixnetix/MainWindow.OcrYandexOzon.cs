@@ -500,9 +500,7 @@ namespace Ixnetix
             // succeeds.
             if (SettingsService.Instance.Current.RangeStructOzonButtonPriemkaRange!=null)
             {
-                bool checkOzonButtonBool = checkRangeOzonButton();
-
-                if (!checkOzonButtonBool)
+                if (!checkRangeOzonButton())
                 {
                     return "";
                 }
@@ -540,8 +538,6 @@ namespace Ixnetix
                 return "";
             }
 
-            Stopwatch w = new Stopwatch();
-            w.Start();
             List<Range> rangeAllXFieldForYLines = new List<Range>();
             List<RangeStruct> allXFieldForYLinesStruct = new List<RangeStruct>();
             foreach (var a in rangesYDayRealisation)
@@ -567,7 +563,6 @@ namespace Ixnetix
                 return "";
             }
 
-            int height = 20;
             List<RangeStruct> listRealFieldXY = new List<RangeStruct>();
 
             //позиция находится справа
@@ -580,7 +575,7 @@ namespace Ixnetix
                 {
                     continue;
                 }
-                if (IsSolidBlockFast(bitmap, allXFieldForYLinesStruct[i], colors, colorTolerance: height))
+                if (IsSolidBlockFast(bitmap, allXFieldForYLinesStruct[i], colors, colorTolerance: 20))
                 {
 
                     listRealFieldXY.Add(allXFieldForYLinesStruct[i]);
@@ -592,33 +587,32 @@ namespace Ixnetix
                 LogIfDebugPrint($"OcrFromBitmapOzon listRealFieldXY 0 count (allXFieldForYLinesStruct {allXFieldForYLinesStruct.Count} count)");
                 return "";
             }
-            w.Stop();
 
 
-            RangeStruct firstrangeBalanceTemp = listRealFieldXY[0];
+            RangeStruct fieldRange = listRealFieldXY[0];
             // With this setting on and at least two candidates, the second one is read.
             if(listRealFieldXY.Count >= 2 && SettingsService.Instance.Current.IsCheckPrintOzonRecomendation)
             {
-                firstrangeBalanceTemp = listRealFieldXY[1];
+                fieldRange = listRealFieldXY[1];
             }
 
 
-            LogIfDebugPrint($"OcrFromBitmapOzon width {firstrangeBalanceTemp.x.length()} height {firstrangeBalanceTemp.y.length()}");
+            LogIfDebugPrint($"OcrFromBitmapOzon width {fieldRange.x.length()} height {fieldRange.y.length()}");
 
-            Bitmap tempField2 = bitmap.Clone(new Rectangle(firstrangeBalanceTemp.x.StartIndex, firstrangeBalanceTemp.y.StartIndex, firstrangeBalanceTemp.x.length(), firstrangeBalanceTemp.y.length()),
+            Bitmap fieldBitmap = bitmap.Clone(new Rectangle(fieldRange.x.StartIndex, fieldRange.y.StartIndex, fieldRange.x.length(), fieldRange.y.length()),
                 bitmap.PixelFormat);
 
             // The background is sampled at mid-width on row 5 and three rows above the bottom.
             // Bands of 30 rows or fewer were dropped earlier, so both rows are inside the field.
-            System.Drawing.Color color1FindInImage = tempField2.GetPixel(tempField2.Width / 2, 5);
-            System.Drawing.Color color2FindInImage = tempField2.GetPixel(tempField2.Width / 2, tempField2.Height - 3);
+            System.Drawing.Color color1FindInImage = fieldBitmap.GetPixel(fieldBitmap.Width / 2, 5);
+            System.Drawing.Color color2FindInImage = fieldBitmap.GetPixel(fieldBitmap.Width / 2, fieldBitmap.Height - 3);
 
             // Each step returns a new bitmap, so the one it read is disposed.
-            using (Bitmap read = tempField2) tempField2 = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", fixedBetweenValue: 18);
-            using (Bitmap read = tempField2) tempField2 = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", fixedBetweenValue: 18);
-            using (Bitmap read = tempField2) tempField2 = replaceColorImageNegativeToBlack(original: read, colorString: "#FFFFFF", fixedBetweenValue: 5);
+            using (Bitmap read = fieldBitmap) fieldBitmap = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color1FindInImage), "#FFFFFF", fixedBetweenValue: 18);
+            using (Bitmap read = fieldBitmap) fieldBitmap = replaceColorImageV2(read, System.Drawing.ColorTranslator.ToHtml(color2FindInImage), "#FFFFFF", fixedBetweenValue: 18);
+            using (Bitmap read = fieldBitmap) fieldBitmap = replaceColorImageNegativeToBlack(original: read, colorString: "#FFFFFF", fixedBetweenValue: 5);
 
-            List<RangeStruct> rangeByLastXList = getRangeOZONTresh(tempField2, System.Drawing.ColorTranslator.FromHtml("#000000"), false, 0.5);
+            List<RangeStruct> rangeByLastXList = getRangeOZONTresh(fieldBitmap, System.Drawing.ColorTranslator.FromHtml("#000000"), false, 0.5);
 
             List<RangeStruct> rangeBySymbols = new List<RangeStruct>();
             for (int i = 0; i < rangeByLastXList.Count; i++)
@@ -635,36 +629,35 @@ namespace Ixnetix
             if (rangeByLastXList.Count == 0)
             {
                 LogIfDebugPrint($"OcrFromBitmapOzon range field null");
-                tempField2.Dispose();
+                fieldBitmap.Dispose();
                 return "";
             }
 
 
             rangeByLastXList[0].y.expand(1);
 
-            var textFromDebug = "";
+            string text = "";
             //обход
             foreach (RangeStruct yRange in rangeByLastXList)
             {
-                Bitmap tempSymbol = tempField2.Clone(
+                Bitmap tempSymbol = fieldBitmap.Clone(
                     new Rectangle(yRange.x.StartIndex, yRange.y.StartIndex, yRange.x.length(), yRange.y.length()),
                 bitmap.PixelFormat);
 
                 // This reads the top-left pixel of the whole field, not the symbol, so every
                 // iteration replaces the same colour.
-                System.Drawing.Color colorTopLeftSymbol = tempField2.GetPixel(0, 0);
+                System.Drawing.Color colorTopLeftSymbol = fieldBitmap.GetPixel(0, 0);
 
                 tempSymbol = replaceColorImageV2(tempSymbol, System.Drawing.ColorTranslator.ToHtml(colorTopLeftSymbol), "#FFFFFF", fixedBetweenValue: 18);
 
                 tempSymbol = getBitmapWhiteField(ref tempSymbol, 10);
                 // Results are joined with no separator; a symbol that yields "" leaves no trace.
-                textFromDebug += ocrOzon(tempSymbol);
+                text += ocrOzon(tempSymbol);
                 tempSymbol.Dispose();
             }
-            tempField2.Dispose();
+            fieldBitmap.Dispose();
 
 
-            string text = textFromDebug;
             // With "Дроп" present, "Дроп-офф-" is shortened to "Дроп-" and no letters are swapped.
             // Otherwise every "о" becomes the digit 0, so "12о45" becomes "12045".
             if (text.Contains("Дроп"))
@@ -776,8 +769,8 @@ namespace Ixnetix
                     // rowFillThreshold of the sampled width. A width of 100 with step 2 gives 50,
                     // so maxRun must reach 31. A width below step divides by zero in double: any
                     // match gives Infinity and the row counts; no match gives NaN and it does not.
-                    int rowsCheckedInX = r.x.lengthClone() / step;
-                    if (((double)maxRun / rowsCheckedInX) > rowFillThreshold)
+                    int columnsSampled = r.x.lengthClone() / step;
+                    if (((double)maxRun / columnsSampled) > rowFillThreshold)
                     {
                         goodRows++;
                     }
@@ -837,8 +830,8 @@ namespace Ixnetix
             }
 
             // Среднее по всем точкам
-            double percentageSolid = totalProximity1 / 16.0; // 4x4 = 16 точек
-            double percentageDatePriemki = totalProximity2 / 16.0;
+            double averageProximity1 = totalProximity1 / 16.0; // 4x4 = 16 точек
+            double averageProximity2 = totalProximity2 / 16.0;
 
             // Наиболее встречающийся цвет
             string valueHtml = ColorTranslator.ToHtml(colorFrequency.OrderByDescending(c => c.Value).First().Key);
@@ -846,7 +839,7 @@ namespace Ixnetix
             // The first two values are average proximity percentages to color1 and color2.
             // OrderByDescending is stable, so a tie for valueHtml goes to the colour the
             // dictionary enumerates first.
-            return (percentageSolid, percentageDatePriemki, valueHtml);
+            return (averageProximity1, averageProximity2, valueHtml);
         }
 
         private static double GetColorProximityPercent(System.Drawing.Color colorA, System.Drawing.Color colorB, double maxDistance)
