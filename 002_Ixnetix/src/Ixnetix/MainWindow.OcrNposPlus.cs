@@ -48,7 +48,6 @@ namespace Ixnetix
             var resultAnalyze = AnalyzeBitmap(bitmap, "#2C2F33", "#f7f8f9");
             double countRepeatBlack = resultAnalyze.hue;
             double countRepeatWhite = resultAnalyze.saturation;
-            string resultText = resultAnalyze.valueHtml;
 
             // Equal counts, including both being zero, leave the theme undecided, so nothing is
             // read.
@@ -115,7 +114,6 @@ namespace Ixnetix
                 }
 
                 List<int> codes = new List<int>();
-                int indexCycle = 0;
                 for (int i = 0; i < fastRanges.Count; i++)
                 {
                     // Only this path widens each region by one before cropping.
@@ -126,14 +124,12 @@ namespace Ixnetix
 
                 foreach (RangeStruct rangeStruct in fastRanges)
                 {
-                    indexCycle++;
                     // Four pixels of padding on each side give the recogniser a margin around the
                     // glyph. The left edge moves only when it stays above zero. For example, a
                     // region starting at x 50 crops from 46 with 8 extra pixels of width.
                     int padding = 4;
                     int xStart = rangeStruct.x.StartIndex;
                     if (xStart - padding > 0) xStart -= padding;
-                    int yStart = rangeStruct.y.StartIndex;
                     int width = rangeStruct.x.length();
                     if (width + (padding * 2) <= bitmap.Width) width += padding * 2;
                     else if ((xStart + width) > bitmap.Width) width = bitmap.Width - xStart;
@@ -144,8 +140,8 @@ namespace Ixnetix
                     System.Drawing.Bitmap fastBitmap = bitmap.Clone(new System.Drawing.Rectangle(xStart, rangeStruct.y.StartIndex, width, rangeStruct.y.length()),
 bitmap.PixelFormat);
 
-                    List<Range> dd2 = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), maxXPercent: 1, minXPercent: 0, maxYPercent: 1, minYPercent: 0, fixedBetweenValue: 5);
-                    if (dd2.Count() == 0)
+                    List<Range> colorRows = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), maxXPercent: 1, minXPercent: 0, maxYPercent: 1, minYPercent: 0, fixedBetweenValue: 5);
+                    if (colorRows.Count() == 0)
                     {
                         fastBitmap.Dispose(); continue;
                     }
@@ -155,8 +151,8 @@ bitmap.PixelFormat);
                         // A later crop whose first run differs by more than 3 pixels ends the
                         // loop, so it and every region after it are dropped. For example, a
                         // reference of 24 followed by 28 stops the loop.
-                        if (widthExamp == 0) widthExamp = dd2[0].length();
-                        else if (Math.Abs(widthExamp - dd2[0].length()) > 3)
+                        if (widthExamp == 0) widthExamp = colorRows[0].length();
+                        else if (Math.Abs(widthExamp - colorRows[0].length()) > 3)
                         {
                             fastBitmap.Dispose();
                             break;
@@ -232,18 +228,15 @@ bitmap.PixelFormat);
                 if (fastRanges.Count > 5) fastRanges = fastRanges.GetRange(0, 5);
 
                 List<int> codes = new List<int>();
-                int indexCycle = 0;
                 int widthExamp = 0;
 
                 foreach (RangeStruct rangeStruct in fastRanges)
                 {
 
 
-                    indexCycle++;
                     int padding = 4;
                     int xStart = rangeStruct.x.StartIndex;
                     if (xStart - padding > 0) xStart -= padding;
-                    int yStart = rangeStruct.y.StartIndex;
                     int width = rangeStruct.x.length();
                     if (width + (padding * 2) <= bitmap.Width) width += padding * 2;
                     else if ((xStart + width) > bitmap.Width) width = bitmap.Width - xStart;
@@ -251,17 +244,17 @@ bitmap.PixelFormat);
                     System.Drawing.Bitmap fastBitmap = bitmap.Clone(new System.Drawing.Rectangle(xStart, rangeStruct.y.StartIndex, width, rangeStruct.y.length()),
 bitmap.PixelFormat);
 
-                    List<Range> dd2 = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), maxXPercent: 1, minXPercent: 0, maxYPercent: 1, minYPercent: 0, fixedBetweenValue: 5);
-                    if (dd2.Count() == 0)
+                    List<Range> colorRows = getListRangeYColorNew(ref fastBitmap, ColorTranslator.FromHtml(color), maxXPercent: 1, minXPercent: 0, maxYPercent: 1, minYPercent: 0, fixedBetweenValue: 5);
+                    if (colorRows.Count() == 0)
                     {
                         fastBitmap.Dispose();continue;
                     }
                     else
                     {
-                        if (widthExamp == 0) widthExamp = dd2[0].length();
+                        if (widthExamp == 0) widthExamp = colorRows[0].length();
                         else
                         {
-                            if (Math.Abs(widthExamp - dd2[0].length()) > 3)
+                            if (Math.Abs(widthExamp - colorRows[0].length()) > 3)
                             {
                                 fastBitmap.Dispose();
                                 break;
@@ -391,9 +384,6 @@ bitmap.PixelFormat);
                     if ((Math.Abs(color.R - targetColor.R) < fixedBetweenValue) && Math.Abs(targetColor.B - color.B) < fixedBetweenValue && Math.Abs(targetColor.G - color.G) < fixedBetweenValue) replaceBitmap.SetPixel(i, j, replacedColor);//R (< | >) G (< | >) B
                     else
                     {
-                        int r = color.R;
-                        int g = color.G;
-                        int b = color.B;
                         replaceBitmap.SetPixel(i, j, System.Drawing.Color.White);
                     }
                 }
