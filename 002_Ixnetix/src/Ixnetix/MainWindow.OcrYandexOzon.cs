@@ -468,10 +468,10 @@ namespace Ixnetix
             // Генерация случайных значений для создания разных цветов
             do
             {
-                // The upper bound of Next is exclusive, so each channel stays below WM_KEYDOWN.
-                red = random.Next(WM_KEYDOWN);
-                green = random.Next(WM_KEYDOWN);
-                blue = random.Next(WM_KEYDOWN);
+                // The upper bound of Next is exclusive, so each channel stays below 256.
+                red = random.Next(256);
+                green = random.Next(256);
+                blue = random.Next(256);
             }
             while (usedColors.Exists(c => ColorContrast(c, System.Drawing.Color.FromArgb(red, green, blue)) < 50));
 
