@@ -2,16 +2,13 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
-using System.Reflection.Emit;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Notification.Wpf;
 
 
 namespace Ixnetix

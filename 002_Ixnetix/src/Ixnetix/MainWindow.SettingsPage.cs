@@ -1,29 +1,15 @@
 using Ixnetix.Tools;
 using static Ixnetix.MusicPlayer;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Notification.Wpf;
 using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Data;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Runtime.Remoting.Contexts;
 using System.Security.Cryptography;
 using System.Text;
-using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
-using ZXing;
-using ZXing.Common;
-using ZXing.Datamatrix;
 
 namespace Ixnetix
 {
