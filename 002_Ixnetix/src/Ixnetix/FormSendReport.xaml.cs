@@ -70,7 +70,7 @@ namespace Ixnetix
             {
                 System.Diagnostics.Process.Start("https://support.example/contacts");
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 //nothinc to do
             }
@@ -179,11 +179,10 @@ namespace Ixnetix
             }
 
 
-            string folderPath = tempDirArchive;
             string zipPath = tempDirectory + Path.DirectorySeparatorChar + "Archive.zip";
             try
             {
-                System.IO.Compression.ZipFile.CreateFromDirectory(folderPath, zipPath);
+                System.IO.Compression.ZipFile.CreateFromDirectory(tempDirArchive, zipPath);
             }
             catch (Exception ex)
             {                
@@ -199,15 +198,14 @@ namespace Ixnetix
             {
                Directory.Delete(tempDirArchive, true);
             }
-            catch(Exception ex)
+            catch(Exception)
             {
 
             }
 
             string uploadUrl = "https://203.0.113.10/upload_report.php";
-            string filePath = zipPath;
             string fileFormKey = "files";
-            string fileName = Path.GetFileName(filePath);
+            string fileName = Path.GetFileName(zipPath);
             string fileContentType = "application/zip";
 
             NameValueCollection nvc = new NameValueCollection();
@@ -238,10 +236,9 @@ namespace Ixnetix
                     sb.AppendLine(string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"", fileFormKey, fileName));
                     sb.AppendLine("Content-Type: " + fileContentType);
                     sb.AppendLine();
-                    string formPreData = sb.ToString();
 
-                    byte[] formData = Encoding.UTF8.GetBytes(formPreData);
-                    byte[] fileData = System.IO.File.ReadAllBytes(filePath);
+                    byte[] formData = Encoding.UTF8.GetBytes(sb.ToString());
+                    byte[] fileData = System.IO.File.ReadAllBytes(zipPath);
 
                     // Объединяем форматированные данные с данными файла
                     byte[] combinedData = new byte[formData.Length + fileData.Length];

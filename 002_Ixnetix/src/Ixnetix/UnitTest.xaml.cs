@@ -104,7 +104,6 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         // adds no results.
         string dir = System.IO.Path.GetFullPath("../../../../../Test/" + pathName + "/");
         string[] files = Directory.GetFiles(dir);
-        int l = files.Length;
         System.Diagnostics.Stopwatch stopwatchOcr = new System.Diagnostics.Stopwatch();
         for (int i = 0; i < files.Length; i++)
         {
@@ -176,7 +175,6 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         point.mode = MARKETPLACE_MODE.WILDBERRIES_NPOS;
         string dir = System.IO.Path.GetFullPath("../../../../../Test/WBNPOS/");
         string[] files = Directory.GetFiles(dir);
-        int l = files.Length;
         System.Diagnostics.Stopwatch stopwatchOcr = new System.Diagnostics.Stopwatch();
         for (int i = 0; i < files.Length; i++)
         {
@@ -215,7 +213,6 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         point.mode = MARKETPLACE_MODE.WILDBERRIES_DESKTOP;
         string dir = System.IO.Path.GetFullPath("../../../../../Test/WBDesktop/");
         string[] files = Directory.GetFiles(dir);
-        int l = files.Length;
         System.Diagnostics.Stopwatch stopwatchOcr = new System.Diagnostics.Stopwatch();
         for (int i = 0; i < files.Length; i++)
         {
@@ -369,7 +366,6 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         point.mode = MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS;
         string dir = System.IO.Path.GetFullPath("../../../../../Test/WBNPOSPlus/");
         string[] files = Directory.GetFiles(dir);
-        int l = files.Length;
         System.Diagnostics.Stopwatch stopwatchOcr = new System.Diagnostics.Stopwatch();
         for(int i = 0;i < files.Length;i++)
         {
@@ -414,7 +410,6 @@ public partial class UnitTest : Window, INotifyPropertyChanged
         });
         var testCasePath = System.IO.Path.GetFullPath(@"d:/_Work/client/Test/WBDesktop/");
         string[] files = Directory.GetFiles(testCasePath);
-        int l = files.Length;
         System.Diagnostics.Stopwatch stopwatchOcr = new System.Diagnostics.Stopwatch();
         for (int i = 0; i < files.Length; i++)
         {
