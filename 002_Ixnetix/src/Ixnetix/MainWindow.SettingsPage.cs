@@ -94,8 +94,7 @@ namespace Ixnetix
                 // Setting Text to "" below raises this handler again with empty text. That pass
                 // lands in the first branch, so the preview is not regenerated for an empty box.
                 string textChange = textBox.Text;
-                TextBox textBoxShtrihDate = sender as TextBox;
-                if (textBoxShtrihDate != null && textBoxShtrihDate == textBox_shtrihData && textChange.Length == 0)
+                if (textBox != null && textBox == textBox_shtrihData && textChange.Length == 0)
                 {
                     textBox_shtrihData.Focus();
                 }
@@ -520,8 +519,8 @@ namespace Ixnetix
                 return;
             }
             // IsChecked.Value throws if the box is three-state and indeterminate.
-            bool key = (sender as CheckBox).IsChecked.Value;
-            SettingsService.Instance.Current.FlagCheckBoxPrintUnderLineInDirectPrint = key;
+            bool isChecked = (sender as CheckBox).IsChecked.Value;
+            SettingsService.Instance.Current.FlagCheckBoxPrintUnderLineInDirectPrint = isChecked;
         }
 
 

@@ -92,7 +92,7 @@ namespace Ixnetix
                 try
                 {
                     // Parsed only to test the text; the result is discarded.
-                    int v = int.Parse((sender as TextBox).Text);
+                    int.Parse((sender as TextBox).Text);
                 }
                 catch
                 {
@@ -348,10 +348,10 @@ namespace Ixnetix
         /// <summary>
         /// "Image_3" gives 3; any other shape gives 0.
         /// </summary>
-        private int GetImageIndex(string radioButtonName)
+        private int GetImageIndex(string imageName)
         {
-            if (radioButtonName.StartsWith("Image_") &&
-                int.TryParse(radioButtonName.Substring("Image_".Length), out int index))
+            if (imageName.StartsWith("Image_") &&
+                int.TryParse(imageName.Substring("Image_".Length), out int index))
             {
                 return index;
             }
