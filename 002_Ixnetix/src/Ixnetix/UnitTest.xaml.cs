@@ -294,18 +294,18 @@ public partial class UnitTest : Window, INotifyPropertyChanged
     /// </summary>
     private void All_Click(object sender, RoutedEventArgs e)
     {
-        MainWindow p0 = new MainWindow();
-        workerThreadTest = new Thread(() => unifiedTest("WB", "WB", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, p0));
+        MainWindow windowWB = new MainWindow();
+        workerThreadTest = new Thread(() => unifiedTest("WB", "WB", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, windowWB));
         workerThreadTest.Start();
-        MainWindow p1 = new MainWindow();
-        workerThreadTest = new Thread(() => unifiedTest("WBNPOS", "WBNPOS", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, p1));
+        MainWindow windowWBNPOS = new MainWindow();
+        workerThreadTest = new Thread(() => unifiedTest("WBNPOS", "WBNPOS", MARKETPLACE_MODE.WILDBERRIES_NPOS, false, windowWBNPOS));
         workerThreadTest.Start();
     }
 
     private void TestDir_Click(object sender, RoutedEventArgs e)
     {
-        MainWindow p0 = new MainWindow();
-        workerThreadTest = new Thread(() => unifiedTest("Test", "Test", MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS, true, p0));
+        MainWindow testWindow = new MainWindow();
+        workerThreadTest = new Thread(() => unifiedTest("Test", "Test", MARKETPLACE_MODE.WILDBERRIES_NPOS_PLUS, true, testWindow));
         workerThreadTest.Start();
     }
 
@@ -322,8 +322,8 @@ public partial class UnitTest : Window, INotifyPropertyChanged
     /// </summary>
     private void testDir(MARKETPLACE_MODE mode)
     {
-        MainWindow p0 = new MainWindow();
-        workerThreadTest = new Thread(() => unifiedTest("Test", "Test", mode, true, p0));
+        MainWindow testWindow = new MainWindow();
+        workerThreadTest = new Thread(() => unifiedTest("Test", "Test", mode, true, testWindow));
         workerThreadTest.Start();
     }
 
