@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media;
 
-using System.Net.Http;
 
 
 
@@ -14,24 +11,10 @@ using System.Collections.ObjectModel;
 using System.Security.Principal;
 using System.Threading;
 
-using ZXing;
-using Tesseract;
 using System.Windows.Threading;
 using System.ComponentModel;
-using System.Windows.Controls.Primitives;
 using System.Security.AccessControl;
-using Newtonsoft.Json.Linq;
-using Notification.Wpf;
-using System.Net.NetworkInformation;
-using System.Collections.ObjectModel;
-using Newtonsoft.Json;
-using System.IO.Compression;
-using System.Windows.Markup;
-using Microsoft.Win32;
 using OverlayTutorial;
-using System.Xml.Linq;
-using System.Net.WebSockets;
-using System.Security;
 
 namespace Ixnetix
 {   

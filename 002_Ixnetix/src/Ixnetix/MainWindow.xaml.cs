@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Ixnetix.Tools;
@@ -16,7 +15,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Notification.Wpf;
 using Tesseract;
-using ToolsCommon;
 using ToolsUIAutomation;
 
 namespace Ixnetix
