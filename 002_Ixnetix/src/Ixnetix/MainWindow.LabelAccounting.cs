@@ -61,12 +61,12 @@ namespace Ixnetix
                 }
 
                 textToLog = textBox_shtrihData.Text;
-                int widthDPI = point.widthTicket;
-                int heightDPI = point.heightTicket;
+                int widthMm = point.widthTicket;
+                int heightMm = point.heightTicket;
                 int dpi = 203;
 
-                int widthInPixels = (int)Math.Ceiling((double)(widthDPI * dpi / 25.4f));
-                int heightInPixels = (int)Math.Ceiling((double)(heightDPI * dpi / 25.4f));
+                int widthInPixels = (int)Math.Ceiling(widthMm * dpi / 25.4f);
+                int heightInPixels = (int)Math.Ceiling(heightMm * dpi / 25.4f);
 
                 Bitmap printImage = new Bitmap(widthInPixels, heightInPixels);
 
@@ -324,10 +324,10 @@ namespace Ixnetix
                 return;
             }
             getScreenHiding(true);
-            FormSendReport win2 = new FormSendReport(mode, SettingsService.Instance.Current.PvzId, SettingsService.Instance.Current.Login,
+            FormSendReport formSendReport = new FormSendReport(mode, SettingsService.Instance.Current.PvzId, SettingsService.Instance.Current.Login,
                 SettingsService.Instance.Current.UserPvzId, this.screenshot);
-            win2.Owner = this;
-            if (win2.ShowDialog().Value)
+            formSendReport.Owner = this;
+            if (formSendReport.ShowDialog().Value)
             {
                 grid_messageSend.Visibility = Visibility.Visible;
             }
@@ -786,8 +786,8 @@ namespace Ixnetix
 
 
             // Проверка, является ли входная дата сегодняшним днем
-            DateTime localTimeUTC = inputDate.ToLocalTime();
-            if (localTimeUTC.Date == currentDate)
+            DateTime localTime = inputDate.ToLocalTime();
+            if (localTime.Date == currentDate)
             {
                 return true;
             }

@@ -548,13 +548,13 @@ namespace Ixnetix
 
                 updateMarketplaceImage();
 
-                bool rc = SettingsService.Instance.Current.Tutorial;
+                bool tutorialDone = SettingsService.Instance.Current.Tutorial;
                 if (!SettingsService.Instance.Current.Tutorial)
                 {
                     FirstRunAction();
                 }
 
-                if (!rc)
+                if (!tutorialDone)
                 {
                     _tutorialService.StartTutorial();
                 }
@@ -596,9 +596,9 @@ namespace Ixnetix
                 Log("Loaded complete");
                 if (SettingsService.Instance.error != "")
                 {
-                    var err1 = SettingsService.Instance.error;
+                    var settingsError = SettingsService.Instance.error;
                     SettingsService.Instance.error = "";
-                    System.Windows.MessageBox.Show(err1);
+                    System.Windows.MessageBox.Show(settingsError);
                 }
 
             } catch (Exception ex)
@@ -753,7 +753,7 @@ namespace Ixnetix
             SettingsService.Instance.Current.Height = heightTicket * 10;
             if (this.mode == MARKETPLACE_MODE.YANDEX || this.mode == MARKETPLACE_MODE.YANDEX_PARTNER)
             {
-                if (widthTicket == 75 && heightTicket == VK_F9)
+                if (widthTicket == 75 && heightTicket == 120)
                 {
                     if (flagRun)
                     {
