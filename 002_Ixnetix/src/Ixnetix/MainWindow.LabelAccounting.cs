@@ -155,13 +155,10 @@ namespace Ixnetix
 
         private void comboBox_fontSizeShtrih_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ComboBox ComboBox_size = (sender as ComboBox);
-            Object selectedItem = ComboBox_size.SelectedItem;
-            fontSize = Convert.ToInt32(selectedItem.ToString());
+            fontSize = Convert.ToInt32((sender as ComboBox).SelectedItem.ToString());
             if (textBox_shtrihData.Text.Length > 0)
             {
-                RoutedEventArgs newEvent_b = new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent);
-                button_generateShtrih_Click(button_generateShtrih, newEvent_b);
+                button_generateShtrih_Click(button_generateShtrih, new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             }
             SettingsService.Instance.Current.FontSize = fontSize;
 
@@ -212,7 +209,7 @@ namespace Ixnetix
         private void button_printOneNumeric_Click(object sender, RoutedEventArgs e)
         {
             print(
-                textBox_numberData.Text.ToString(),
+                textBox_numberData.Text,
                 false,
                 true,
                 checkBox_needUnderlineNumeration.IsChecked == true);
@@ -744,7 +741,6 @@ namespace Ixnetix
         private bool IsNextDay(long utcTime)
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
-            var currentVersion = assembly.GetName().Version;
 
 
 

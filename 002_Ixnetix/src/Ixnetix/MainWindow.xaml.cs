@@ -62,7 +62,7 @@ namespace Ixnetix
             {
                 this.DragMove();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -500,10 +500,8 @@ namespace Ixnetix
                 {
                     // The value is upper-cased before Enum.Parse, so "ozon" works. An unknown name
                     // throws and is logged below; mode then stays at its default and
-                    // needIgnoreSettingsMarketplace stays unset. The local mode shadows the field,
-                    // hence the explicit this.mode.
-                    MARKETPLACE_MODE mode = (MARKETPLACE_MODE)Enum.Parse(typeof(MARKETPLACE_MODE), args[keyMarketplace].ToUpper());
-                    this.mode = mode;
+                    // needIgnoreSettingsMarketplace stays unset.
+                    this.mode = (MARKETPLACE_MODE)Enum.Parse(typeof(MARKETPLACE_MODE), args[keyMarketplace].ToUpper());
                     needIgnoreSettingsMarketplace = true;
                 }
             }
@@ -626,8 +624,6 @@ namespace Ixnetix
             _tutorialService.ClearStep();
 
             SettingsService.Instance.Current.Tutorial = true;
-
-            var _LabelAvailable = SettingsService.Instance.Current.LabelAvailable;
 
             // In WB desktop mode, while WBDesktopCorrection is still -1, the marketplace change is
             // applied again once the tutorial ends.
