@@ -728,7 +728,7 @@ namespace Ixnetix
             {
                 if (flagLoginSuccefull)
                 {
-                    j<string> json = new j<string>(currentVersion);
+                    AppVersionQuery<string> json = new AppVersionQuery<string>(currentVersion);
                     string jsonString = JsonConvert.SerializeObject(json);
 
                     var response = await SendRequestBasicAuthorize("GET", $"user-pvz/pvz/list/{SettingsService.Instance.Current.PvzId}", "", jsonString);
