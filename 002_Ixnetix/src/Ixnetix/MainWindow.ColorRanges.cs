@@ -84,17 +84,17 @@ namespace Ixnetix
 
                 Dictionary<System.Drawing.Point, System.Drawing.Color> sampledColors = new Dictionary<System.Drawing.Point, System.Drawing.Color>();
 
-                // start walks pixel by pixel, while right always holds the start of the current
+                // start walks pixel by pixel, while rowStart always holds the start of the current
                 // row. Each row therefore begins Stride bytes after the previous one, and the
                 // padding at row ends is never read as pixels.
                 byte* start = (byte*)ptrFirstPixel.ToPointer();
-                byte* right = start;
+                byte* rowStart = start;
                 for (int y = 0; y < h; ++y)
                 {
                     if (y <= int_Caption)
                     {
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                         continue;
                     }
                     if (y >= gradHeight)
@@ -115,8 +115,8 @@ namespace Ixnetix
                             pointSet.Remove(x + y * w);
                         }
                     }
-                    right += bmpData.Stride;
-                    start = right;
+                    rowStart += bmpData.Stride;
+                    start = rowStart;
                 }
                 bitmap.UnlockBits(bmpData);
                 return sampledColors;
@@ -156,7 +156,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     byte colorG = color.G;
                     byte colorB = color.B;
                     byte colorR = color.R;
@@ -182,8 +182,8 @@ namespace Ixnetix
                                 }
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -269,15 +269,15 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     for (int y = 0; y < h; ++y)
                     {
                         // Rows before minY are skipped by advancing one stride each. The first row
                         // past maxY ends the scan, since rows only increase.
                         if (y < minY)
                         {
-                            right += bmpData.Stride;
-                            start = right;
+                            rowStart += bmpData.Stride;
+                            start = rowStart;
                             continue;
                         }
                         if (y > maxY)
@@ -311,8 +311,8 @@ namespace Ixnetix
                                 }
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -383,7 +383,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     byte colorG = color.G;
                     byte colorB = color.B;
                     byte colorR = color.R;
@@ -391,8 +391,8 @@ namespace Ixnetix
                     {
                         if (y < minY)
                         {
-                            right += bmpData.Stride;
-                            start = right;
+                            rowStart += bmpData.Stride;
+                            start = rowStart;
                             continue;
                         }
                         if (y > maxY)
@@ -415,8 +415,8 @@ namespace Ixnetix
                                 sumPositionArray[y] += 1;
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -485,7 +485,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     byte colorG = color.G;
                     byte colorB = color.B;
                     byte colorR = color.R;
@@ -505,8 +505,8 @@ namespace Ixnetix
                                 sumPositionArray[y] += 1;
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -591,7 +591,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     byte colorG = color.G;
                     byte colorB = color.B;
                     byte colorR = color.R;
@@ -599,8 +599,8 @@ namespace Ixnetix
                     {
                         if (y <= minHeight)
                         {
-                            right += bmpData.Stride;
-                            start = right;
+                            rowStart += bmpData.Stride;
+                            start = rowStart;
                             continue;
                         }
                         // The first row past maxHeight ends the scan.
@@ -617,7 +617,7 @@ namespace Ixnetix
                             {
                                 continue;
                             }
-                            // Leaving the row early is harmless, because start is reset from right
+                            // Leaving the row early is harmless, because start is reset from rowStart
                             // at the end of each row rather than left where the pixel walk
                             // stopped.
                             if (x > maxWeight)
@@ -631,8 +631,8 @@ namespace Ixnetix
                                 sumArray[x] += 1;
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -717,7 +717,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     byte colorG = color.G;
                     byte colorB = color.B;
                     byte colorR = color.R;
@@ -725,8 +725,8 @@ namespace Ixnetix
                     {
                         if (y <= minHeight)
                         {
-                            right += bmpData.Stride;
-                            start = right;
+                            rowStart += bmpData.Stride;
+                            start = rowStart;
                             continue;
                         }
                         if (y > maxHeight)
@@ -753,8 +753,8 @@ namespace Ixnetix
                                 sumArray[x] += 1;
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -837,7 +837,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     for (int y = 0; y < h; ++y)
                     {
                         // Rows past maxHeight are stepped over rather than ending the loop, so the
@@ -845,8 +845,8 @@ namespace Ixnetix
                         if (y <= minHeight ||
                             y > maxHeight)
                         {
-                            right += bmpData.Stride;
-                            start = right;
+                            rowStart += bmpData.Stride;
+                            start = rowStart;
                             continue;
                         }
 
@@ -868,8 +868,8 @@ namespace Ixnetix
                                 }
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
@@ -945,7 +945,7 @@ namespace Ixnetix
                 unsafe
                 {
                     byte* start = (byte*)ptrFirstPixel.ToPointer();
-                    byte* right = start;
+                    byte* rowStart = start;
                     byte colorG = color.G;
                     byte colorB = color.B;
                     byte colorR = color.R;
@@ -954,8 +954,8 @@ namespace Ixnetix
                         if (y <= minHeight || 
                             y > maxHeight)
                         {
-                            right += bmpData.Stride;
-                            start = right;
+                            rowStart += bmpData.Stride;
+                            start = rowStart;
                             continue;
                         }
 
@@ -971,8 +971,8 @@ namespace Ixnetix
                                 sumArray[x] += 1;
                             }
                         }
-                        right += bmpData.Stride;
-                        start = right;
+                        rowStart += bmpData.Stride;
+                        start = rowStart;
                     }
                 }
 
