@@ -46,8 +46,8 @@ namespace Ixnetix
             LogIfDebugPrint($"ocrFromBitmapWildberriesNPOSPlus screen width {bitmap.Width} height {bitmap.Height}");
 
             var resultAnalyze = AnalyzeBitmap(bitmap, "#2C2F33", "#f7f8f9");
-            double countRepeatBlack = resultAnalyze.hue;
-            double countRepeatWhite = resultAnalyze.saturation;
+            double countRepeatBlack = resultAnalyze.proximity1;
+            double countRepeatWhite = resultAnalyze.proximity2;
 
             // Equal counts, including both being zero, leave the theme undecided, so nothing is
             // read.
@@ -88,7 +88,6 @@ namespace Ixnetix
 
                 List<int> indRanges = new List<int>();
 
-                List<double> percents = new List<double>();
                 int countRange = fastRanges.Count;
                 // Each gap is the start of a region minus the end of the previous one. For
                 // example, regions at x 100–130 and 140–170 give a gap of 10.
@@ -102,7 +101,6 @@ namespace Ixnetix
                     // Trimming runs only with at least four regions (three gaps). The widest gap
                     // marks the end of the digit group, and every region to the right of it is
                     // removed.
-                    for (int i = 1; i < indRanges.Count; i++) percents.Add(Convert.ToDouble(indRanges[i] - indRanges[i - 1]) / indRanges[i - 1] * 100.0);
 
                     // Example: gaps 10, 11, 40 give maxIndex 2 and countRange 3, which keeps
                     // regions 0 to 2. On a tie, IndexOf picks the first widest gap.
@@ -641,13 +639,10 @@ bitmap.PixelFormat);
             int xMin = 0;
 
             int[] columnPixels = new int[bitmap.Width];
-            int[] rowPixels = new int[bitmap.Height];
 
             try
             {
                 IntPtr Scan0 = _bitmapData.Scan0;
-                var sourceBitmap = new int[_bitmapData.Stride * _bitmapData.Height];
-                List<Range> res = new List<Range>();
 
                 unsafe
                 {
@@ -687,7 +682,6 @@ bitmap.PixelFormat);
             double threshold = 7;
 
             var result = new List<Range>();
-            var maxClones = new List<Range>();
             int rangeStart = -1;
             int rangeEnd = -1;
 
@@ -758,13 +752,10 @@ bitmap.PixelFormat);
             int yMax = yOgr.EndIndex;
 
             int[] columnPixels = new int[bitmap.Width];
-            int[] rowPixels = new int[bitmap.Height];
 
             try
             {
                 IntPtr Scan0 = _bitmapData.Scan0;
-                var sourceBitmap = new int[_bitmapData.Stride * _bitmapData.Height];
-                List<Range> res = new List<Range>();
 
                 unsafe
                 {
@@ -803,7 +794,6 @@ bitmap.PixelFormat);
             finally { bitmap.UnlockBits(_bitmapData); }
 
             var result = new List<Range>();
-            var maxClones = new List<Range>();
             int rangeStart = -1;
             int rangeEnd = -1;
 
@@ -869,7 +859,6 @@ bitmap.PixelFormat);
             try
             {
                 IntPtr Scan0 = _bitmapData.Scan0;
-                var sourceBitmap = new int[_bitmapData.Stride * _bitmapData.Height];
                 unsafe
                 {
                     byte* _p = (byte*)Scan0.ToPointer();
@@ -919,7 +908,6 @@ bitmap.PixelFormat);
                 BitmapData _bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
                 IntPtr Scan0 = _bitmapData.Scan0;
-                var sourceBitmap = new int[_bitmapData.Stride * _bitmapData.Height];
 
                 int minXappend = (int)(width * minXCoeff);
                 int maxXappend = (int)(width * maxXCoeff);
@@ -986,28 +974,27 @@ bitmap.PixelFormat);
                 var captionLength = System.Windows.Forms.SystemInformation.CaptionHeight + 40;
 
                 IntPtr Scan0 = _bitmapData.Scan0;
-                var sourceBitmap = new int[_bitmapData.Stride * _bitmapData.Height];
 
                 // Example: at 1000×800, the sampled columns are 200, 300 … 700 and rows stop
                 // before 400. On a 5-pixel-wide bitmap, 20% and 30% both give column 1, so those
                 // keys merge.
                 int indexYmax = (int)(bitmap.Height * 0.50);
-                int indThree = (int)(bitmap.Width * 0.20);
-                int indForty = (int)(bitmap.Width * 0.30);
-                int indFifty = (int)(bitmap.Width * 0.40);
-                int indSixty = (int)(bitmap.Width * 0.50);
-                int indSeventy = (int)(bitmap.Width * 0.60);
-                int indEighty = (int)(bitmap.Width * 0.70);
+                int indTwenty = (int)(bitmap.Width * 0.20);
+                int indThirty = (int)(bitmap.Width * 0.30);
+                int indForty = (int)(bitmap.Width * 0.40);
+                int indFifty = (int)(bitmap.Width * 0.50);
+                int indSixty = (int)(bitmap.Width * 0.60);
+                int indSeventy = (int)(bitmap.Width * 0.70);
 
                 List<int> result = new List<int>();
                 Dictionary<int, int> dict = new Dictionary<int, int>();
                 Dictionary<int, int> resultList = new Dictionary<int, int>();
-                dict[indThree] = 0;
+                dict[indTwenty] = 0;
+                dict[indThirty] = 0;
                 dict[indForty] = 0;
                 dict[indFifty] = 0;
                 dict[indSixty] = 0;
                 dict[indSeventy] = 0;
-                dict[indEighty] = 0;
 
 
 
@@ -1028,7 +1015,7 @@ bitmap.PixelFormat);
                         if (y > captionLength && y < indexYmax)
                         {
 
-                            if (x == indThree || x == indForty || x == indFifty || x == indSixty || x == indSeventy || x == indEighty)
+                            if (x == indTwenty || x == indThirty || x == indForty || x == indFifty || x == indSixty || x == indSeventy)
                             {
                                 if (Math.Abs(r - neededR) < fixedBetweenValue && Math.Abs(neededB - b) < fixedBetweenValue && Math.Abs(neededG - g) < fixedBetweenValue && dict.ContainsKey(x))// RGB
                                 {

@@ -788,7 +788,7 @@ namespace Ixnetix
             }
         }
 
-        public static (double hue, double saturation, string valueHtml) AnalyzeBitmap(Bitmap bitmap, string color1Str, string color2Str)
+        public static (double proximity1, double proximity2, string valueHtml) AnalyzeBitmap(Bitmap bitmap, string color1Str, string color2Str)
         {
             var color1 = ColorTranslator.FromHtml(color1Str);
             var color2 = ColorTranslator.FromHtml(color2Str);
