@@ -179,21 +179,21 @@ namespace Ixnetix
                 bitmapCrop.UnlockBits(_bitmapData);
             }
 
-            var rectangle = 15;
+            var padding = 15;
 
-            if (right + rectangle < width) right += rectangle;
+            if (right + padding < width) right += padding;
             else right = width;
 
-            if (bottom + rectangle < height) bottom += rectangle;
+            if (bottom + padding < height) bottom += padding;
             else bottom = height;
 
-            if (left - rectangle > 0 && left < width) {
-                left -= rectangle;
+            if (left - padding > 0 && left < width) {
+                left -= padding;
             } else left = 0;
 
             // A top of -1 (nothing matched) is kept, so Clone throws and the input is returned.
-            if (top - rectangle > 0) {
-                top -= rectangle;
+            if (top - padding > 0) {
+                top -= padding;
             } else if (top != -1) top = 0;
 
             try {

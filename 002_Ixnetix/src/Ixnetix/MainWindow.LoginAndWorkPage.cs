@@ -734,7 +734,7 @@ namespace Ixnetix
         {
             if (this.flagRun)
             {
-                ShowNotification("Уведомление \"Моя ячейка\"", "Для теста необходимо сначала отключить автоматическое распознавание ячеек", Notification.Wpf.NotificationType.Success, true); ;
+                ShowNotification("Уведомление \"Моя ячейка\"", "Для теста необходимо сначала отключить автоматическое распознавание ячеек", Notification.Wpf.NotificationType.Success, true);
                 return;
 
             }

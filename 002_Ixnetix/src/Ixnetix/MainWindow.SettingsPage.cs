@@ -397,7 +397,7 @@ namespace Ixnetix
                         // leaves the box unchanged. Leading spaces and a sign are accepted and
                         // normalised by ToString, so " -5" becomes "-5".
                         int intFromClipboard = int.Parse(textFromClipboard);
-                        (sender as TextBox).Text = intFromClipboard.ToString(); ;
+                        (sender as TextBox).Text = intFromClipboard.ToString();
                     }
                     catch
                     {

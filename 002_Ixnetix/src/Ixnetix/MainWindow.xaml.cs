@@ -69,9 +69,6 @@ namespace Ixnetix
         }
 
 
-        int lastWidth = -1;
-        int lastHeight = -1;
-
         private string siteNameForDownloadVersion = "";
 
         private string lastShtrihString = "";

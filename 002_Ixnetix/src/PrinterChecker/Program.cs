@@ -52,9 +52,7 @@ namespace PrinterChecker
 
                 (bool? sp, Native.PrinterStatus st, Native.PrinterAttributes attr) = Native.TryGetSpoolerOnline(printerName);
 
-                string chosenSource;
-                var allCands = new List<string>();
-                var bestId = TryGetBestUsbIdFromMonitors(port, out chosenSource, out allCands);
+                var bestId = TryGetBestUsbIdFromMonitors(port, out _, out _);
 
                 (string vid, string pid) = SetupApi.TryParseVidPid(bestId);
 
@@ -201,9 +199,7 @@ namespace PrinterChecker
                     // An unknown spooler state is shown as X in the diag text.
                     bool spOk = sp ?? false;
 
-                    string chosenSource;
-                    var allCands = new List<string>();
-                    var bestId = TryGetBestUsbIdFromMonitors(portName, out chosenSource, out allCands);
+                    var bestId = TryGetBestUsbIdFromMonitors(portName, out _, out _);
 
                     (string vid, string pid) = SetupApi.TryParseVidPid(bestId);
 
